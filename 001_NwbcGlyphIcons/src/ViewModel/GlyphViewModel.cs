@@ -1,0 +1,12 @@
+namespace NwbcGlyphIcons.ViewModel
+{
+	/// <summary>
+	/// Has no members or state.
+	/// </summary>
+	class GlyphViewModel
+	{
+		public GlyphViewModel()
+		{
+		}
+	}
+}
