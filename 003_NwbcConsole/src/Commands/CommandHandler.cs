@@ -3,7 +3,7 @@ using com.sap.nw.nwbc.util.trace;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
 using NwbcConsole.Util;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -119,7 +119,7 @@ namespace NwbcConsole.Util
                 // A flexible column never gets wider than its longest text.
                 int colWidth = header.Flexible ? Math.Min(flexZoneWith, header.MaxTextWidth) : header.Width;
                 header_line += " " + header.Text.PadRightOrTruncRight(colWidth - 2) + " |";
-                header_underline += line.PadRight(colWidth, '-') + "+";
+                header_underline += line.PadRight(Math.Max(colWidth, 0), '-') + "+";
             }
 
             header_underline = header_underline.TrimEnd('+') + "|";

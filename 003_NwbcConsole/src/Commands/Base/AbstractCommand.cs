@@ -1,6 +1,6 @@
 using com.sap.nw.nwbc.util;
 using NwbcConsole.BaseConsole;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -189,7 +189,7 @@ namespace NwbcConsole.Commands.Base
                 // Wait for user input
                 ConsoleKeyInfo key = Console.ReadKey(true);
                 com.sap.nw.nwbc.util.trace.Log.Verbose("> " + key.Key.ToString());
-                pr = key.Key == ConsoleKey.Y ? PromptResult.Yes : PromptResult.No;
+                pr = key.Key == ConsoleKey.Y ? PromptResult.Ok : PromptResult.Cancel;
 
                 BcConsole.WriteLine("");
             }

@@ -1,6 +1,6 @@
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;

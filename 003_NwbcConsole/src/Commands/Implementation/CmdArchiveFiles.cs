@@ -1,6 +1,6 @@
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.uiutil.implementation;
 using com.sap.nw.nwbc.util;

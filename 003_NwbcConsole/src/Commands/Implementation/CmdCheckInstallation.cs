@@ -10,10 +10,8 @@ using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.config;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
-using NwbcConsole.Util.Extensions;
+using static NwbcConsole.Util.Enums;
 using static System.Environment;
-using static NwbcConsole.Util.Util.Utils;
 
 namespace NwbcConsole.Commands.Implementation
 {

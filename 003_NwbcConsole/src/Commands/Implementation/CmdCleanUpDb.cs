@@ -3,12 +3,11 @@ using com.sap.nw.nwbc.util.config;
 using com.sap.nw.nwbc.util.sqlite;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
-using static NwbcConsole.Util.Util.Utils;
 
 namespace NwbcConsole.Commands.Implementation
 {

@@ -2,7 +2,7 @@ using com.sap.nw.nwbc.util.cache;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
 using NwbcConsole.Util;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 using System;
 using System.Collections.Generic;
 using System.IO;

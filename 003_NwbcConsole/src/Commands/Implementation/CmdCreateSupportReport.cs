@@ -5,7 +5,7 @@ using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -186,7 +186,7 @@ Typically, this command can be executed without any additional attributes. In th
         private async Task<CmdResult> ExecArcFilesCmd()
         {
             CmdResult cmdResult = new CmdResult();
-            BaseCommand archiveFilesCmd = new CmdArchiveFiles();
+            AbstractCommand archiveFilesCmd = new CmdArchiveFiles();
 
             if (archiveFilesCmd is AbstractCommand archiveFilesAbstractCmd)
             {

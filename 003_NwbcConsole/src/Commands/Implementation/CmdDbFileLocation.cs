@@ -1,11 +1,10 @@
 using com.sap.nw.nwbc.util.config;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using static NwbcConsole.Util.Util.Utils;
 
 namespace NwbcConsole.Commands.Implementation
 {

@@ -1,6 +1,6 @@
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;

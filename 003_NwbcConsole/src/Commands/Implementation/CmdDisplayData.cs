@@ -11,7 +11,7 @@ using com.sap.nw.nwbc.util.trace;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
 using NwbcConsole.Util;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 
 namespace NwbcConsole.Commands.Implementation
 {

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 using System.Collections.Generic;
 
 namespace NwbcConsole.Commands.Implementation
@@ -13,7 +13,7 @@ namespace NwbcConsole.Commands.Implementation
     {
         public CmdExit()
         {
-            Name = nameof(Enums.Commands.EXIT);
+            Name = "EXIT";
             IsConsoleCmd = true;
             QuickHelp = "Quits the SAP Business Client console.";
             FullHelp = "EXIT";

@@ -6,7 +6,7 @@ using com.sap.nw.nwbc.runtime.implementation.favorites;
 using com.sap.nw.nwbc.util.sqlite;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 
 namespace NwbcConsole.Commands.Implementation
 {
@@ -20,7 +20,7 @@ namespace NwbcConsole.Commands.Implementation
 
         public CmdExportFavorites()
         {
-            Name = nameof(Enums.Commands.EXPFAVS);
+            Name = "EXPFAVS";
             // Inserted at index 0 so the destination comes before any attributes the base class
             // already lists.
             AttributeStrings.InsertRange(0, new[] { DESTINATION });

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 using NwbcConsole.BaseConsole;
 
 namespace NwbcConsole.Commands.Implementation
@@ -16,7 +16,7 @@ namespace NwbcConsole.Commands.Implementation
 
         public CmdHelp()
         {
-            Name = nameof(Enums.Commands.HELP);
+            Name = "HELP";
             IsConsoleCmd = true;
             AttributeStrings.InsertRange(0, new[] { CMD, FULL });
             QuickHelp = "Provides information about SAP Business Client console commands.";

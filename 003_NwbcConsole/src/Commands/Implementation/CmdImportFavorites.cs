@@ -7,7 +7,7 @@ using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.sqlite;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 
 namespace NwbcConsole.Commands.Implementation
 {
@@ -24,7 +24,7 @@ namespace NwbcConsole.Commands.Implementation
 
         public CmdImportFavorites()
         {
-            Name = nameof(Enums.Commands.IMPFAVS);
+            Name = "IMPFAVS";
             // SILENT comes from the base class and is listed after the command's own attributes.
             AttributeStrings.InsertRange(0, new[] { ARCHIVE, USER, FOLDER, WEB, SILENT });
 

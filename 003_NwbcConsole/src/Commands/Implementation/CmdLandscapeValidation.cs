@@ -7,7 +7,7 @@ using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.util;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 
 namespace NwbcConsole.Commands.Implementation
 {
@@ -20,7 +20,7 @@ namespace NwbcConsole.Commands.Implementation
 
         public CmdLandscapeValidation()
         {
-            Name = nameof(Enums.Commands.LSCVAL);
+            Name = "LSCVAL";
             AttributeStrings.InsertRange(0, new[] { SILENT, OPEN });
             QuickHelp = "Calls the SAP GUI Landscape Validation tool which checks all used landscape files against syntactic and semantic rules.";
             FullHelp = "LSCVAL [--silent] [--open]\r\n\r\n[--s/--silent]\r\n\tOptional: Calls the tool in hidden mode. No report and progress is shown, only zip-archive with the result is created.\r\n\r\n[--o/--open]\r\n\tOptional: Optional: Opens the archive folder immediately after execution.";

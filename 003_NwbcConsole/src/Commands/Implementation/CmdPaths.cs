@@ -11,7 +11,7 @@ using com.sap.nw.nwbc.util.trace;
 using NwbcConstants;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 
 namespace NwbcConsole.Commands.Implementation
 {
@@ -28,7 +28,7 @@ namespace NwbcConsole.Commands.Implementation
 
         public CmdPaths()
         {
-            Name = nameof(Enums.Commands.PATHS);
+            Name = "PATHS";
             QuickHelp = "Displays important paths which are used by SAP Business Client.";
             FullHelp = "PATHS";
         }

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using com.sap.nw.nwbc.util.info;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 
 namespace NwbcConsole.Commands.Implementation
 {
@@ -14,7 +14,7 @@ namespace NwbcConsole.Commands.Implementation
     {
         public CmdSysInfo()
         {
-            Name = nameof(Enums.Commands.SYSINFO);
+            Name = "SYSINFO";
             QuickHelp = "Displays system informations which are also part of the log file.";
             FullHelp = "SYSINFO";
         }

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using NwbcConsole.BaseConsole;
 using NwbcConsole.Commands.Base;
-using NwbcConsole.Util.Enums;
+using static NwbcConsole.Util.Enums;
 
 namespace NwbcConsole.Commands.Implementation
 {
@@ -14,7 +14,7 @@ namespace NwbcConsole.Commands.Implementation
     {
 		public CmdVersion()
 		{
-			Name = nameof(Enums.Commands.VERSION);
+			Name = "VERSION";
 			QuickHelp = "Displays the current version info of SAP Business Client.";
 			FullHelp = "VERSION";
         }
