@@ -10,10 +10,10 @@ namespace com.sap.nw.nwbc.config.ServiceLandscape
     public static class SAPGUILandscapeTools
     {
         /// <summary>
-        /// The tool LandscapeValidation.exe in the folder of the running program, where every program of
-        /// the client is built and installed.
+        /// The tool LandscapeValidation.exe in the installation folder, where every program of the client is
+        /// built and installed.
         /// </summary>
-        public static string LandscapeValidationToolPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LandscapeValidation.exe");
+        public static string LandscapeValidationToolPath => Path.Combine(Path.GetDirectoryName(typeof(SAPGUILandscapeTools).Assembly.Location), "LandscapeValidation.exe");
 
         /// <summary>
         /// Validates the local and the global landscape file and waits for the result, which the tool writes to
