@@ -78,8 +78,7 @@ namespace NwbcConsole
         /// <returns>A task with the CmdHandlerResult.</returns>
         static async Task<CmdHandlerResult> HandleArgs(CommandHandler cmdHandler, string[] args)
         {
-            // Concatenating the array prints its type name, not the individual arguments.
-            using (new Footprint("HandleArgs(args=" + args + ")"))
+            using (new Footprint("HandleArgs(args=" + string.Join(" ", args) + ")"))
             {
                 CmdHandlerResult result = new CmdHandlerResult("")
                 {

@@ -44,7 +44,7 @@ namespace NwbcConsole.Commands.Implementation
                "\tOptional: Specifies the type of the local cache to clear.\r\n" +
                "\tAllowed values for type are:\r\n" +
                "\t\"ABAP\", \"PORTAL\", \"THEMING\", \"LANDSCAPE\", \"EDGE\"" +
-               "\r\n\r\n" + "[--s/--silent]\r\n\tOptional: Silent mode, do not ask if ok to change the user." +
+               "\r\n\r\n" + "[--s/--silent]\r\n\tOptional: Silent mode, do not ask if ok to clear the cache." +
                "\r\n\r\n" + "If cache folder type is not specified, " +
                "the whole local cache directory will be cleared.";
         }

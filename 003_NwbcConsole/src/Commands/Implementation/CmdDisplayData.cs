@@ -752,9 +752,7 @@ namespace NwbcConsole.Commands.Implementation
                 var connections = await SqliteWrapper.Instance.Connections.GetListOfRecordsForName(CmdAttributesList[CONNECTION].Value);
                 if (connections.Count > 0)
                 {
-                    // This message says "landscape service" although it reports a match by
-                    // connection name.
-                    BcConsole.WriteLine(string.Format("Found {0} connection records for landscape service {1}",
+                    BcConsole.WriteLine(string.Format("Found {0} connection records for connection name {1}",
                         connections.Count, CmdAttributesList[CONNECTION].Value));
                     foreach (var record in connections)
                     {
@@ -763,7 +761,7 @@ namespace NwbcConsole.Commands.Implementation
                 }
                 else
                 {
-                    BcConsole.WriteLine("No connection records for landscape service " + CmdAttributesList[CONNECTION].Value + " found.");
+                    BcConsole.WriteLine("No connection records for connection name " + CmdAttributesList[CONNECTION].Value + " found.");
                 }
             }
             return connectionIds;
