@@ -240,9 +240,7 @@ namespace com.sap.nw.nwbc.processagent {
                     Log<Ambits.ProcessAgent>.Verbose(string.Format("\n[CLIENT][PID:{0}] >>>>>>>>>>>>>>>>>>>> Call SyncDataNeeded(serviceId={1}, dataSource={2}, toSender={3}) >>>>>>>>>>>>>>>>>>>>", _curProcessId, serviceId, dataSource, toSender));
                     _agentServiceProxy.SyncDataNeeded(_curProcessId, serviceId, dataSource, toSender);
                 } else {
-                    // The log text names PersistedDataChanged, although this method calls
-                    // SyncDataNeeded.
-                    Log<Ambits.ProcessAgent>.Verbose(string.Format("\n[CLIENT][PID:{0}] Not able to call PersistedDataChanged through communication channel. Channel state = {1}", _curProcessId, _clientChannel?.State));
+                    Log<Ambits.ProcessAgent>.Verbose(string.Format("\n[CLIENT][PID:{0}] Not able to call SyncDataNeeded through communication channel. Channel state = {1}", _curProcessId, _clientChannel?.State));
                 }
             }
         }

@@ -104,7 +104,7 @@ namespace com.sap.nw.nwbc.processagent
                                         LogProvider.Instance.WriteToLog("[HOST] Communication channel to service endpoint is closed ...", TraceLevel.Verbose);
                                     };
                     host.Faulted += delegate {
-                                        LogProvider.Instance.WriteToLog("[HOST] Communication channel to service endpoint is closed ...", TraceLevel.Verbose);
+                                        LogProvider.Instance.WriteToLog("[HOST] Communication channel to service endpoint is faulted ...", TraceLevel.Verbose);
                                     };
 
                     LogProvider.Instance.WriteToLog("[HOST] Open channel ... ", TraceLevel.Verbose);

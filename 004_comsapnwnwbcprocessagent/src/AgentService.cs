@@ -465,7 +465,7 @@ namespace com.sap.nw.nwbc.processagent
             }
             catch (Exception e)
             {
-                WriteTrace("Exception occured in NwbcProcessCount => " + e.Message, TraceLevel.Verbose);
+                WriteTrace("Exception occured in UrlHandlerConnected => " + e.Message, TraceLevel.Verbose);
             }
         }
 

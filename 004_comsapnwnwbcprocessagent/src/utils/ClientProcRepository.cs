@@ -532,10 +532,9 @@ namespace com.sap.nw.nwbc.processagent.utils
         public string Language;
 
         /// <summary>
-        /// This does not override object.ToString. It only takes effect where the static type is
-        /// ConnectionData.
+        /// The connection's fields, one per line.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             string str = "ServiceId = " + ServiceId + "\n";
             str += "SystemId = " + SystemId + "\n";

@@ -28,5 +28,38 @@ namespace com.sap.nw.nwbc.util.cache
                 Directory.CreateDirectory(path);
             return new CacheManager(path);
         }
+    
+        /// <summary>
+        /// Deletes the client program's local cache: the folders of every category but the Edge cache.
+        /// </summary>
+        public static void CleanUpLocalCache()
+        {
+            foreach (CacheManagerType type in Enum.GetValues(typeof(CacheManagerType)))
+            {
+                if (type != CacheManagerType.EDGE)
+                    DeleteFolder(GetCacheManager(type).PathToStorage);
+            }
+        }
+
+        /// <summary>
+        /// Deletes the persisted cache of the WebView2 (Edge) browser control.
+        /// </summary>
+        public static void CleanUpEdgeCache()
+        {
+            DeleteFolder(GetCacheManager(CacheManagerType.EDGE).PathToStorage);
+        }
+
+        private static void DeleteFolder(string path)
+        {
+            try
+            {
+                if (Directory.Exists(path))
+                    Directory.Delete(path, true);
+            }
+            catch (Exception ex)
+            {
+                trace.Log.LogException(ex, "Cannot delete cache folder " + path);
+            }
+        }
     }
 }

@@ -239,4 +239,14 @@ namespace com.sap.nw.nwbc.util.sqlite
             return Task.FromResult(Select<FavoritesRecord>(userId, connectionIds));
         }
     }
+
+    /// <summary>
+    /// The sessions of the client processes: ProcessId and State ("Running", "Exited").
+    /// </summary>
+    public class SessionsTable : SqliteTable
+    {
+        internal SessionsTable() : base("Sessions", "ProcessId INTEGER, State TEXT")
+        {
+        }
+    }
 }

@@ -28,7 +28,7 @@ namespace com.sap.nw.nwbc.util.sqlite
 
         private SqliteWrapper()
         {
-            Tables = new List<SqliteTable> { Users, Connections, Settings, Visits, Tabs, ClosedTabs, Favorites };
+            Tables = new List<SqliteTable> { Users, Connections, Settings, Visits, Tabs, ClosedTabs, Favorites, Sessions };
         }
 
         /// <summary>
@@ -67,6 +67,37 @@ namespace com.sap.nw.nwbc.util.sqlite
 
         /// <summary>Favourites and favourite folders.</summary>
         public FavoritesTable Favorites { get; } = new FavoritesTable();
+
+        /// <summary>Sessions of the client processes.</summary>
+        public SessionsTable Sessions { get; } = new SessionsTable();
+
+        /// <summary>
+        /// Marks the running sessions of an exited client process as exited, in the database file in the folder
+        /// <paramref name="dbLocation"/> (environment variables expanded). Nothing is done when that file does not exist.
+        /// </summary>
+        public static void ProcessExited(int procId, string dbLocation)
+        {
+            string path = Path.Combine(Environment.ExpandEnvironmentVariables(dbLocation ?? ""), _dbName);
+            try
+            {
+                if (!File.Exists(path))
+                {
+                    return;
+                }
+                using (SqliteConnection connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path }.ToString()))
+                using (SqliteCommand cmd = new SqliteCommand("UPDATE Sessions SET State = 'Exited', Timestamp = @p1 WHERE ProcessId = @p0 AND State = 'Running'", connection))
+                {
+                    connection.Open();
+                    cmd.Parameters.AddWithValue("@p0", procId);
+                    cmd.Parameters.AddWithValue("@p1", DateTime.Now);
+                    Log.Verbose($"{cmd.ExecuteNonQuery()} session(s) of process {procId} marked as exited in {path}");
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.LogException(ex, "Cannot update the sessions of process " + procId + " in " + path);
+            }
+        }
 
         /// <summary>
         /// The open connection; opens the database when it is not open yet.

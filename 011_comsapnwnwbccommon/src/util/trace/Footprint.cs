@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 
 namespace com.sap.nw.nwbc.util.trace
 {
@@ -12,16 +13,29 @@ namespace com.sap.nw.nwbc.util.trace
     {
         private readonly string _scope;
         private readonly Stopwatch _watch = Stopwatch.StartNew();
+        private object _result;
 
-        public Footprint(string scope = null, params object[] details)
+        /// <summary>
+        /// Traces the entry into the calling method, followed by the concatenated <paramref name="info"/>.
+        /// </summary>
+        public Footprint(params object[] info)
         {
-            _scope = (scope ?? new StackFrame(1).GetMethod()?.Name ?? "") + string.Concat((details ?? new object[0]).Select(d => d?.ToString()));
+            MethodBase caller = new StackFrame(1).GetMethod();
+            _scope = caller?.DeclaringType?.Name + "." + caller?.Name + " " + string.Concat((info ?? new object[0]).Select(d => d?.ToString()));
             Log.Verbose("Enter " + _scope);
+        }
+
+        /// <summary>
+        /// Keeps the result of the scope for the leave line.
+        /// </summary>
+        public void SetResult(object result)
+        {
+            _result = result;
         }
 
         public void Dispose()
         {
-            Log.Verbose($"Leave {_scope} ({_watch.ElapsedMilliseconds} ms)");
+            Log.Verbose($"Leave {_scope} ({_watch.ElapsedMilliseconds} ms)" + (_result != null ? " result=" + _result : ""));
         }
     }
 }

@@ -18,7 +18,8 @@ namespace com.sap.nw.nwbc.util.trace
         internal static string LogFilePath { get; private set; }
 
         /// <summary>
-        /// Opens this process's trace file; nothing is written while the trace level is Off.
+        /// Opens this process's trace file; nothing is written while the trace level is Off. The first line written
+        /// while the file is not open opens it too.
         /// </summary>
         public static void StartLogging()
         {
@@ -66,14 +67,35 @@ namespace com.sap.nw.nwbc.util.trace
             Write(TraceLevel.Error, "EXCEPTION", (message.IsSet() ? message + ": " : "") + ex);
         }
 
-        private static void Write(TraceLevel level, string kind, string message)
+        internal static void Write(TraceLevel level, string kind, string message)
         {
             if (level > LogInfrastructure.TraceLevel)
                 return;
+            // a level set without StartLogging (e.g. restored at start) opens the file with the first line
+            if (_writer == null)
+                StartLogging();
             lock (_lock)
             {
                 _writer?.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{System.Threading.Thread.CurrentThread.ManagedThreadId}] {kind}: {message}");
             }
+        }
+    }
+
+    /// <summary>
+    /// Writes trace lines tagged with the component named by <typeparamref name="TAmbit"/>, one of the marker types of
+    /// <see cref="ambit.Ambits"/>.
+    /// </summary>
+    public static class Log<TAmbit>
+    {
+        private static readonly string Tag = "[" + typeof(TAmbit).Name + "] ";
+
+        public static void Verbose(string message) => Log.Write(TraceLevel.Verbose, "VERBOSE", Tag + message);
+
+        public static void Warn(string message) => Log.Write(TraceLevel.Warning, "WARNING", Tag + message);
+
+        public static void LogException(Exception ex, string message = null)
+        {
+            Log.Write(TraceLevel.Error, "EXCEPTION", Tag + (message.IsSet() ? message + ": " : "") + ex);
         }
     }
 }
