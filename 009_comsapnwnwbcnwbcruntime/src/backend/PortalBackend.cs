@@ -43,7 +43,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.backend
 
             // An empty tree on a live connection is reported through the connection's status
             // details instead of as an error.
-            if (nodes.Count == 0 && _connection.Status.State == ConnectionState.CONNECTED)
+            if (nodes.Count == 0 && _connection.Status.State == ConnectionState.Online)
                 _connection.Status.Details =
                         Translation.Get(NwbcTextID.TXTID_FND_NAVIGATION_TREE_FAILED_1);
 

@@ -90,7 +90,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.core
             {
                 // Backend language is used only while ONLINE and only if a user is reported. The
                 // user is checked here, not the language itself.
-                if (Status.State == ConnectionState.ONLINE && _backend.SystemInfo != null && _backend.SystemInfo.UserInfo != null && _backend.SystemInfo.UserInfo.User.IsSet())
+                if (Status.State == ConnectionState.Online && _backend.SystemInfo != null && _backend.SystemInfo.UserInfo != null && _backend.SystemInfo.UserInfo.User.IsSet())
                     return _backend.SystemInfo.UserInfo.Language;
                 if (LandscapeService != null && LandscapeService.Language.IsSet())
                     return LandscapeService.Language;
@@ -415,7 +415,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.core
         {
             // The tree is cleared only while still ONLINE. This has to happen before
             // base.Shutdown, which may change the state.
-            if (_backend.NavigationRoot != null && Status.State == ConnectionState.ONLINE)
+            if (_backend.NavigationRoot != null && Status.State == ConnectionState.Online)
             {
                 _backend.NavigationRoot.Clear();
             }

@@ -225,7 +225,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.search
             using (new Footprint())
             {
                 AbapNodes t = new AbapNodes();
-                if (connection == null || connection.Status.State != ConnectionState.Connected)
+                if (connection == null || connection.Status.State != ConnectionState.Online)
                 {
                     Log.Debug("Not connected.");
                     return t;
@@ -342,7 +342,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.search
             using (new Footprint())
             {
                 AbapNodes AbapTNodes = new AbapNodes();
-                if (connection == null || connection.Status.State != ConnectionState.Connected)
+                if (connection == null || connection.Status.State != ConnectionState.Online)
                 {
                     Log.Debug("Not connected.");
                     return AbapTNodes;

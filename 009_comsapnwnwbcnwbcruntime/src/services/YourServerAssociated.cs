@@ -14,6 +14,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Net;
 using System.Xml;
+using Task = System.Threading.Tasks.Task;
 
 using com.sap.nw.nwbc.model.node;
 using NwbcThemes;
@@ -483,8 +484,8 @@ namespace com.sap.nw.nwbc.nwbcruntime.services {
 		{
 			using (new Footprint())
 			{
-				// Themes are parsed only while the connection state is NWBC.
-				if (connection == null || connection.Status.State != ConnectionState.NWBC)
+				// Themes are parsed only while the connection is online.
+				if (connection == null || connection.Status.State != ConnectionState.Online)
 				{
 					Log.Debug("Not connected.");
 					return;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.uiutil.api;
 using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.util.security;
 
 namespace com.sap.nw.nwbc.nwbcruntime.util
 {

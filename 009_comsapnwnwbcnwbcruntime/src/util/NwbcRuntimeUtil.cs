@@ -17,6 +17,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
+using Task = com.sap.nw.nwbc.uiutil.api.Task;
 
 namespace com.sap.nw.nwbc.nwbcruntime.util
 {

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.nwbcruntime.core;
 using com.sap.nw.nwbc.sapgui_com.api;
@@ -32,6 +34,20 @@ namespace com.sap.nw.nwbc.nwbcruntime.util
 
     public const string FlpHomeIntent = "Shell-home";
     #endregion
+    /// <summary>
+    /// The URL prefixes, as regular expressions, of the ICF services on the host of <paramref name="url"/> that the
+    /// client opens itself: the service of the connection (the path of <paramref name="url"/>), /sap/bc/ (web GUI,
+    /// Web Dynpro, BSP, client services), /sap/public/ (logoff, public resources) and the enterprise search. Null
+    /// when <paramref name="url"/> is no absolute http(s) URL.
+    /// </summary>
+    public static IEnumerable<string> GetIcfServices(string url)
+    {
+      if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+        return null;
+      string host = Regex.Escape(uri.Scheme + "://" + uri.Authority);
+      return new[] { uri.AbsolutePath, "/sap/bc/", "/sap/public/", EsSearchPrefix }.Distinct().Select(path => host + Regex.Escape(path));
+    }
+
     /// <summary>
     /// Local time as yyyyMMddHHmmssfff, always 17 digits; 2024-03-05 09:07:02.045 gives
     /// "20240305090702045".

@@ -1,11 +1,7 @@
 using com.sap.nw.nwbc.model.api.windowexternal;
 using com.sap.nw.nwbc.model.api.windowexternal.implementation;
-using com.sap.nw.nwbc.nwbcruntime.nwbchostcontrol.configuration;
-using com.sap.nw.nwbc.nwbcruntime.nwbchostcontrol.configuration.data;
 using com.sap.nw.nwbc.nwbcruntime.session;
-using com.sap.nw.nwbc.nwbcruntime.windowexternal.processor;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.thor.nwbc.epcm;
 using System.Runtime.InteropServices;
 
 namespace com.sap.nw.nwbc.nwbcruntime.windowexternal

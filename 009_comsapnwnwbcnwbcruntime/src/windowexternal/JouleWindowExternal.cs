@@ -1,7 +1,6 @@
 using com.sap.nw.nwbc.model.api.windowexternal;
 using com.sap.nw.nwbc.model.api.windowexternal.implementation;
 using com.sap.nw.nwbc.model.runtime;
-using com.sap.nw.nwbc.nwbcruntime.nwbchostcontrol.configuration;
 using com.sap.nw.nwbc.util.trace;
 using System;
 using System.Runtime.InteropServices;

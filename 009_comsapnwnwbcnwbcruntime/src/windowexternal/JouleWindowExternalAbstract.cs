@@ -2,11 +2,7 @@ using com.sap.nw.nwbc.extension_api.datacontext;
 using com.sap.nw.nwbc.model.api.windowexternal;
 using com.sap.nw.nwbc.model.api.windowexternal.implementation;
 using com.sap.nw.nwbc.model.runtime;
-using com.sap.nw.nwbc.nwbcruntime.dataaccess.datacontext;
-using com.sap.nw.nwbc.nwbcruntime.nwbchostcontrol.configuration;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.soap.webpage.model.api;
-using com.sap.soap.webpage.model.impl;
 
 namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
 {

@@ -4,8 +4,6 @@ using System.Threading;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
-using Sap.Nw.Nwbc;
-
 using com.sap.nw.nwbc.uiutil.api;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
@@ -335,7 +333,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
 						// the finished tree.
 						root = await JsNode.ConvertToJsNode(runtimeRoot, 0, null, null, _scriptHandler, _scriptExecutor);
 						await JsNode.PopulateChildren(root, runtimeRoot, 0, _scriptHandler, _scriptExecutor);
-						var result = await AsyncHelper.InvokeCallback(success, root, _scriptHandler, _scriptExecutor);
+						var result = await AsyncHelper.InvokeCallback(success, new object[] { root }, _scriptHandler, _scriptExecutor);
 					}
 					catch (Exception ex)
 					{
@@ -377,7 +375,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
 						IRecent[] recents = RuntimeServices.RuntimeContent.GetRecentsLru();
 						jsArray = createBaseLinkJsArray(recents);
 
-						var result = AsyncHelper.InvokeCallback(success, jsArray, _scriptHandler, _scriptExecutor);
+						var result = AsyncHelper.InvokeCallback(success, new object[] { jsArray }, _scriptHandler, _scriptExecutor);
 					}
 					catch (Exception e)
 					{
@@ -417,7 +415,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
 						IRecent[] recents = RuntimeServices.RuntimeContent.GetRecentsMfu();
 						jsArray = createBaseLinkJsArray(recents);
 
-						var result = AsyncHelper.InvokeCallback(success, jsArray, _scriptHandler, _scriptExecutor);
+						var result = AsyncHelper.InvokeCallback(success, new object[] { jsArray }, _scriptHandler, _scriptExecutor);
 					}
 					catch (Exception e)
 					{
@@ -471,7 +469,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
 
 						jsArray = createFavoritesJsArray(favorites);
 
-						var result = await AsyncHelper.InvokeCallback(success, jsArray, _scriptHandler, _scriptExecutor);
+						var result = await AsyncHelper.InvokeCallback(success, new object[] { jsArray }, _scriptHandler, _scriptExecutor);
 					}
 					catch (Exception e)
 					{
@@ -591,7 +589,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
                             jsNode = await JsNode.ConvertToJsNode(node, 0, null, node.DisplayName, _scriptHandler, _scriptExecutor);
                         }
 
-                        var result = AsyncHelper.InvokeCallback(success, jsNode, _scriptHandler, _scriptExecutor);
+                        var result = AsyncHelper.InvokeCallback(success, new object[] { jsNode }, _scriptHandler, _scriptExecutor);
 					}
 					catch (Exception e)
 					{

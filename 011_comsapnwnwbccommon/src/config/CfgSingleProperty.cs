@@ -5,11 +5,11 @@ using System.Xml.Linq;
 namespace com.sap.nw.nwbc.config
 {
     /// <summary>
-    /// The value of one option as it applies; the static setters write the user options file.
+    /// The value of one option as it applies.
     /// </summary>
-    public class CfgSingleProperty
+    public class CfgProperty
     {
-        internal CfgSingleProperty(object value)
+        internal CfgProperty(object value)
         {
             Value = value;
         }
@@ -23,6 +23,33 @@ namespace com.sap.nw.nwbc.config
         /// The number of an enumeration value; 0 for other values.
         /// </summary>
         public int ValueId => Value is Enum ? Convert.ToInt32(Value) : 0;
+    }
+
+    /// <summary>
+    /// The value of one option as it applies; the static getters read the loaded configuration, the static
+    /// setters write the user options file.
+    /// </summary>
+    public class CfgSingleProperty : CfgProperty
+    {
+        internal CfgSingleProperty(object value) : base(value)
+        {
+        }
+
+        /// <summary>
+        /// The value that applies to option <paramref name="id"/> (see <see cref="NwbcConfiguration.GetSingleProperty"/>).
+        /// </summary>
+        public static object Get(CfgEnums id)
+        {
+            return NwbcConfiguration.Instance.GetSingleProperty(id).Value;
+        }
+
+        /// <summary>
+        /// The value that applies to option <paramref name="id"/>, as <typeparamref name="T"/>.
+        /// </summary>
+        public static T Get<T>(CfgEnums id)
+        {
+            return (T)Get(id);
+        }
 
         /// <summary>
         /// Stores <paramref name="value"/> for the option <paramref name="id"/> in the user options file.

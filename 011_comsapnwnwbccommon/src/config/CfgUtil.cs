@@ -19,6 +19,10 @@ namespace com.sap.nw.nwbc.config
         {
             Value,
             Final,
+            /// <summary>The option cannot be changed in the user interface.</summary>
+            ID_GUI,
+            /// <summary>The option cannot be changed by the server.</summary>
+            ID_SERVER,
         }
 
         /// <summary>
@@ -94,6 +98,19 @@ namespace com.sap.nw.nwbc.config
                 }
             }
             return "";
+        }
+
+        /// <summary>
+        /// Marks the URL of a portal transaction view as such: adds the parameter
+        /// <see cref="util.FlpUtil.EpFlpTransactionViewPrefix"/>, so that its navigation goes through the transaction
+        /// handling.
+        /// </summary>
+        public static string EnhanceUrlTransaction(string url)
+        {
+            if (url == null || url.Contains(util.FlpUtil.EpFlpTransactionViewPrefix))
+                return url;
+            util.BaseUrlUtil.AddUrlParameter(ref url, util.FlpUtil.EpFlpTransactionViewPrefix + "X");
+            return url;
         }
 
         /// <summary>

@@ -60,6 +60,66 @@ namespace com.sap.nw.nwbc.config
             return new CfgSingleProperty((final ? admin : null) ?? user ?? admin ?? property.GetCustomAttribute<CfgOptionAttribute>().DefaultValue);
         }
 
+        /// <summary>
+        /// The value of option <paramref name="id"/>: with <paramref name="withDefault"/> the value that applies
+        /// (see <see cref="GetSingleProperty"/>), else only a value set by an options file (null when none is set).
+        /// </summary>
+        public object GetSinglePropertyValue(CfgEnums id, bool withDefault)
+        {
+            if (withDefault)
+                return GetSingleProperty(id).Value;
+            SingleOptionsByAdmin.TryGetValue(id + "~" + CfgUtil.CustomAttributeID.Value, out object admin);
+            bool final = SingleOptionsByAdmin.ContainsKey(id + "~" + CfgUtil.CustomAttributeID.Final);
+            object user = CfgOptions.GetProperty(id).GetValue(SingleOptionsByUser);
+            return (final ? admin : null) ?? user ?? admin;
+        }
+
+        /// <summary>
+        /// The value that applies to the option named <paramref name="name"/> (its id, case-insensitive); null for
+        /// an unknown name.
+        /// </summary>
+        public object GetSinglePropertyValueByString(string name)
+        {
+            return Enum.TryParse(name, true, out CfgEnums id) && Enum.IsDefined(typeof(CfgEnums), id) ? GetSingleProperty(id).Value : null;
+        }
+
+        /// <summary>
+        /// Attributes given to options for the running session only, by "&lt;id&gt;~&lt;attribute&gt;".
+        /// </summary>
+        public Dictionary<string, bool> TemporarelyPropertyAttributes { get; } = new Dictionary<string, bool>();
+
+        /// <summary>
+        /// Gives option <paramref name="id"/> the attribute <paramref name="attribute"/> for the running session.
+        /// </summary>
+        public void SetTemporarelyPropertyAttribute(CfgEnums id, CfgUtil.CustomAttributeID attribute, bool value)
+        {
+            lock (TemporarelyPropertyAttributes)
+                TemporarelyPropertyAttributes[id + "~" + attribute] = value;
+        }
+
+        /// <summary>
+        /// Makes the choice of the SAP menu (<see cref="CfgEnums.NWBC_SAP_MENU"/>) read-only for the running session.
+        /// </summary>
+        public void SetSapEasyAccessToReadOnly()
+        {
+            SetTemporarelyPropertyAttribute(CfgEnums.NWBC_SAP_MENU, CfgUtil.CustomAttributeID.ID_GUI, true);
+            SetTemporarelyPropertyAttribute(CfgEnums.NWBC_SAP_MENU, CfgUtil.CustomAttributeID.ID_SERVER, true);
+        }
+
+        /// <summary>
+        /// Shows <paramref name="text"/> as an error in a modal dialog on the user-interface thread and ends the
+        /// client once it is closed. <paramref name="flag"/> is accepted for the callers; no behaviour is known for it.
+        /// </summary>
+        public void ShowMessageBoxAndCloseClient(string text, string title, bool flag)
+        {
+            util.trace.Log.Error("Closing the client: ", title, ": ", text);
+            uiutil.api.UI.Thread.BeginRun((state, args) =>
+            {
+                model.runtime.RuntimeServices.UiCallbacks.ShowModalDialog(1, title, text, 1); // message type and buttons (1 = STATUS_OK) as the error dialogs of the runtime use them
+                Environment.Exit(1);
+            });
+        }
+
         private static XDocument Read(string path)
         {
             return File.Exists(path) ? XDocument.Load(path) : null;

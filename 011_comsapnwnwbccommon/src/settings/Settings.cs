@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.sqlite;
+using com.sap.nw.nwbc.util.sqlite.DataRecords;
 using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.settings
@@ -23,6 +24,50 @@ namespace com.sap.nw.nwbc.settings
         private static string UserFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SAP", "NWBC");
 
         private static string ExternalFile => Path.Combine(UserFolder, "ExternalSettings.txt");
+
+        /// <summary>
+        /// The scope of the users last logged on to each connection (key: the connection's landscape id).
+        /// </summary>
+        public const string ConnectionUsers = "ConnectionUsers";
+
+        /// <summary>
+        /// Reads a setting of the database; <paramref name="defaultValue"/> when it is not stored.
+        /// </summary>
+        public static string Fetch(string key, string defaultValue, string scope)
+        {
+            SettingsRecord record = SqliteWrapper.Instance.Query<SettingsRecord>(
+                "SELECT * FROM Settings WHERE ScopeName = @p0 AND Key = @p1 ORDER BY Id DESC LIMIT 1", scope ?? "", key).FirstOrDefault();
+            return record != null ? record.Value : defaultValue;
+        }
+
+        /// <summary>
+        /// Reads a setting of the database converted to <typeparamref name="T"/>; <paramref name="defaultValue"/>
+        /// when it is not stored or does not convert.
+        /// </summary>
+        public static T Fetch<T>(string key, T defaultValue, string scope)
+        {
+            string value = Fetch(key, null, scope);
+            if (value == null)
+                return defaultValue;
+            try
+            {
+                return typeof(T).IsEnum ? (T)Enum.Parse(typeof(T), value) : (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
+            }
+            catch (Exception ex)
+            {
+                Log.LogException(ex, "Cannot read setting " + key);
+                return defaultValue;
+            }
+        }
+
+        /// <summary>
+        /// Writes a setting of the database, replacing its former value.
+        /// </summary>
+        public static void Store(string key, string value, string scope)
+        {
+            SqliteWrapper.Instance.Execute("DELETE FROM Settings WHERE ScopeName = @p0 AND Key = @p1", scope ?? "", key);
+            SqliteWrapper.Instance.Execute("INSERT INTO Settings (ScopeName, Key, Value) VALUES (@p0, @p1, @p2)", scope ?? "", key, value);
+        }
 
         /// <summary>
         /// Reads an external setting converted to <typeparamref name="T"/>; an enum value may be stored as its name,

@@ -46,6 +46,18 @@ namespace com.sap.nw.nwbc.util
             }
         }
 
+        /// <summary>
+        /// Reads a value of a key; false when the key or the value does not exist.
+        /// </summary>
+        public bool TryGetValue(string keyPath, string valueName, out object value)
+        {
+            using (RegistryKey key = OpenKey(keyPath))
+            {
+                value = key?.GetValue(valueName);
+                return value != null;
+            }
+        }
+
         private RegistryKey OpenKey(string keyPath)
         {
             return _baseKey.OpenSubKey(string.IsNullOrEmpty(_rootPath) ? keyPath : _rootPath + "\\" + keyPath);

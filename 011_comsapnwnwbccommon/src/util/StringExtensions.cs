@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -9,14 +11,6 @@ namespace com.sap.nw.nwbc.util
     /// </summary>
     public static class StringExtensions
     {
-        /// <summary>
-        /// True when the string is neither null nor empty; may be called on a null reference.
-        /// </summary>
-        public static bool IsSet(this string s)
-        {
-            return !string.IsNullOrEmpty(s);
-        }
-
         /// <summary>
         /// Returns exactly <paramref name="width"/> characters: padded with spaces or cut at the right.
         /// </summary>
@@ -60,6 +54,47 @@ namespace com.sap.nw.nwbc.util
                     sb.Append(b.ToString("x2"));
                 return sb.ToString();
             }
+        }
+
+        /// <summary>
+        /// Replaces every occurrence of <paramref name="oldValue"/>, found with <paramref name="comparisonType"/>,
+        /// by <paramref name="newValue"/> (null = remove).
+        /// </summary>
+        public static string Replace(this string s, string oldValue, string newValue, StringComparison comparisonType)
+        {
+            if (string.IsNullOrEmpty(oldValue))
+                throw new ArgumentException("The string to replace is empty.", nameof(oldValue));
+            StringBuilder sb = new StringBuilder();
+            int start = 0;
+            int index;
+            while ((index = s.IndexOf(oldValue, start, comparisonType)) >= 0)
+            {
+                sb.Append(s, start, index - start).Append(newValue);
+                start = index + oldValue.Length;
+            }
+            return sb.Append(s, start, s.Length - start).ToString();
+        }
+
+        /// <summary>
+        /// The string as a read-only <see cref="SecureString"/>; null for null.
+        /// </summary>
+        public static SecureString AsSecureString(this string s)
+        {
+            if (s == null)
+                return null;
+            SecureString secure = new SecureString();
+            foreach (char c in s)
+                secure.AppendChar(c);
+            secure.MakeReadOnly();
+            return secure;
+        }
+
+        /// <summary>
+        /// The string encoded for a URL query value (space as '+'); null for null.
+        /// </summary>
+        public static string UrlEncode(this string s)
+        {
+            return WebUtility.UrlEncode(s);
         }
 
         /// <summary>

@@ -99,7 +99,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.login.data
             // When the append_ui_lang setting is true, the configured client language replaces the
             // language passed in. The one from the connection is kept only when the setting is
             // missing, false or cannot be read.
-            CfgProperty prop = NwbcConfiguration.Instance.GetSingleProperty(CfgEnums.PropId.append_ui_lang);
+            CfgProperty prop = NwbcConfiguration.Instance.GetSingleProperty(CfgEnums.APPEND_UI_LANG);
             if (prop != null)
             {
                 try
@@ -109,7 +109,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.login.data
                     bool b = (bool)prop.Value;
                     if (b)
                     {
-                        CfgProperty prop1 = NwbcConfiguration.Instance.GetSingleProperty(CfgEnums.PropId.client_language);
+                        CfgProperty prop1 = NwbcConfiguration.Instance.GetSingleProperty(CfgEnums.CLIENT_LANGUAGE);
                         if (prop1 != null)
                         {
                             try

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.nwbc.util.trace.ambit.Ambits;
+using static com.sap.nw.nwbc.util.trace.ambit.Ambits;
 
 namespace com.sap.nw.nwbc.nwbcruntime.login.nwsso
 {

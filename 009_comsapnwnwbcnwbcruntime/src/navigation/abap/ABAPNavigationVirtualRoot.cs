@@ -16,7 +16,6 @@ using System.Runtime.InteropServices;
 using System.Xml;
 using System.Linq;
 using System.Threading.Tasks;
-using com.sap.nw.nwbc.nwbcruntime.management;
 
 namespace com.sap.nw.nwbc.nwbcruntime.navigation.abap
 {
@@ -1223,7 +1222,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.abap
         public override async Task ReloadAndParseSapMenuTree(bool refreshCanvas)
         {
             // Reloading is skipped unless the connection is connected.
-            if (Connection.Status.State != ConnectionState.Connected) return;
+            if (Connection.Status.State != ConnectionState.Online) return;
 
             var result = await TryToLoadNavigationTree(CacheManagerType.SapMenu);
             var isOk = result.Key;

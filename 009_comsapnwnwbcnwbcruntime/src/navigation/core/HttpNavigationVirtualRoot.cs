@@ -183,7 +183,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.core
         /// Stores content under the key and returns its file name, or an empty string while system
         /// info is not loaded. Stream content is rewound to the start first.
         /// </summary>
-        public string UpdateCache(object content, string cacheKey, string timeStamp, CacheManagerType type, int month)
+        public string UpdateCache(object content, string cacheKey, string timeStamp, CacheManagerType type, int month = 3)
         {
             if (content is Stream) SetStreamToBegin(content as Stream);
             string fileName = "";
@@ -239,7 +239,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.core
         /// Stream overload of the method above; a null stream is not rewound but is still passed on
         /// to be stored.
         /// </summary>
-        public string UpdateCache(Stream stream, string cacheKey, string timeStamp, CacheManagerType type, int month)
+        public string UpdateCache(Stream stream, string cacheKey, string timeStamp, CacheManagerType type, int month = 3)
         {
             if (stream != null) SetStreamToBegin(stream);
             string fileName = "";

@@ -115,7 +115,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.portal
             String errorDetails = null;
 
 
-            if (NwbcConnection == null || NwbcConnection.Status.State != ConnectionState.LoggedOn)
+            if (NwbcConnection == null || NwbcConnection.Status.State != ConnectionState.Online)
             {
                 return new KeyValuePair<bool, string>(false, errorDetails);
             }
@@ -605,14 +605,14 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.portal
             // it is later treated as an http(s) URL.
             requestData.NavigationTarget = IsRelativeUrl(connection, requestData.NavigationTarget);
 
-            var prefix = await requestData.GetPrefix();
+            var prefix = await NwbcRuntimeUtil.GetPrefix(requestData);
             // The branches are chosen by target prefix. "ls-navigation" is handled directly. Any
             // other non-http prefix is resolved either from the do-navigate cache, only under the
             // test simulator, or through the navigation web service. Plain http(s) targets skip
             // resolution and become a leaf in CreateTargetNode.
             if (prefix.Equals("ls-navigation"))
             {
-                targetNode = await HandleLsNavigation(requestData);
+                targetNode = await HandleLsNavigation(requestData, new UrlQueryString(requestData.UnescapedParameters));
             }
             else if (!prefix.Equals("http") && !prefix.Equals("https") &&
                      TestContentSimulator.UseSimulator)
@@ -653,8 +653,8 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.portal
                 }
             }
 
-            // A history value that does not parse as a boolean leaves history false.
-            bool.TryParse(requestData.History.ToString(), out var history);
+            // History value 2 means the target is not put into history.
+            bool history = requestData.History != 2;
             var targetTitle = requestData.TargetTitle;
             var postBody = requestData.PostBody;
             // A resolved target node wins over the one from ls-navigation handling. If neither
@@ -742,7 +742,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.portal
 
         private static async Task<bool> IsHttpUrl(NavTargetResolvingRequest requestData)
         {
-            var prefix = await requestData.GetPrefix();
+            var prefix = await NwbcRuntimeUtil.GetPrefix(requestData);
             return prefix.Equals("http") || prefix.Equals("https");
         }
 
@@ -757,6 +757,14 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.portal
             bool updateCache)
         {
             return ParseResolvingResultFromResponse(escapedObnParams, cacheKey, response, true, updateCache);
+        }
+
+        /// <summary>
+        /// Client URLs are resolved by the backend server's service only; a portal server has none.
+        /// </summary>
+        internal override void ParseResolveNavigationResult(string sResponse, out string resolvedUrl, out CanvasAppType nodeType, out LsapiNavMode mode, out string nodeId)
+        {
+            throw new NotSupportedException("Resolving client URLs is not supported by a portal server");
         }
 
         internal override async Task<NavigationContext> Resolve(NavigationContext context, NavTargetResolvingRequest requestData)

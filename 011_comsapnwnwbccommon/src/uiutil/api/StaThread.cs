@@ -11,10 +11,11 @@ namespace com.sap.nw.nwbc.uiutil.api
     public class StaThread
     {
         private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
+        private readonly Thread _thread;
 
         public StaThread(string name)
         {
-            Thread thread = new Thread(() =>
+            Thread thread = _thread = new Thread(() =>
             {
                 foreach (Action action in _queue.GetConsumingEnumerable())
                 {
@@ -54,6 +55,14 @@ namespace com.sap.nw.nwbc.uiutil.api
                 _queue.Add(run);
             }
             return state;
+        }
+
+        /// <summary>
+        /// True when called on this thread.
+        /// </summary>
+        public bool IsSameThread()
+        {
+            return Thread.CurrentThread == _thread;
         }
 
         /// <summary>

@@ -26,8 +26,16 @@ namespace com.sap.nw.nwbc.util.cache
             string path = Path.Combine(CacheLocation, folder);
             if (createStorage)
                 Directory.CreateDirectory(path);
-            return new CacheManager(path);
+            lock (_managers)
+            {
+                // one manager per folder, so that all users of a category share its index
+                if (!_managers.TryGetValue(path, out CacheManager manager))
+                    _managers[path] = manager = new CacheManager(path);
+                return manager;
+            }
         }
+
+        private static readonly System.Collections.Generic.Dictionary<string, CacheManager> _managers = new System.Collections.Generic.Dictionary<string, CacheManager>();
     
         /// <summary>
         /// Deletes the client program's local cache: the folders of every category but the Edge cache.
@@ -55,6 +63,8 @@ namespace com.sap.nw.nwbc.util.cache
             {
                 if (Directory.Exists(path))
                     Directory.Delete(path, true);
+                lock (_managers)
+                    _managers.Remove(path);
             }
             catch (Exception ex)
             {

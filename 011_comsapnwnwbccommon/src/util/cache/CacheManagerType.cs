@@ -16,6 +16,14 @@ namespace com.sap.nw.nwbc.util.cache
         THEMING_RESULT,
         LANDSCAPE,
         EDGE,
-        GLOBAL_LANDSCAPE
+        GLOBAL_LANDSCAPE,
+        SapMenu,
+        UserMenu,
+        EPCM,
+        PERMANENT,
+        USER_PERMANENT,
+        CacheManagerType_NavigationPortal,
+        CacheManagerType_NavigationDoNavigate,
+        CacheManagerType_OBN,
     }
 }

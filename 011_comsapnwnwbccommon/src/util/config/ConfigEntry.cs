@@ -22,6 +22,16 @@ namespace com.sap.nw.nwbc.util.config
         /// </summary>
         public static readonly ConfigEntry LOCAL_DATABASE_FOLDER = new ConfigEntry("LOCAL_DATABASE_FOLDER", () => ConfigManager.Instance.ReadValue<string>(DatabaseFileLocation));
 
+        /// <summary>
+        /// URL parameters ("a=1&amp;b=2") added to the URLs of the connection's own server, for debugging. Default: none.
+        /// </summary>
+        public static readonly ConfigEntry OPP_EP_DEBUG_PARAMS = new ConfigEntry("OPP_EP_DEBUG_PARAMS", () => "");
+
+        /// <summary>
+        /// The support bits the client announces to the backend server, replacing its own. Default: none.
+        /// </summary>
+        public static readonly ConfigEntry BACKEND_SUPPORT_BITS = new ConfigEntry("BACKEND_SUPPORT_BITS", () => "");
+
         private readonly Func<object> _default;
 
         private ConfigEntry(string name, Func<object> defaultValue)

@@ -50,6 +50,11 @@ namespace com.sap.nw.nwbc.util.info
         }
 
         /// <summary>
+        /// The version of the client (major.minor.build of this library's assembly version).
+        /// </summary>
+        public static string FormattedClientVersion => typeof(BasicSystemInformation).Assembly.GetName().Version.ToString(3);
+
+        /// <summary>
         /// Reads the system information now: operating system, process, memory, culture and time zone,
         /// user and environment, the loaded program assemblies and the disks.
         /// </summary>

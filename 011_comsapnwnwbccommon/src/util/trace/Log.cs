@@ -54,17 +54,62 @@ namespace com.sap.nw.nwbc.util.trace
             }
         }
 
-        public static void Verbose(string message) => Write(TraceLevel.Verbose, "VERBOSE", message);
+        /// <summary>
+        /// Writes the concatenated <paramref name="parts"/> (null parts are left out) at level Verbose.
+        /// </summary>
+        public static void Verbose(params object[] parts) => Write(TraceLevel.Verbose, "VERBOSE", Join(parts));
 
-        public static void Debug(string message) => Write(TraceLevel.Verbose, "DEBUG", message);
+        /// <summary>
+        /// Writes the concatenated <paramref name="parts"/> at level Verbose, marked as debug output.
+        /// </summary>
+        public static void Debug(params object[] parts) => Write(TraceLevel.Verbose, "DEBUG", Join(parts));
 
-        public static void Warn(string message) => Write(TraceLevel.Warning, "WARNING", message);
+        /// <summary>
+        /// Writes the concatenated <paramref name="parts"/> at level Warning.
+        /// </summary>
+        public static void Warn(params object[] parts) => Write(TraceLevel.Warning, "WARNING", Join(parts));
 
-        public static void Error(string message) => Write(TraceLevel.Error, "ERROR", message);
+        /// <summary>
+        /// Writes <paramref name="message"/> and the exception at level Warning.
+        /// </summary>
+        public static void Warn(Exception ex, string message)
+        {
+            Write(TraceLevel.Warning, "WARNING", (message.IsSet() ? message + ": " : "") + ex);
+        }
+
+        /// <summary>
+        /// Writes the concatenated <paramref name="parts"/> at level Error.
+        /// </summary>
+        public static void Error(params object[] parts) => Write(TraceLevel.Error, "ERROR", Join(parts));
 
         public static void LogException(Exception ex, string message = null)
         {
             Write(TraceLevel.Error, "EXCEPTION", (message.IsSet() ? message + ": " : "") + ex);
+        }
+
+        /// <summary>
+        /// Counts a call of the calling member and writes the count, while the trace level is Verbose.
+        /// </summary>
+        public static void RecordCallStatistic()
+        {
+            if (TraceLevel.Verbose > LogInfrastructure.TraceLevel)
+                return;
+            System.Reflection.MethodBase caller = new StackFrame(1).GetMethod();
+            string name = caller?.DeclaringType?.Name + "." + caller?.Name;
+            int count;
+            lock (_callCounts)
+            {
+                _callCounts.TryGetValue(name, out count);
+                _callCounts[name] = ++count;
+            }
+            Write(TraceLevel.Verbose, "STATISTIC", $"{name} call #{count}");
+        }
+
+        private static readonly System.Collections.Generic.Dictionary<string, int> _callCounts = new System.Collections.Generic.Dictionary<string, int>();
+
+        internal static string Join(object[] parts)
+        {
+            return parts == null ? "" : string.Concat(parts);
         }
 
         internal static void Write(TraceLevel level, string kind, string message)
@@ -89,9 +134,9 @@ namespace com.sap.nw.nwbc.util.trace
     {
         private static readonly string Tag = "[" + typeof(TAmbit).Name + "] ";
 
-        public static void Verbose(string message) => Log.Write(TraceLevel.Verbose, "VERBOSE", Tag + message);
+        public static void Verbose(params object[] parts) => Log.Write(TraceLevel.Verbose, "VERBOSE", Tag + Log.Join(parts));
 
-        public static void Warn(string message) => Log.Write(TraceLevel.Warning, "WARNING", Tag + message);
+        public static void Warn(params object[] parts) => Log.Write(TraceLevel.Warning, "WARNING", Tag + Log.Join(parts));
 
         public static void LogException(Exception ex, string message = null)
         {

@@ -9,5 +9,20 @@ namespace com.sap.nw.nwbc.util.trace.ambit
         public sealed class ProcessAgent
         {
         }
+
+        /// <summary>The connection runtime.</summary>
+        public sealed class Runtime
+        {
+        }
+
+        /// <summary>The HTTP side of the connection runtime (logon, tickets, single sign-on).</summary>
+        public sealed class HttpRuntime
+        {
+        }
+
+        /// <summary>The window.external objects handed to hosted pages.</summary>
+        public sealed class WindowExternal
+        {
+        }
     }
 }

@@ -1,0 +1,29 @@
+namespace com.sap.nw.nwbc.model.runtime
+{
+    /// <summary>
+    /// The services the host program registers for the runtime at its start.
+    /// </summary>
+    public static class RuntimeServices
+    {
+        /// <summary>The connections.</summary>
+        public static IConnections Connections { get; set; }
+
+        /// <summary>The user interface.</summary>
+        public static IUiCallbacks UiCallbacks { get; set; }
+
+        /// <summary>The content shown.</summary>
+        public static IRuntimeContent RuntimeContent { get; set; }
+
+        /// <summary>The node lookup over all connections.</summary>
+        public static INodeService Nodes { get; set; }
+
+        /// <summary>The running launchpad.</summary>
+        public static IFiori Fiori { get; set; }
+
+        /// <summary>The events between sessions.</summary>
+        public static ISessionContextEvents SessionCtxEvents { get; set; }
+
+        /// <summary>The search providers.</summary>
+        public static ISearchProviders SearchProviders { get; set; }
+    }
+}

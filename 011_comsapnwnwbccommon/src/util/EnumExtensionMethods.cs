@@ -1,0 +1,33 @@
+using System;
+
+namespace com.sap.nw.nwbc.util
+{
+    /// <summary>
+    /// Conversions into enumeration values.
+    /// </summary>
+    public static class EnumExtensionMethods
+    {
+        /// <summary>
+        /// The member of <typeparamref name="T"/> that <paramref name="value"/> names (by name, case-insensitive,
+        /// or by number); <paramref name="defaultValue"/> when it names none.
+        /// </summary>
+        public static T Parse<T>(T defaultValue, object value) where T : struct
+        {
+            if (value == null)
+                return defaultValue;
+            if (value is string s)
+            {
+                return Enum.TryParse(s.Trim(), true, out T parsed) && Enum.IsDefined(typeof(T), parsed) ? parsed : defaultValue;
+            }
+            try
+            {
+                object number = Convert.ChangeType(value, Enum.GetUnderlyingType(typeof(T)));
+                return Enum.IsDefined(typeof(T), number) ? (T)Enum.ToObject(typeof(T), number) : defaultValue;
+            }
+            catch (Exception)
+            {
+                return defaultValue;
+            }
+        }
+    }
+}
