@@ -93,15 +93,15 @@ namespace NwbcGlyphIcons
 		}
 
 		/// <summary>
-		/// While the factory is still unloaded, loading waits for its next state change. The
+		/// While the factory is still generating, loading waits for its next state change. The
 		/// handler removes itself, so each subscription fires once, and nothing loads if that next
-		/// state is not GlyphsGenerated. Every call made while unloaded adds a further
+		/// state is not GlyphsGenerated. Every call made while generating adds a further
 		/// subscription.
 		/// </summary>
 		private async Task InitGlyphsByUniCode( )
 		{
 			//subscribe only if glyphs factory is still not initialized
-			if ( GlyphFactory.INSTANCE.State == GlyphFactory.GlyphFactoryState.GlyphsUnloaded )
+			if ( GlyphFactory.INSTANCE.State == GlyphFactory.GlyphFactoryState.GlyphsGenerating )
 			{
 				GlyphFactory.INSTANCE.GlyphFactoryStateChanged += INSTANCE_GlyphFactoryStateChanged3;
 			}
@@ -167,7 +167,7 @@ namespace NwbcGlyphIcons
 		private async Task InitGlyphsByAbapName( )
 		{
 			//subscribe only if glyphs factory is still not initialized
-			if ( GlyphFactory.INSTANCE.State == GlyphFactory.GlyphFactoryState.GlyphsUnloaded )
+			if ( GlyphFactory.INSTANCE.State == GlyphFactory.GlyphFactoryState.GlyphsGenerating )
 			{
 				GlyphFactory.INSTANCE.GlyphFactoryStateChanged += INSTANCE_GlyphFactoryStateChanged2;
 			}
@@ -233,7 +233,7 @@ namespace NwbcGlyphIcons
 		private async Task InitGlyphsByAbapCode( )
 		{
 			//subscribe only if glyphs factory is still not initialized
-			if ( GlyphFactory.INSTANCE.State == GlyphFactory.GlyphFactoryState.GlyphsUnloaded )
+			if ( GlyphFactory.INSTANCE.State == GlyphFactory.GlyphFactoryState.GlyphsGenerating )
 			{
 				GlyphFactory.INSTANCE.GlyphFactoryStateChanged += INSTANCE_GlyphFactoryStateChanged;
 			}

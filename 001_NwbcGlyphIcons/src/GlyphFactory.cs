@@ -27,7 +27,7 @@ namespace NwbcGlyphIcons
         /// Static and shared. It records which theme family the current glyph collection was built
         /// for, and a theme change compares against it to decide whether to rebuild.
         /// </summary>
-        private static bool _isBelizeOrQuartz = true; //default is Belize/Quartz/Horizon
+        private static bool _isBelizeOrQuartz;
 
         public static Task GeneratigTask;
 
@@ -156,7 +156,7 @@ namespace NwbcGlyphIcons
         }
 
         /// <summary>
-        /// Clears only the font-derived lookups. FavoritesCollection, TagsCollection and
+        /// Clears only the font-derived lookups and the tags. FavoritesCollection and
         /// AbapIconCodeToName are kept across regenerations.
         /// </summary>
         void Init()
@@ -167,6 +167,7 @@ namespace NwbcGlyphIcons
             CategoryCollection.Clear();
             ChangeLogCollection.Clear();
             UnicodeIndexToGlyphModel.Clear();
+            TagsCollection.Clear();
         }
 
         /// <summary>
@@ -221,6 +222,7 @@ namespace NwbcGlyphIcons
             // The state is set before the first await, so a lookup called meanwhile sees
             // GlyphsGenerating and does not start a second build.
             State = GlyphFactoryState.GlyphsGenerating;
+            if (fontFamily == null) return false;
             var FontInfo = new TTFMetaData();
             // Because of ConfigureAwait(false), the rest of this method, including the additions
             // to the observable collections, may run on a thread-pool thread rather than the
@@ -553,7 +555,7 @@ namespace NwbcGlyphIcons
             FontWin32FamilyNames = fontInfo.FontWin32FamilyNames;
             FontWin32FaceNames = fontInfo.FontWin32FaceNames;
             FontLicense = fontInfo.FontLicense;
-            FontBaseLine = fontInfo.FontBasline;
+            FontBaseLine = fontInfo.FontBaseLine;
             FontCapsHeight = fontInfo.FontCapsHeight;
             FontHeight = fontInfo.FontHeight;
             FontXHeight = fontInfo.FontXHeight;

@@ -459,7 +459,7 @@ namespace NwbcGlyphIcons
 			set
 			{
 				this.foreBackgroundMode = value;
-				RaisePropertyChanged("ForeBackgroundImage");
+				RaisePropertyChanged("ForeBackgroundMode");
 			}
 		}
 
@@ -629,7 +629,6 @@ namespace NwbcGlyphIcons
 		{
 			get { return status; }
 			// Only Compound turns the compound image flag on, and every other status turns it off.
-			// The flag is written to the field, so this setter raises only Status.
 			set
 			{                
                 status = value;
@@ -642,6 +641,7 @@ namespace NwbcGlyphIcons
                     this.compoundImageVisible = false;
                 }
                 RaisePropertyChanged("Status");  
+                RaisePropertyChanged("CompoundImageVisible");
 			}
 		}
 

@@ -137,8 +137,6 @@ namespace NwbcGlyphIcons
                 this.FontFace = name;
                 tfc.Descriptions.TryGetValue(currentCulture, out name);
                 this.FontDescription = name;
-                tfc.Copyrights.TryGetValue(currentCulture, out name);
-                this.FontCopyright = name;
                 tfc.Win32FamilyNames.TryGetValue(currentCulture, out name);
                 this.FontWin32FamilyNames = name;
                 tfc.Win32FaceNames.TryGetValue(currentCulture, out name);
@@ -366,7 +364,7 @@ namespace NwbcGlyphIcons
                         if (reader.BaseStream.Position >= reader.BaseStream.Length) break;
 
                         // NOTE: the first byte of the name is the 1 byte length
-                        sbyte nNameLength = reader.ReadSByte();
+                        int nNameLength = reader.ReadByte();
 
                         // Only add name if not the empty string
                         if (nNameLength > 0)

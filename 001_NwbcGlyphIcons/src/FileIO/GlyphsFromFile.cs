@@ -23,7 +23,7 @@ namespace NwbcGlyphIcons.FileIO
     {
         /// <summary>
         /// Compound glyph that is still collecting its parts. It is static and shared by ReadGlyphs
-        /// and ParseGlyph, so it carries over between Glyph elements and between calls. Parts are
+        /// and ParseGlyph, so it carries over between Glyph elements; each load resets it. Parts are
         /// matched purely by the order of the Glyph elements in the document.
         /// </summary>
         private static GlyphModel __compundGlyph;
@@ -49,6 +49,8 @@ namespace NwbcGlyphIcons.FileIO
         #region Load Data
         public static async Task MergeXMLtoGlyphModelCollection()
         {
+            __compundGlyph = null;
+            __numberOfChildren = 0;
             XElement root;
             // Without a map URI nothing is loaded, and the palette fields keep their previous
             // values, which may be null.
@@ -63,7 +65,7 @@ namespace NwbcGlyphIcons.FileIO
             // The readers run concurrently on the same parsed tree. Each one writes a different
             // static field or collection, so none waits for another. ReadFavorites only needs the
             // glyph dictionary, not the results of ReadGlyphs.
-            await Task.WhenAll(new List<Task> { ReadGlyphs(root), ReadColorPalettes(root), ReadFiori3ColorPalette(root), ReadFiori3DarkColorPalette(root), ReadBackgroundColorPalette(root), ReadHCColorPalette(root), ReadFavorites(root) }).ConfigureAwait(false);
+            await Task.WhenAll(new List<Task> { ReadGlyphs(root), ReadColorPalettes(root), ReadColorPalette(root), ReadFiori3ColorPalette(root), ReadFiori3DarkColorPalette(root), ReadBackgroundColorPalette(root), ReadHCColorPalette(root), ReadFavorites(root) }).ConfigureAwait(false);
         }
 
 
@@ -75,6 +77,8 @@ namespace NwbcGlyphIcons.FileIO
         /// </summary>
         public static async Task MergeXMLtoGlyphModelCollectionFast()
         {
+            __compundGlyph = null;
+            __numberOfChildren = 0;
 
             if (FileIO.GetXMLMapFileUri() != null)
             {
@@ -179,8 +183,8 @@ namespace NwbcGlyphIcons.FileIO
                                 colorPalett.Name = reader.GetAttribute("Name");
                                 colorPalett.URLToSpec = reader.GetAttribute("URLToSpec");
                                 // Consumes the reader up to </ColorPalett>, so the outer loop
-                                // resumes after that palette.
-                                ParseColorPalete2(reader, colorPalett, "ColorPalett");
+                                // resumes after that palette; a self-closing one has no colours.
+                                if (!reader.IsEmptyElement) ParseColorPalete2(reader, colorPalett, "ColorPalett");
                                 colorPalettes.Add(colorPalett);
                             }
                             break;
@@ -357,7 +361,7 @@ namespace NwbcGlyphIcons.FileIO
                 int numberOfMergedGlyphs = ReadXMLAttribute(reader, "NumberOfParts", 1);
                 if (numberOfMergedGlyphs == 1)
                 {
-                    tmpGlyph.Status = GlyphStatus.Regular;
+                    tmpGlyph.Status = GlyphStatus.Simple;
                 }
                 else
                 {
@@ -505,7 +509,7 @@ namespace NwbcGlyphIcons.FileIO
                         int numberOfMergedGlyphs = ReadXMLAttribute(glyphXml, "NumberOfParts", 1);
                         if (numberOfMergedGlyphs == 1)
                         {
-                            tmpGlyph.Status = GlyphStatus.Regular;
+                            tmpGlyph.Status = GlyphStatus.Simple;
                         }
                         else
                         {

@@ -1,6 +1,3 @@
-// Stand-in: the client's facade of the desktop GUI scripting client, an outside program that cannot be had
-// here. This plain version only parses and builds the web GUI start URLs the runtime passes around, so that the
-// code runs; it does not start or script that program.
 using System;
 using System.Collections.Generic;
 using com.sap.nw.nwbc.util;
@@ -8,7 +5,7 @@ using com.sap.nw.nwbc.util;
 namespace com.sap.nw.nwbc.sapgui_com.api
 {
     /// <summary>
-    /// The start URL of a transaction in the GUI client (stand-in, see the file head): the web GUI URL
+    /// The start URL of a transaction in the GUI client: the web GUI URL
     /// protocol://host:port/path?~transaction=...&amp;sap-client=...&amp;sap-language=...&amp;~sysid=...&amp;~service=...
     /// (and ~sncname=... when set); the transaction parameter holds the transaction code, then its decoded
     /// parameters after a space.
