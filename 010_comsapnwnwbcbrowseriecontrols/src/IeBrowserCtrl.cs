@@ -6,7 +6,6 @@ using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.cookiestore;
 using com.sap.nw.nwbc.util.info;
 using com.sap.nw.nwbc.util.win32;
-using com.sap.nw.nwbc.util.win32.DWM;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -112,10 +111,10 @@ namespace com.sap.nw.nwbc.browser.ie.controls
             list[1] = " ," + label + "=";
             list[2] = name;
             if (parameters != null)
-                for (int i = 0; i < parameters.Length; i += 2)
+                for (int i = 0; i < parameters.Length; i++)
                 {
-                    list[i + 3] = " ,Param" + (i + 1) + "=";
-                    list[i + 4] = parameters[i];
+                    list[2 * i + 3] = " ,Param" + (i + 1) + "=";
+                    list[2 * i + 4] = parameters[i];
                 }
 
             return list;
@@ -193,6 +192,8 @@ namespace com.sap.nw.nwbc.browser.ie.controls
             base.Dispose();
             UnregisterEventHandlers();
             this._axBrowserCtrl.Dispose();
+            if (_activeBrowserControl == this)
+                _activeBrowserControl = null;
 
             if (_frameName != null && _namedFrames.ContainsKey(_frameName) && _namedFrames[_frameName] == this)
             {
@@ -842,7 +843,7 @@ namespace com.sap.nw.nwbc.browser.ie.controls
                                     favIconLink.Url = ReadLinkProperty(link, "href");
                                     favIconLink.Purpose = ReadLinkProperty(link, "rel");
                                     favIconLink.MimeType = ReadLinkProperty(link, "type");
-                                    var size = ReadLinkProperty(link, "size");
+                                    var size = ReadLinkProperty(link, "sizes");
                                     if (size.IsSet())
                                     {
                                         var sizes = size.Split(' ');
@@ -1744,7 +1745,7 @@ namespace com.sap.nw.nwbc.browser.ie.controls
                                 var ghostHwnd = Native.GetWindow(hwnd, GetWindowCmd.GW_ENABLEDPOPUP); // Ghost
                                 if (ownerHwnd != IntPtr.Zero && ghostHwnd == IntPtr.Zero)
                                 {
-                                    var ownerClassname = Native.GetWindowClassName(hwnd);
+                                    var ownerClassname = Native.GetWindowClassName(ownerHwnd);
                                     if (ownerClassname == "#32770")
                                     {
                                         var foreGroundHWND = Native.GetForegroundWindow();

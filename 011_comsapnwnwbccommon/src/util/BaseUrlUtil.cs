@@ -72,5 +72,16 @@ namespace com.sap.nw.nwbc.util
             string rest = hash < 0 ? url : url.Substring(0, hash);
             url = rest + (rest.IndexOf('?') < 0 ? "?" : rest.EndsWith("?") || rest.EndsWith("&") ? "" : "&") + parameters + fragment;
         }
+
+        /// <summary>
+        /// Gives <paramref name="url"/> (the URL cut at its query) the fragment of <paramref name="unprotectedUrl"/>
+        /// (the full URL), e.g. a launchpad intent "#Object-action", when it has none of its own.
+        /// </summary>
+        public static void AddIntentIfNeeded(ref string url, ref string unprotectedUrl)
+        {
+            int hash = unprotectedUrl.IndexOf('#');
+            if (hash >= 0 && url.IndexOf('#') < 0)
+                url += unprotectedUrl.Substring(hash);
+        }
     }
 }

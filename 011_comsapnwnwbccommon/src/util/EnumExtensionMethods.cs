@@ -8,6 +8,15 @@ namespace com.sap.nw.nwbc.util
     public static class EnumExtensionMethods
     {
         /// <summary>
+        /// True when all bits of <paramref name="flag"/> are set in <paramref name="flags"/>.
+        /// </summary>
+        public static bool IsFlagSet(this uint flags, Enum flag)
+        {
+            uint bits = Convert.ToUInt32(flag);
+            return (flags & bits) == bits;
+        }
+
+        /// <summary>
         /// The member of <typeparamref name="T"/> that <paramref name="value"/> names (by name, case-insensitive,
         /// or by number); <paramref name="defaultValue"/> when it names none.
         /// </summary>

@@ -36,6 +36,14 @@ namespace com.sap.nw.nwbc.util
         }
 
         /// <summary>
+        /// Adds the parameters of <paramref name="query"/> at the end.
+        /// </summary>
+        public void Append(UrlQueryString query)
+        {
+            Parameters.AddRange(query.Parameters);
+        }
+
+        /// <summary>
         /// The same as <see cref="AsStringQuery"/>.
         /// </summary>
         public override string ToString()

@@ -75,7 +75,10 @@ namespace com.sap.nw.nwbc.model.runtime
                 case SystemInfoParamT.FullBaseUrl:
                     return Configuration.FullBaseUrl;
                 case SystemInfoParamT.FULL_HOST:
+                case SystemInfoParamT.SP_FULLHOST:
                     return Configuration.FullHost;
+                case SystemInfoParamT.SP_URL_PREFIX:
+                    return URLPrefix;
                 case SystemInfoParamT.SID:
                 case SystemInfoParamT.SystemId:
                     return Configuration.System.id;

@@ -38,6 +38,15 @@ namespace com.sap.nw.nwbc.remoting.implementation
         /// <summary>The switch /language=: the logon language.</summary>
         public static string Language => Get("language");
 
+        /// <summary>The switch /connectionname=: the name of the landscape connection to open.</summary>
+        public static string ConnectionName => Get("connectionname");
+
+        /// <summary>The switch /connectionid=: the id of the landscape connection to open.</summary>
+        public static string ConnectionId => Get("connectionid");
+
+        /// <summary>The switch /trace=: the trace level, as a client trace level (e.g. NWBC_TRACE_LEVEL_TRACE) or a level name (e.g. Verbose).</summary>
+        public static string Trace => Get("trace");
+
         /// <summary>The startup URL; null when the command line has none or it is not valid.</summary>
         public static SapNwbcUrl SapNwbcUrl
         {

@@ -19,5 +19,13 @@ namespace com.sap.nw.nwbc.util.cookiestore
         {
             return _internalStore;
         }
+
+        /// <summary>
+        /// Starts the process-wide interception of the in-process browser's HTTP traffic.
+        /// </summary>
+        public void StartHttpInterception()
+        {
+            browser_com.implementation.cookies.HttpInterceptor.Instance.Start();
+        }
     }
 }

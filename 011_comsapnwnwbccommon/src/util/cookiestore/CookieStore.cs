@@ -15,6 +15,16 @@ namespace com.sap.nw.nwbc.util.cookiestore
     {
         private readonly CookieContainer _container = new CookieContainer();
 
+        /// <summary>
+        /// True when <paramref name="host"/> is <paramref name="domain"/> (a leading '.' left out) or one of its
+        /// subdomains; case-insensitive.
+        /// </summary>
+        public static bool IsEqualOrSubDomain(string domain, string host)
+        {
+            domain = domain.TrimStart('.');
+            return host.Equals(domain, StringComparison.OrdinalIgnoreCase) || host.EndsWith("." + domain, StringComparison.OrdinalIgnoreCase);
+        }
+
         public List<Cookie> GetPrefixCookiesForUrl(Uri uri, string prefix)
         {
             return Cookies(uri).Where(c => c.Name.StartsWith(prefix, StringComparison.Ordinal)).ToList();

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace com.sap.nw.nwbc.util.info
 {
@@ -53,6 +54,38 @@ namespace com.sap.nw.nwbc.util.info
         /// The version of the client (major.minor.build of this library's assembly version).
         /// </summary>
         public static string FormattedClientVersion => typeof(BasicSystemInformation).Assembly.GetName().Version.ToString(3);
+
+        /// <summary>
+        /// The version of the installed Internet Explorer (its registry entry); "none" without one.
+        /// </summary>
+        public static string InstalledInternetExplorer
+        {
+            get
+            {
+                Registry registry = new Registry(Microsoft.Win32.Registry.LocalMachine, false);
+                const string key = @"SOFTWARE\Microsoft\Internet Explorer";
+                return registry.GetString(key, "svcVersion") ?? registry.GetString(key, "Version") ?? "none";
+            }
+        }
+
+        /// <summary>
+        /// The user agent string the Internet Explorer engine of this process sends by default.
+        /// </summary>
+        public static string GetOriginalUserAgent()
+        {
+            int size = 256;
+            StringBuilder agent = new StringBuilder(size);
+            // A buffer too small fails and reports the size needed.
+            if (ObtainUserAgentString(0, agent, ref size) != 0)
+            {
+                agent = new StringBuilder(size);
+                ObtainUserAgentString(0, agent, ref size);
+            }
+            return agent.ToString();
+        }
+
+        [DllImport("urlmon.dll", CharSet = CharSet.Ansi)]
+        private static extern int ObtainUserAgentString(int dwOption, StringBuilder pcszUAOut, ref int cbSize);
 
         /// <summary>
         /// Reads the system information now: operating system, process, memory, culture and time zone,

@@ -138,6 +138,8 @@ namespace com.sap.nw.nwbc.util.trace
 
         public static void Warn(params object[] parts) => Log.Write(TraceLevel.Warning, "WARNING", Tag + Log.Join(parts));
 
+        public static void Error(params object[] parts) => Log.Write(TraceLevel.Error, "ERROR", Tag + Log.Join(parts));
+
         public static void LogException(Exception ex, string message = null)
         {
             Log.Write(TraceLevel.Error, "EXCEPTION", Tag + (message.IsSet() ? message + ": " : "") + ex);

@@ -8,6 +8,12 @@ namespace com.sap.nw.nwbc.model.api.windowexternal
     /// </summary>
     public interface IWindowExternal
     {
+        /// <summary>
+        /// A document's script is ready (window.external.scriptReady); handlers may hand back a
+        /// script to run in the document's scope.
+        /// </summary>
+        event EventHandler<IScriptObjectAvailableEventArgs> ScriptObjectAvailable;
+
         event EventHandler<IWindowOpeningEventArgs> WindowOpening;
 
         event EventHandler<IPopupResizeEventArgs> PopupResize;
@@ -17,6 +23,8 @@ namespace com.sap.nw.nwbc.model.api.windowexternal
         event EventHandler<IMessageReceiverRegisteredEventArgs> MessageReceiverRegistered;
 
         event EventHandler<IWindowProxiesUpdateEventArgs> WindowProxiesUpdate;
+
+        event EventHandler<IWindowProxyRequestedEventArgs> WindowProxyRequested;
 
         /// <summary>
         /// The proxy of the window that opened the page, which scripts read as OpenerProxy.

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using com.sap.nw.nwbc.browser;
 using com.sap.nw.nwbc.extension_api.datacontext;
 using com.sap.nw.nwbc.model.runtime;
 
@@ -101,6 +102,8 @@ namespace com.sap.nw.nwbc.model.api.windowexternal
 
         #region Calls of the injected scripts
 
+        public event EventHandler<IScriptObjectAvailableEventArgs> ScriptObjectAvailable;
+
         public event EventHandler<IWindowOpeningEventArgs> WindowOpening;
 
         public event EventHandler<IPopupResizeEventArgs> PopupResize;
@@ -110,6 +113,8 @@ namespace com.sap.nw.nwbc.model.api.windowexternal
         public event EventHandler<IMessageReceiverRegisteredEventArgs> MessageReceiverRegistered;
 
         public event EventHandler<IWindowProxiesUpdateEventArgs> WindowProxiesUpdate;
+
+        public event EventHandler<IWindowProxyRequestedEventArgs> WindowProxyRequested;
 
         [ComVisible(false)]
         public void SetOpenerProxy(object openerProxy)
@@ -121,6 +126,39 @@ namespace com.sap.nw.nwbc.model.api.windowexternal
         public object OpenerProxy
         {
             get { return _openerProxy; }
+        }
+
+        /// <summary>
+        /// The script of a document is ready: raises <see cref="ScriptObjectAvailable"/> and returns
+        /// the script the handlers want run in the document's scope (null for none). The third
+        /// argument is the engine's document mode, or a name for an engine without one ("edge").
+        /// </summary>
+        public string scriptReady(string href, bool isTop, object documentMode)
+        {
+            int mode;
+            int.TryParse(Convert.ToString(documentMode), out mode);
+            var args = new ScriptObjectAvailableEventArgs { Url = href, TopLevel = isTop, DocumentMode = mode };
+            ScriptObjectAvailable?.Invoke(this, args);
+            return args.ScriptToExecuteInScope;
+        }
+
+        /// <summary>
+        /// A window of the page asks for the proxy of the named window, handing over its own
+        /// location, script executor and message dispatcher; returns the proxy a handler set, or
+        /// null.
+        /// </summary>
+        public IWindowProxy getWindowProxy(string windowName, string windowId, object href, object scriptExecutor, object messageDispatcher)
+        {
+            var args = new WindowProxyRequestedEventArgs
+            {
+                WindowName = windowName,
+                ClientWindowId = windowId,
+                ClientLocation = href,
+                ClientScriptExecutor = scriptExecutor,
+                ClientMessageDispatcher = messageDispatcher,
+            };
+            WindowProxyRequested?.Invoke(this, args);
+            return args.WindowProxy;
         }
 
         /// <summary>

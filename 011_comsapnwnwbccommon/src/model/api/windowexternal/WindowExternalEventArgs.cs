@@ -1,4 +1,5 @@
 using System;
+using com.sap.nw.nwbc.browser;
 
 namespace com.sap.nw.nwbc.model.api.windowexternal
 {
@@ -58,6 +59,56 @@ namespace com.sap.nw.nwbc.model.api.windowexternal
         object ScriptExecutor { get; }
 
         object MessageDispatcher { get; }
+    }
+
+    /// <summary>
+    /// A document's script is ready. The handlers may set the script that is then run in the
+    /// document's scope.
+    /// </summary>
+    public interface IScriptObjectAvailableEventArgs : IWebResourceEventArgs
+    {
+        /// <summary>The engine's document mode (e.g. 11); 0 when the engine has none.</summary>
+        int DocumentMode { get; }
+
+        string ScriptToExecuteInScope { get; set; }
+    }
+
+    /// <summary>
+    /// A page script asks for the proxy of a named window (getWindowProxy). A handler sets
+    /// <see cref="WindowProxy"/>, which the script gets back.
+    /// </summary>
+    public interface IWindowProxyRequestedEventArgs
+    {
+        string WindowName { get; }
+
+        string ClientWindowId { get; }
+
+        object ClientLocation { get; }
+
+        object ClientScriptExecutor { get; }
+
+        object ClientMessageDispatcher { get; }
+
+        IWindowProxy WindowProxy { get; set; }
+    }
+
+    internal class ScriptObjectAvailableEventArgs : EventArgs, IScriptObjectAvailableEventArgs
+    {
+        public string Url { get; set; }
+        public bool TopLevel { get; set; }
+        public string FrameId { get; set; }
+        public int DocumentMode { get; set; }
+        public string ScriptToExecuteInScope { get; set; }
+    }
+
+    internal class WindowProxyRequestedEventArgs : EventArgs, IWindowProxyRequestedEventArgs
+    {
+        public string WindowName { get; set; }
+        public string ClientWindowId { get; set; }
+        public object ClientLocation { get; set; }
+        public object ClientScriptExecutor { get; set; }
+        public object ClientMessageDispatcher { get; set; }
+        public IWindowProxy WindowProxy { get; set; }
     }
 
     internal class WindowOpeningEventArgs : EventArgs, IWindowOpeningEventArgs

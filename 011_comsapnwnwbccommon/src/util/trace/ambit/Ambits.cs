@@ -20,6 +20,11 @@ namespace com.sap.nw.nwbc.util.trace.ambit
         {
         }
 
+        /// <summary>The browser controls.</summary>
+        public sealed class Browser
+        {
+        }
+
         /// <summary>The window.external objects handed to hosted pages.</summary>
         public sealed class WindowExternal
         {
