@@ -17,10 +17,15 @@ namespace NWBC
     class ConsoleLogin : ILoginUi, ILoginControl
     {
         private readonly Connection _connection;
+        private readonly Func<string> _readPassword;
 
-        public ConsoleLogin(Connection connection)
+        /// <summary>
+        /// The login of <paramref name="connection"/>; <paramref name="readPassword"/> reads the password typed.
+        /// </summary>
+        public ConsoleLogin(Connection connection, Func<string> readPassword)
         {
             _connection = connection;
+            _readPassword = readPassword;
         }
 
         public event Action<ConnectionStatus> OnLoginEnded;
@@ -74,7 +79,7 @@ namespace NWBC
                 loginData.LoginUser = Console.ReadLine();
             }
             Console.Write($"Password of {loginData.LoginUser} on {loginData.ConnectionName}: ");
-            string password = ReadPassword();
+            string password = _readPassword();
 
             string form = Field(fields.UserField, loginData.LoginUser) + "&" + Field(fields.PasswordField, password)
                 + "&" + Field(fields.ClientField, loginData.Client) + "&" + Field(fields.LanguageField, loginData.LoginLanguage);
@@ -110,7 +115,7 @@ namespace NWBC
         /// <summary>
         /// Reads a line without showing it when the input is a terminal.
         /// </summary>
-        private string ReadPassword()
+        public static string ReadPassword()
         {
             if (Console.IsInputRedirected)
                 return Console.ReadLine();

@@ -7,7 +7,9 @@ using System.Threading.Tasks;
 using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.model.node;
 using com.sap.nw.nwbc.model.runtime;
+using com.sap.nw.nwbc.nwbcruntime.backend;
 using com.sap.nw.nwbc.nwbcruntime.core;
+using com.sap.nw.nwbc.nwbcruntime.search;
 using com.sap.nw.nwbc.processagent;
 using com.sap.nw.nwbc.processagent.utils;
 using com.sap.nw.nwbc.remoting.implementation;
@@ -21,7 +23,8 @@ namespace NWBC
     /// <summary>
     /// The client program's start on the console: reads the command line, starts tracing, registers with the
     /// process agent, creates the runtime with its services, logs on to the chosen connection, prints the system
-    /// and its navigation tree, and on an empty line logs off and ends.
+    /// and its navigation tree, searches each typed line for transactions and applications, and on an empty line
+    /// logs off and ends.
     /// </summary>
     class Program
     {
@@ -56,7 +59,7 @@ namespace NWBC
             services.ActiveConnection = connection;
             services.PrimaryConnection = connection;
 
-            connection.GetLoginScreen = c => new ConsoleLogin(c);
+            connection.GetLoginScreen = c => new ConsoleLogin(c, ConsoleLogin.ReadPassword);
             try
             {
                 await connection.Connect(null);
@@ -67,16 +70,16 @@ namespace NWBC
                 return 1;
             }
 
-            SystemInfo systemInfo = connection.Backend.SystemInfo;
-            Console.WriteLine($"System {systemInfo.Configuration.System.id}, client {systemInfo.UserInfo.Client}, user {systemInfo.UserInfo.User}, release {systemInfo.Configuration.System.release}");
+            Console.WriteLine($"System {connection.SystemId}, client {connection.Client}, user {connection.User}, release {connection.Backend.SystemInfo.Configuration.System.release}");
             foreach (Node node in await connection.Backend.Root.GetChildren())
                 await PrintTree(node, "  ");
 
-            Console.WriteLine("An empty line logs off.");
+            Console.WriteLine("Type a text to search transactions and applications; an empty line logs off.");
+            TransactionSearchProvider search = new TransactionSearchProvider(connection);
+            SessionId searchSession = new SessionId();
             string line;
             while ((line = Console.ReadLine()) != null && line.Length > 0)
-            {
-            }
+                await PrintMatches(search, line, searchSession);
 
             // Shutdown sends the logoff request and saves the landscape in an async void method
             ShutdownWaiter.Run(connection.Shutdown);
@@ -85,16 +88,52 @@ namespace NWBC
         }
 
         /// <summary>
-        /// The connection of /url= (a temporary one), else the landscape connection of /connectionid= or
-        /// /connectionname=; null when none is given or found.
+        /// The connection of /url= (a temporary one, of the kind /type= names: abap or r3 a backend server,
+        /// portal or portal_suite a portal server, else the kind its URL tells), else the landscape connection of
+        /// /connectionid= or /connectionname=; null when none is given or found.
         /// </summary>
         private static Connection ChooseConnection(NwbcRuntime runtime)
         {
+            string type = CommandLineOptions.Type?.ToLowerInvariant();
             if (CommandLineOptions.Url.IsSet())
                 return runtime.CreateTemporaryConnection(new Uri(CommandLineOptions.Url), CommandLineOptions.User,
-                    CommandLineOptions.Language, CommandLineOptions.Client, ConnectionType.SapApplication);
+                    CommandLineOptions.Language, CommandLineOptions.Client,
+                    type == "abap" || type == "r3" ? ConnectionType.SapApplication
+                    : type == "portal" || type == "portal_suite" ? ConnectionType.PortalSuite : ConnectionType.Unknown);
             return runtime.Connections.FirstOrDefault(c => c.LandscapeService.GUID == CommandLineOptions.ConnectionId
                 || c.Name == CommandLineOptions.ConnectionName);
+        }
+
+        /// <summary>
+        /// Searches <paramref name="text"/> with the services of <paramref name="search"/> and prints each match
+        /// with the URL its navigation from <paramref name="session"/> resolves to. Matches that a service ranks
+        /// itself keep its order; the others are ranked by how their names match the text.
+        /// </summary>
+        private static async Task PrintMatches(SearchProvider search, string text, SessionId session)
+        {
+            SortedMatches matches = new SortedMatches();
+            string[] queries = Match.SplitCamelCasedQueryToLowerCasedSubqueries(text);
+            foreach (TypeAheadSearchService service in search.Services)
+            {
+                int ranked = matches.Count;
+                List<SearchItem> items = await service.GetSearchItems(search, text, matches, CancellationToken.None);
+                if (matches.Count > ranked)
+                    continue;
+                foreach (Node node in items.ToNodes(search.Connection))
+                {
+                    Match match = Match.TryMatch(search.SortPriority, 0, node, queries);
+                    if (match == null)
+                        continue;
+                    match.SearchProvider = search;
+                    matches.Add(match);
+                }
+            }
+            AbstractBackend backend = (AbstractBackend)search.Connection.Backend;
+            foreach (Match match in matches)
+            {
+                NavigationContext resolved = await backend.Resolve(new NavigationContext(match.Node) { CallingSessionId = session });
+                Console.WriteLine("  " + match.Node.DisplayName + ": " + (resolved?.Node ?? match.Node).Url);
+            }
         }
 
         private static async Task PrintTree(Node node, string indent)

@@ -1,9 +1,11 @@
-// Stand-in for the backend application server that the client logs on to (the client's runtime, part 009).
-// A small HTTP server on 127.0.0.1 that answers the runtime's requests from the data files in a folder:
-// system.xml (the system, its clients and their users with passwords) and navigation.xml (the navigation
-// trees, in the format the runtime's tree parser reads). Both are read again for each request, so edits show
-// at once. It serves the logon form and its post, the system info, the navigation trees and the log-off, and
-// writes one line per request to its output.
+// Stand-in for the servers that the client logs on to (the client's runtime, part 009): a backend application
+// server and a portal server, both on one small HTTP server on 127.0.0.1 that answers the runtime's requests
+// from the data files in a folder: system.xml (the backend system, its clients and their users with passwords,
+// its patch level and themes), navigation.xml (its navigation trees, in the format the runtime's tree parser
+// reads), applications.xml (its transactions, Web Dynpro applications and business objects) and portal.xml
+// (the portal server: alias, version, users, navigation tree and business objects). The files are read again
+// for each request, so edits show at once. The backend's services are in BackendServices.cs, the portal's SOAP
+// services in PortalServices.cs; the server writes one line per request to its output.
 // Command line: BackendServer.exe <port> <data folder>
 using System;
 using System.Collections.Generic;
@@ -16,19 +18,23 @@ using System.Xml.Linq;
 namespace BackendServer
 {
     /// <summary>
-    /// Serves the backend requests of the client runtime; the sessions live in memory.
+    /// A logged-on user: on the backend system (a client) or on the portal server.
+    /// </summary>
+    internal sealed class Session
+    {
+        public string User;
+        public string Client;
+        public string Language;
+        public bool Portal;
+    }
+
+    /// <summary>
+    /// Serves the requests of the client runtime; the sessions live in memory.
     /// </summary>
     internal static class Program
     {
-        private sealed class Session
-        {
-            public string User;
-            public string Client;
-            public string Language;
-        }
-
         private static readonly Dictionary<string, Session> Sessions = new Dictionary<string, Session>();
-        private static string _dataFolder;
+        internal static string DataFolder;
 
         private static int Main(string[] args)
         {
@@ -37,11 +43,11 @@ namespace BackendServer
                 Console.Error.WriteLine("Usage: BackendServer <port> <data folder>");
                 return 2;
             }
-            _dataFolder = args[1];
+            DataFolder = args[1];
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
-            Console.WriteLine($"Backend stand-in listening on http://127.0.0.1:{port}/ with the data of {Path.GetFullPath(_dataFolder)}");
+            Console.WriteLine($"Backend stand-in listening on http://127.0.0.1:{port}/ with the data of {Path.GetFullPath(DataFolder)}");
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
@@ -58,12 +64,20 @@ namespace BackendServer
             }
         }
 
+        internal static XElement Data(string file)
+        {
+            return XDocument.Load(Path.Combine(DataFolder, file)).Root;
+        }
+
         private static void Handle(HttpListenerRequest request, HttpListenerResponse response)
         {
-            XElement system = XDocument.Load(Path.Combine(_dataFolder, "system.xml")).Root;
             string path = request.Url.AbsolutePath;
-            string sessionId = request.Cookies.Cast<Cookie>().Where(c => c.Name.StartsWith("SAP_SESSIONID_")).Select(c => c.Value)
-                .FirstOrDefault(Sessions.ContainsKey);
+            string body;
+            using (StreamReader reader = new StreamReader(request.InputStream, Encoding.UTF8))
+                body = reader.ReadToEnd();
+            bool portal = PortalServices.IsPortalPath(path);
+            string sessionId = request.Cookies.Cast<Cookie>().Where(c => c.Name.StartsWith("SAP_SESSIONID_") || c.Name == "MYSAPSSO2")
+                .Select(c => c.Value).FirstOrDefault(id => Sessions.ContainsKey(id) && Sessions[id].Portal == portal);
             Session session = sessionId == null ? null : Sessions[sessionId];
             string note = "";
 
@@ -76,26 +90,22 @@ namespace BackendServer
                 }
                 Answer(response, 200, "text/html", "<html><body>Logged off.</body></html>");
             }
+            else if (!portal && !path.StartsWith(BackendServices.BasePath) && path.Contains("/~api/"))
+            {
+                Answer(response, 404, "text/plain", "No service at " + path);
+            }
             else if (request.HttpMethod == "POST")
             {
-                session = Logon(system, ReadForm(request), response, out string refusal);
+                session = portal ? PortalServices.Logon(ReadForm(body), response, out string refusal) : Logon(ReadForm(body), response, out refusal);
                 note = session == null ? $" (logon refused: {refusal})" : $" (logon of {session.User} in client {session.Client})";
             }
             else if (session == null)
             {
                 Answer(response, 401, "text/html", LogonForm(request.QueryString["sap-user"], request.QueryString["sap-client"], ""));
             }
-            else if (path.EndsWith("~api/GetSystemInfo"))
-            {
-                Answer(response, 200, "text/xml", SystemInfo(system, session, request).ToString());
-            }
-            else if (path.EndsWith("~api/getnavigationtrees"))
-            {
-                Answer(response, 200, "text/xml", NavigationTrees(request).ToString());
-            }
             else
             {
-                Answer(response, 200, "text/html", $"<html><body>{session.User} is logged on in client {session.Client}.</body></html>");
+                note = portal ? PortalServices.Handle(path, body, session, request, response) : BackendServices.Handle(path, session, request, response);
             }
             Console.WriteLine($"{request.HttpMethod} {request.Url.PathAndQuery} -> {response.StatusCode}{note}");
         }
@@ -104,72 +114,55 @@ namespace BackendServer
         /// Checks the posted user, password and client against system.xml; on success opens a session and sets
         /// its cookies, else answers the logon form again with the reason.
         /// </summary>
-        private static Session Logon(XElement system, Dictionary<string, string> form, HttpListenerResponse response, out string refusal)
+        private static Session Logon(Dictionary<string, string> form, HttpListenerResponse response, out string refusal)
         {
+            XElement system = Data("system.xml");
             form.TryGetValue("sap-user", out string user);
             form.TryGetValue("sap-password", out string password);
             form.TryGetValue("sap-client", out string client);
             form.TryGetValue("sap-language", out string language);
             XElement clientData = system.Elements("Client").FirstOrDefault(c => string.IsNullOrEmpty(client) || (string)c.Attribute("number") == client);
-            XElement userData = clientData?.Elements("User").FirstOrDefault(u => string.Equals((string)u.Attribute("name"), user, StringComparison.OrdinalIgnoreCase));
-            refusal = clientData == null ? $"client {client} does not exist"
-                : userData == null || (string)userData.Attribute("password") != password ? "name or password is incorrect" : null;
+            XElement userData = FindUser(clientData, user, password);
+            refusal = clientData == null ? $"client {client} does not exist" : userData == null ? "name or password is incorrect" : null;
             if (refusal != null)
             {
                 Answer(response, 401, "text/html", LogonForm(user, client, refusal));
                 return null;
             }
 
-            Session session = new Session
+            Session session = Open(new Session
             {
                 User = (string)userData.Attribute("name"),
                 Client = (string)clientData.Attribute("number"),
                 Language = !string.IsNullOrEmpty(language) ? language : (string)userData.Attribute("language") ?? (string)system.Attribute("language"),
-            };
-            string id = Guid.NewGuid().ToString("N");
-            Sessions[id] = session;
-            response.Headers.Add("Set-Cookie", $"SAP_SESSIONID_{system.Attribute("id").Value}_{session.Client}={id}; path=/");
+            }, $"SAP_SESSIONID_{system.Attribute("id").Value}_{clientData.Attribute("number").Value}", response);
             response.Headers.Add("Set-Cookie", $"sap-usercontext=sap-client={session.Client}; path=/");
             Answer(response, 200, "text/html", $"<html><body>{session.User} is logged on in client {session.Client}.</body></html>");
             return session;
         }
 
         /// <summary>
-        /// The system info of the session: one element per parameter, as the runtime's parser reads it. The full
-        /// host and base URL are those of the request; the roles key changes whenever navigation.xml changes.
+        /// The user element below <paramref name="users"/> with this name (any case) and password; null when
+        /// there is none.
         /// </summary>
-        private static XElement SystemInfo(XElement system, Session session, HttpListenerRequest request)
+        internal static XElement FindUser(XElement users, string name, string password)
         {
-            string host = request.Url.GetLeftPart(UriPartial.Authority);
-            string path = request.Url.AbsolutePath;
-            string release = (string)system.Attribute("release");
-            string id = (string)system.Attribute("id");
-            return new XElement("SystemInfo",
-                new XElement("SID", id),
-                new XElement("SYSPARAM_SYSTEM_ALIAS", id),
-                new XElement("CLIENT", session.Client),
-                new XElement("SYSPARAM_USER", session.User),
-                new XElement("LOGON_LANGUAGE", session.Language),
-                new XElement("RUNTIME_VERSION", release),
-                new XElement("SYSPARAM_ARS_NWBC_VERSION", release),
-                new XElement("ROLES_KEY", File.GetLastWriteTimeUtc(Path.Combine(_dataFolder, "navigation.xml")).Ticks),
-                new XElement("FULL_HOST", host),
-                new XElement("FULL_BASEURL", host + path.Substring(0, path.IndexOf("~api/"))));
+            return users?.Elements("User").FirstOrDefault(u => string.Equals((string)u.Attribute("name"), name, StringComparison.OrdinalIgnoreCase)
+                && (string)u.Attribute("password") == password);
         }
 
         /// <summary>
-        /// navigation.xml with only the trees the request asks for (request_user_menu, request_sap_menu,
-        /// request_favorites = X).
+        /// Keeps <paramref name="session"/> under a new id and sets that id as the cookie <paramref name="cookie"/>.
         /// </summary>
-        private static XDocument NavigationTrees(HttpListenerRequest request)
+        internal static Session Open(Session session, string cookie, HttpListenerResponse response)
         {
-            XDocument trees = XDocument.Load(Path.Combine(_dataFolder, "navigation.xml"));
-            var requests = new Dictionary<string, string> { { "USER_MENU", "request_user_menu" }, { "SAP_MENU", "request_sap_menu" }, { "FAVORITES", "request_favorites" } };
-            trees.Descendants().Where(e => requests.ContainsKey(e.Name.LocalName) && request.QueryString[requests[e.Name.LocalName]] != "X").Remove();
-            return trees;
+            string id = Guid.NewGuid().ToString("N");
+            Sessions[id] = session;
+            response.Headers.Add("Set-Cookie", $"{cookie}={id}; path=/");
+            return session;
         }
 
-        private static string LogonForm(string user, string client, string message)
+        internal static string LogonForm(string user, string client, string message)
         {
             return "<html><body><form method=\"post\">"
                 + $"<p>{WebUtility.HtmlEncode(message)}</p>"
@@ -179,16 +172,15 @@ namespace BackendServer
                 + "Language <input name=\"sap-language\"> <input type=\"submit\" value=\"Log On\"></form></body></html>";
         }
 
-        private static Dictionary<string, string> ReadForm(HttpListenerRequest request)
+        private static Dictionary<string, string> ReadForm(string body)
         {
-            string body;
-            using (StreamReader reader = new StreamReader(request.InputStream, Encoding.UTF8))
-                body = reader.ReadToEnd();
-            return body.Split('&').Select(pair => pair.Split(new[] { '=' }, 2)).Where(pair => pair.Length == 2)
-                .ToDictionary(pair => WebUtility.UrlDecode(pair[0]), pair => WebUtility.UrlDecode(pair[1]));
+            Dictionary<string, string> form = new Dictionary<string, string>();
+            foreach (string[] pair in body.Split('&').Select(pair => pair.Split(new[] { '=' }, 2)).Where(pair => pair.Length == 2))
+                form[WebUtility.UrlDecode(pair[0])] = WebUtility.UrlDecode(pair[1]);
+            return form;
         }
 
-        private static void Answer(HttpListenerResponse response, int status, string contentType, string text)
+        internal static void Answer(HttpListenerResponse response, int status, string contentType, string text)
         {
             byte[] body = Encoding.UTF8.GetBytes(text);
             response.StatusCode = status;

@@ -22,9 +22,9 @@ namespace NWBC.Tests
 
         /// <summary>
         /// Starts bin/<paramref name="exe"/> with <paramref name="arguments"/>; HOME and the XDG folders point at
-        /// <paramref name="home"/>.
+        /// <paramref name="home"/>, the machine's registry is the one in the folder <paramref name="registry"/>.
         /// </summary>
-        public static Process Start(string exe, string arguments, string home)
+        public static Process Start(string exe, string arguments, string home, string registry = null)
         {
             ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Root, "bin", exe), arguments)
             {
@@ -35,16 +35,18 @@ namespace NWBC.Tests
             info.EnvironmentVariables["HOME"] = home;
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, "config");
             info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, "data");
+            if (registry != null)
+                info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             return Process.Start(info);
         }
 
         /// <summary>
-        /// Runs bin/<paramref name="exe"/> to its end with <paramref name="input"/> typed in; returns its exit code
-        /// and output.
+        /// Runs bin/<paramref name="exe"/> to its end with <paramref name="input"/> typed in (as <see cref="Start"/>);
+        /// returns its exit code and output.
         /// </summary>
-        public static (int ExitCode, string Output) Run(string exe, string arguments, string home, string input)
+        public static (int ExitCode, string Output) Run(string exe, string arguments, string home, string input, string registry = null)
         {
-            using (Process process = Start(exe, arguments, home))
+            using (Process process = Start(exe, arguments, home, registry))
             {
                 process.StandardInput.Write(input);
                 process.StandardInput.Close();
@@ -52,6 +54,20 @@ namespace NWBC.Tests
                 Assert.True(process.WaitForExit(120000), exe + " did not end");
                 return (process.ExitCode, output);
             }
+        }
+
+        /// <summary>
+        /// A new folder with the stand-in's data (stubs/backend), the file <paramref name="file"/> changed by
+        /// <paramref name="edit"/>.
+        /// </summary>
+        public static string DataCopy(string file, Func<string, string> edit)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "nwbc-data-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string data in Directory.GetFiles(Path.Combine(Root, "stubs", "backend"), "*.xml"))
+                File.Copy(data, Path.Combine(folder, Path.GetFileName(data)));
+            File.WriteAllText(Path.Combine(folder, file), edit(File.ReadAllText(Path.Combine(folder, file))));
+            return folder;
         }
 
         /// <summary>
@@ -70,26 +86,34 @@ namespace NWBC.Tests
     }
 
     /// <summary>
-    /// The backend stand-in (bin/BackendServer.exe with the data of stubs/backend) on a free port of 127.0.0.1.
+    /// The backend stand-in (bin/BackendServer.exe with the data of stubs/backend, or of another folder) on a free
+    /// port of 127.0.0.1.
     /// </summary>
     public sealed class StandInServer : IDisposable
     {
         private readonly Process _process;
         private readonly StringBuilder _log = new StringBuilder();
 
-        public StandInServer()
+        public StandInServer() : this(Path.Combine(Programs.Root, "stubs", "backend"))
+        {
+        }
+
+        internal StandInServer(string dataFolder)
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _process = Programs.Start("BackendServer.exe", Port + " \"" + Path.Combine(Programs.Root, "stubs", "backend") + "\"", Programs.NewHome());
+            _process = Programs.Start("BackendServer.exe", Port + " \"" + dataFolder + "\"", Programs.NewHome());
             _process.OutputDataReceived += (s, e) => { lock (_log) _log.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
             Assert.True(WaitFor("listening"), "The backend stand-in did not start");
         }
 
         public int Port { get; }
+
+        /// <summary>The scheme, host and port of the stand-in.</summary>
+        public string Host => "http://127.0.0.1:" + Port;
 
         /// <summary>
         /// Waits until the server has written <paramref name="text"/> (one line per request); false when it does

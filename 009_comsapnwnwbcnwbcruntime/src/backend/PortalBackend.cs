@@ -94,9 +94,10 @@ namespace com.sap.nw.nwbc.nwbcruntime.backend
 
                     // The id takes the form "EP_" plus the portal version, or "EP_NONE" when no
                     // version is known. The release is empty in that case.
-                    systemInfo.Configuration.System.id = "EP_" + (config.versionData["PORTAL"] ?? "NONE");
+                    config.versionData.TryGetValue("PORTAL", out string portalVersion);
+                    systemInfo.Configuration.System.id = "EP_" + (portalVersion ?? "NONE");
                     systemInfo.Configuration.System.type = "PORTAL";
-                    systemInfo.Configuration.System.release = config.versionData["PORTAL"] ?? "";
+                    systemInfo.Configuration.System.release = portalVersion ?? "";
 
                     systemInfo.UserInfo.RolesTimeStamp = config.lastCacheCleaned;
                     systemInfo.UserInfo.WelcomeMessage = config.welcomeMessage;

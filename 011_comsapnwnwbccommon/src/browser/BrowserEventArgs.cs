@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace com.sap.nw.nwbc.browser
 {
@@ -132,6 +133,8 @@ namespace com.sap.nw.nwbc.browser
     /// <summary>The focus leaves the control by keyboard.</summary>
     public interface ITabOutEventArgs
     {
+        /// <summary>True for Tab, false for Shift+Tab.</summary>
+        bool Forward { get; }
     }
 
     /// <summary>A page opens a URL with a target disposition (tab, window).</summary>
@@ -301,5 +304,217 @@ namespace com.sap.nw.nwbc.browser
         public string Url { get; }
         public uint Flags { get; }
         public bool Cancellable { get; }
+    }
+
+    public class TabOutEventArgs : EventArgs, ITabOutEventArgs
+    {
+        public TabOutEventArgs(bool forward)
+        {
+            Forward = forward;
+        }
+
+        public bool Forward { get; }
+    }
+
+    /// <summary>A key gesture in the page that the client may handle (then it sets <see cref="Handled"/>).</summary>
+    public class InputGestureEventArgs : EventArgs
+    {
+        /// <summary>The gesture (a WPF InputGesture, e.g. a KeyGesture).</summary>
+        public object InputGesture { get; set; }
+
+        public bool Handled { get; set; }
+    }
+
+    /// <summary>A page of the client's main window has loaded.</summary>
+    public class LoadCompletedEventArgs : EventArgs
+    {
+        public LoadCompletedEventArgs(bool completed, bool failed)
+        {
+            Completed = completed;
+            Failed = failed;
+        }
+
+        /// <summary>False when the navigation was cancelled.</summary>
+        public bool Completed { get; }
+
+        public bool Failed { get; }
+    }
+
+    /// <summary>A response of a page's request arrived, with its request.</summary>
+    public interface IWebResponseReceivedEventArgs
+    {
+        string Uri { get; }
+
+        string RequestHeaders { get; }
+
+        string Method { get; }
+
+        /// <summary>The request body as text, or null.</summary>
+        string PostBody { get; }
+
+        int StatusCode { get; }
+
+        string ReasonPhrase { get; }
+
+        string ResponseHeaders { get; }
+
+        /// <summary>The response body, or null when it was not read.</summary>
+        byte[] Body { get; }
+    }
+
+    public class WebResponseReceivedEventArgs : EventArgs, IWebResponseReceivedEventArgs
+    {
+        public WebResponseReceivedEventArgs(string uri, string requestHeaders, string method, string postBody, int statusCode, string reasonPhrase, string responseHeaders, byte[] body)
+        {
+            Uri = uri;
+            RequestHeaders = requestHeaders;
+            Method = method;
+            PostBody = postBody;
+            StatusCode = statusCode;
+            ReasonPhrase = reasonPhrase;
+            ResponseHeaders = responseHeaders;
+            Body = body;
+        }
+
+        public string Uri { get; }
+        public string RequestHeaders { get; }
+        public string Method { get; }
+        public string PostBody { get; }
+        public int StatusCode { get; }
+        public string ReasonPhrase { get; }
+        public string ResponseHeaders { get; }
+        public byte[] Body { get; }
+    }
+
+    /// <summary>A download is about to start, or made progress.</summary>
+    public interface IDownloadItemEventArgs
+    {
+        BrowserDownloadItem Item { get; }
+    }
+
+    public class DownloadItemEventArgs : EventArgs, IDownloadItemEventArgs
+    {
+        public DownloadItemEventArgs(BrowserDownloadItem item)
+        {
+            Item = item;
+        }
+
+        public BrowserDownloadItem Item { get; }
+    }
+
+    /// <summary>
+    /// A download asks where to save the file; handlers show a save dialog and set
+    /// <see cref="FilePath"/>, or cancel.
+    /// </summary>
+    public interface ISaveDialogRequestedEventArgs : ICancellableEventArgs
+    {
+        string FilePath { get; set; }
+    }
+
+    public class SaveDialogRequestedEventArgs : CancellableEventArgs, ISaveDialogRequestedEventArgs
+    {
+        public SaveDialogRequestedEventArgs(string filePath)
+        {
+            FilePath = filePath;
+        }
+
+        public string FilePath { get; set; }
+    }
+
+    /// <summary>A downloaded file could not be saved.</summary>
+    public interface ISaveIssueEventArgs
+    {
+    }
+
+    /// <summary>
+    /// A download asks whether to open or save the file; handlers set <see cref="Open"/> or
+    /// cancel.
+    /// </summary>
+    public interface IOpenOrSaveDialogRequestedEventArgs : ICancellableEventArgs
+    {
+        string FileName { get; }
+
+        /// <summary>Saving will ask for the location.</summary>
+        bool AskForLocation { get; }
+
+        bool Open { get; set; }
+    }
+
+    public class OpenOrSaveDialogRequestedEventArgs : CancellableEventArgs, IOpenOrSaveDialogRequestedEventArgs
+    {
+        public OpenOrSaveDialogRequestedEventArgs(string fileName, bool askForLocation)
+        {
+            FileName = fileName;
+            AskForLocation = askForLocation;
+        }
+
+        public string FileName { get; }
+        public bool AskForLocation { get; }
+        public bool Open { get; set; }
+    }
+
+    /// <summary>
+    /// A page asks for a permission, or the user decided one. A handler of a request may decide
+    /// it at once by setting <see cref="Allowed"/>.
+    /// </summary>
+    public interface IPermissionEventArgs
+    {
+        string Uri { get; }
+
+        /// <summary>The engine's name of the permission (e.g. Notifications).</summary>
+        string Kind { get; }
+
+        /// <summary>Null while undecided.</summary>
+        bool? Allowed { get; set; }
+    }
+
+    public class PermissionEventArgs : EventArgs, IPermissionEventArgs
+    {
+        public PermissionEventArgs(string uri, string kind, bool? allowed)
+        {
+            Uri = uri;
+            Kind = kind;
+            Allowed = allowed;
+        }
+
+        public string Uri { get; }
+        public string Kind { get; }
+        public bool? Allowed { get; set; }
+    }
+
+    public enum JavascriptDialogKind
+    {
+        Alert,
+        Confirm,
+        Prompt,
+        BeforeUnload,
+    }
+
+    /// <summary>
+    /// A script dialog the client is to show; it reports the user's answer with
+    /// <see cref="OnClosed"/> (and a prompt's text in <see cref="ResultText"/>).
+    /// </summary>
+    public interface IJavascriptDialogEventArgs
+    {
+        string Message { get; }
+
+        string Uri { get; }
+
+        /// <summary>The prompt's preset text.</summary>
+        string DefaultText { get; }
+
+        string ResultText { get; set; }
+
+        JavascriptDialogKind DialogKind { get; }
+
+        void OnClosed(bool accepted);
+    }
+
+    /// <summary>The page history changed.</summary>
+    public interface IHistoryChangedEventArgs
+    {
+        int CurrentIndex { get; }
+
+        List<IHistoryEntry> Entries { get; }
     }
 }

@@ -80,4 +80,47 @@ namespace com.sap.nw.nwbc.browser
     {
         void OnScriptError(string errorMessage);
     }
+    /// <summary>An entry of a page history.</summary>
+    public interface IHistoryEntry
+    {
+        int Id { get; }
+
+        string Title { get; }
+
+        string Url { get; }
+    }
+
+    /// <summary>
+    /// A file download of a control, as the client's download list shows it.
+    /// </summary>
+    public class BrowserDownloadItem
+    {
+        public int Id { get; set; }
+
+        public string FullPath { get; set; }
+
+        public string FileName { get; set; }
+
+        public string MimeType { get; set; }
+
+        public string Url { get; set; }
+
+        /// <summary>Size in bytes; 0 when unknown.</summary>
+        public long TotalBytes { get; set; }
+
+        public long ReceivedBytes { get; set; }
+
+        /// <summary>Bytes per second since the previous progress report.</summary>
+        public long CurrentSpeed { get; set; }
+
+        public bool IsComplete { get; set; }
+
+        public bool IsCancelled { get; private set; }
+
+        /// <summary>Asks the control to cancel the download at its next progress report.</summary>
+        public void Cancel()
+        {
+            IsCancelled = true;
+        }
+    }
 }

@@ -24,6 +24,9 @@ namespace com.sap.nw.nwbc.browser
 
         /// <summary>Adds the headers of a block of "Name: value" lines.</summary>
         void AddHeaders(string headerString);
+
+        /// <summary>The additional request headers, one item each.</summary>
+        IEnumerable<(string Name, string Value)> AdditionalHeaders { get; }
     }
 
     public class NavigateData : INavigateData
@@ -35,6 +38,11 @@ namespace com.sap.nw.nwbc.browser
         public string TargetFrameName { get; set; }
 
         public Dictionary<string, string> Headers { get; } = new Dictionary<string, string>();
+
+        public IEnumerable<(string Name, string Value)> AdditionalHeaders
+        {
+            get { return Headers.Select(h => (h.Key, h.Value)); }
+        }
 
         public string HeaderString
         {

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.browser
 {
@@ -23,6 +25,11 @@ namespace com.sap.nw.nwbc.browser
         private bool _enableElementEvents;
         private bool _ignoreScriptErrors;
         private int _opticalZoom = 100;
+        private TaskCompletionSource<bool> _operation;
+        private System.Threading.Timer _buttonTimer;
+        private SynchronizationContext _buttonTimerContext;
+        private bool _reportedCanGoBack;
+        private int _buttonTimerTicks;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -59,10 +66,26 @@ namespace com.sap.nw.nwbc.browser
             set { Set(ref _documentTitle, value, nameof(DocumentTitle)); }
         }
 
+        /// <summary>
+        /// Loading state; when it ends, the pending operation (<see cref="StartOperation"/>) has
+        /// succeeded.
+        /// </summary>
         public bool Busy
         {
             get { return _busy; }
-            set { Set(ref _busy, value, nameof(Busy)); }
+            set
+            {
+                Set(ref _busy, value, nameof(Busy));
+                if (!value)
+                    Interlocked.Exchange(ref _operation, null)?.TrySetResult(true);
+            }
+        }
+
+        /// <summary>The current page's URL (<see cref="LocationUrl"/>).</summary>
+        public string Url
+        {
+            get { return LocationUrl; }
+            set { LocationUrl = value; }
         }
 
         public WebBrowserReadyState ReadyState
@@ -110,6 +133,21 @@ namespace com.sap.nw.nwbc.browser
         public object Canvas { get; set; }
 
         public IWebBrowserCtrl Opener { get; set; }
+
+        /// <summary>True for the control of the client's main window.</summary>
+        public bool IsMain { get; set; }
+
+        /// <summary>
+        /// True while the control only fetches a download that another application asked for;
+        /// the end is reported through <see cref="DownloadModeCompleted"/>.
+        /// </summary>
+        public bool IsDownloadMode { get; set; }
+
+        /// <summary>Called when a page of the main window (<see cref="IsMain"/>) has loaded.</summary>
+        public EventHandler<LoadCompletedEventArgs> LoadCompleted { get; set; }
+
+        /// <summary>The download of the download mode ended; the argument is its result.</summary>
+        public event Action<string> DownloadModeCompleted;
 
         public abstract FontSize FontSize { set; }
 
@@ -176,6 +214,8 @@ namespace com.sap.nw.nwbc.browser
         /// </summary>
         public virtual void Dispose()
         {
+            _buttonTimer?.Dispose();
+            _buttonTimer = null;
             PropertyChanged = null;
             Opener = null;
             Canvas = null;
@@ -238,6 +278,84 @@ namespace com.sap.nw.nwbc.browser
         public abstract event EventHandler<ISearchMatchCountEventArgs> MatchCountChanged;
 
         public abstract event EventHandler<ISearchSelectionChangedEventArgs> SelectionChanged;
+
+        #endregion
+
+        #region Operations
+
+        /// <summary>Ticks about twice a second after an operation, while a handler is attached.</summary>
+        protected event EventHandler ButtonTimerEvent;
+
+        /// <summary>
+        /// Starts an operation of the engine (navigate, reload, stop): <paramref name="start"/> gets
+        /// its completion source and sets false when the operation fails. Otherwise it succeeds at
+        /// once with <paramref name="completesAtOnce"/>, else when the page is no longer busy; a
+        /// newer operation ends it with false. Then the back-button timer (<see cref="OnButtonTimer"/>)
+        /// runs again.
+        /// </summary>
+        protected Task<bool> StartOperation(Action<TaskCompletionSource<bool>> start, bool completesAtOnce)
+        {
+            TaskCompletionSource<bool> operation = new TaskCompletionSource<bool>();
+            Interlocked.Exchange(ref _operation, operation)?.TrySetResult(false);
+            start(operation);
+            if (completesAtOnce)
+                operation.TrySetResult(true);
+
+            ButtonTimerEvent += OnButtonTimer;
+            _buttonTimerTicks = 0;
+            _buttonTimerContext = SynchronizationContext.Current;
+            if (_buttonTimer == null)
+                _buttonTimer = new System.Threading.Timer(_ => OnButtonTimerTick(), null, 500, 500);
+            return operation.Task;
+        }
+
+        private void OnButtonTimerTick()
+        {
+            SendOrPostCallback tick = _ =>
+            {
+                EventHandler handler = ButtonTimerEvent;
+                if (handler == null)
+                {
+                    _buttonTimer?.Dispose();
+                    _buttonTimer = null;
+                }
+                else
+                    handler(this, EventArgs.Empty);
+            };
+            if (_buttonTimerContext != null)
+                _buttonTimerContext.Post(tick, null);
+            else
+                tick(null);
+        }
+
+        /// <summary>
+        /// Reports a change of <see cref="CanGoBack"/>; detaches itself once the page is no longer
+        /// busy, or after a minute.
+        /// </summary>
+        protected void OnButtonTimer(object sender, EventArgs e)
+        {
+            bool canGoBack = CanGoBack;
+            if (canGoBack != _reportedCanGoBack)
+            {
+                _reportedCanGoBack = canGoBack;
+                OnPropertyChanged(this, new PropertyChangedEventArgs(nameof(CanGoBack)));
+            }
+            if (!Busy || ++_buttonTimerTicks >= 120)
+                ButtonTimerEvent -= OnButtonTimer;
+        }
+
+        /// <summary>Raises <see cref="DownloadModeCompleted"/>.</summary>
+        protected void HostApplicationDownloadCompletedCallback(string result)
+        {
+            DownloadModeCompleted?.Invoke(result);
+        }
+
+        /// <summary>Stops the current navigation; the reason goes into the trace.</summary>
+        protected void HttpAbortNavigation(string reason)
+        {
+            Log.Verbose("Aborting navigation: ", reason);
+            Stop();
+        }
 
         #endregion
     }

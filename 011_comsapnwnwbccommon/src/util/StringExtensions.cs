@@ -90,6 +90,14 @@ namespace com.sap.nw.nwbc.util
         }
 
         /// <summary>
+        /// The plain text of <paramref name="s"/>; null for null.
+        /// </summary>
+        public static string AsString(this SecureString s)
+        {
+            return s == null ? null : new NetworkCredential("", s).Password;
+        }
+
+        /// <summary>
         /// The string encoded for a URL query value (space as '+'); null for null.
         /// </summary>
         public static string UrlEncode(this string s)

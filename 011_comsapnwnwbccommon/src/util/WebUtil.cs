@@ -82,7 +82,8 @@ namespace com.sap.nw.nwbc.util
         public class PingResult
         {
             /// <summary>
-            /// True when the URL answered with a 2xx status.
+            /// True when a service answered at the URL: any status below 500 but 404 (a demand to log on counts,
+            /// the ping carries no logon).
             /// </summary>
             public bool Ok { get; set; }
 
@@ -174,7 +175,7 @@ namespace com.sap.nw.nwbc.util
             try
             {
                 using (HttpResponseMessage response = await client.GetAsync(url).ConfigureAwait(false))
-                    result.Ok = response.IsSuccessStatusCode;
+                    result.Ok = response.StatusCode != HttpStatusCode.NotFound && (int)response.StatusCode < 500;
             }
             catch (Exception ex)
             {

@@ -206,8 +206,8 @@ namespace com.sap.nw.nwbc.nwbcruntime.login.nwsso
             int iVersion = 0;
             if (!string.IsNullOrEmpty(strVersion) && strVersion.IsSet())
             {
-                int iLast = strVersion.LastIndexOf(".");
-                strVersion = strVersion.Substring(0, iLast);  // Remove number after last .
+                int iLast = strVersion.IndexOf(".", strVersion.IndexOf(".") + 1);
+                strVersion = strVersion.Substring(0, iLast);  // Keep the first two numbers
                 strVersion = strVersion.Replace(".", "");     // Remove dots for comparable
                 try
                 {

@@ -10,8 +10,9 @@ namespace com.sap.nw.nwbc.model.runtime
     /// <summary>
     /// A connection of the runtime to one backend, made from a landscape service. It keeps the state, the logon
     /// values and the secondary connections that other backends opened from it. The kind of connection
-    /// (<see cref="Type"/>) follows from the path of the service URL: <c>/irj/</c> a portal server, <c>/flp</c> a
-    /// launchpad, any other a backend application server; without URL it is a connection without backend.
+    /// (<see cref="Type"/>) is the one the runtime makes it with, else it follows from the path of the service URL:
+    /// <c>/irj/</c> a portal server, <c>/flp</c> a launchpad, any other a backend application server; without URL it
+    /// is a connection without backend.
     /// </summary>
     public abstract class Connection
     {
@@ -32,7 +33,7 @@ namespace com.sap.nw.nwbc.model.runtime
             Runtime = runtime;
             LandscapeService = lService;
             Status = new ConnectionStatus { State = state };
-            Type = TypeOfUrl(lService?.Url);
+            Type = runtime?.KindOfNewConnection ?? TypeOfUrl(lService?.Url);
         }
 
         /// <summary>Called when the logon has succeeded; the task loads system info and navigation tree.</summary>

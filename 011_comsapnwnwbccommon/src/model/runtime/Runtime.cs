@@ -78,23 +78,29 @@ namespace com.sap.nw.nwbc.model.runtime
             nwbc.ConnectionType type, string systemId = null, bool addToLocalLandscape = false);
 
         /// <summary>
-        /// Creates and keeps a connection to the backend at <paramref name="uri"/> through a temporary landscape
-        /// service; null when this runtime cannot handle that service.
+        /// The kind of the connection being made by <see cref="CreateTemporaryConnection"/>; null while none is.
+        /// </summary>
+        internal nwbc.ConnectionType? KindOfNewConnection { get; private set; }
+
+        /// <summary>
+        /// Creates and keeps a connection of the kind <paramref name="type"/> to the backend at
+        /// <paramref name="uri"/> through a temporary landscape service (with <see cref="nwbc.ConnectionType.Unknown"/>
+        /// the connection takes its kind from the URL); null when this runtime cannot handle that service.
         /// </summary>
         public Connection CreateTemporaryConnection(Uri uri, string user, string language, string abapClient, nwbc.ConnectionType type)
         {
             ILandscapeService service = CreateTempLandscapeService(uri, user, language, abapClient, type);
             if (!CanHandleService(service))
                 return null;
-            Connection connection = CreateConnection(service);
-            if (connection != null)
+            lock (_temporaryConnections)
             {
-                lock (_temporaryConnections)
-                {
+                KindOfNewConnection = type == nwbc.ConnectionType.Unknown ? (nwbc.ConnectionType?)null : type;
+                Connection connection = CreateConnection(service);
+                KindOfNewConnection = null;
+                if (connection != null)
                     _temporaryConnections.Add(connection);
-                }
+                return connection;
             }
-            return connection;
         }
     }
 }

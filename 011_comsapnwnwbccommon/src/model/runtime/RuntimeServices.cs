@@ -25,5 +25,14 @@ namespace com.sap.nw.nwbc.model.runtime
 
         /// <summary>The search providers.</summary>
         public static ISearchProviders SearchProviders { get; set; }
+
+        /// <summary>
+        /// The assistant window.
+        /// </summary>
+        public static class Joule
+        {
+            /// <summary>The address the assistant's web client pings, which the browser control answers itself; null when not set.</summary>
+            public static string WebClientBridgeUrl { get; set; }
+        }
     }
 }

@@ -1,11 +1,13 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace com.sap.nw.nwbc.model.runtime
 {
     /// <summary>
-    /// The matches of all search providers, kept in order: by provider rank, then (where the provider sorts) by how
-    /// well they match and by name, else in the order they came.
+    /// The matches of all search providers, given out in order: by provider rank, then (where the providers sort)
+    /// by how well they match and by name, else in the order they came. The order is made when the matches are
+    /// read, so a provider may switch its sorting off after adding its matches.
     /// </summary>
     public class SortedMatches : IEnumerable<Match>
     {
@@ -22,22 +24,19 @@ namespace com.sap.nw.nwbc.model.runtime
         }
 
         /// <summary>
-        /// Adds <paramref name="match"/> behind every match that does not rank after it.
+        /// Adds <paramref name="match"/>.
         /// </summary>
         public void Add(Match match)
         {
             lock (_matches)
-            {
-                int idx = _matches.FindIndex(m => Compare(match, m) < 0);
-                _matches.Insert(idx < 0 ? _matches.Count : idx, match);
-            }
+                _matches.Add(match);
         }
 
         /// <summary>The matches in order.</summary>
         public IEnumerator<Match> GetEnumerator()
         {
             lock (_matches)
-                return new List<Match>(_matches).GetEnumerator();
+                return _matches.OrderBy(m => m, Comparer<Match>.Create(Compare)).ToList().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()

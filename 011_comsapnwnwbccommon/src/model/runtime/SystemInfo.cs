@@ -18,6 +18,8 @@ namespace com.sap.nw.nwbc.model.runtime
     /// <c>&lt;SystemInfo&gt;&lt;SID&gt;ABC&lt;/SID&gt;&lt;CLIENT&gt;100&lt;/CLIENT&gt;&lt;ROLES_KEY&gt;K1&lt;/ROLES_KEY&gt;&lt;/SystemInfo&gt;</c>.
     /// The user and configuration values are kept in <see cref="UserInfo"/> and <see cref="Configuration"/>; the
     /// parameter names that name one of them (e.g. <c>CLIENT</c> and <c>SYSPARAM_CLIENT</c>) all read and fill it.
+    /// The host of the server (<c>BaseHost</c>, <c>UrlBase</c>) is the full host, and the path of the application
+    /// (<c>UrlApplSuffix</c>) that of the full base URL, as a portal server's system info has them.
     /// </summary>
     public class SystemInfo
     {
@@ -76,7 +78,11 @@ namespace com.sap.nw.nwbc.model.runtime
                     return Configuration.FullBaseUrl;
                 case SystemInfoParamT.FULL_HOST:
                 case SystemInfoParamT.SP_FULLHOST:
+                case SystemInfoParamT.BaseHost:
+                case SystemInfoParamT.UrlBase:
                     return Configuration.FullHost;
+                case SystemInfoParamT.UrlApplSuffix:
+                    return Uri.TryCreate(Configuration.FullBaseUrl, UriKind.Absolute, out Uri fullBaseUrl) ? fullBaseUrl.AbsolutePath : null;
                 case SystemInfoParamT.SP_URL_PREFIX:
                     return URLPrefix;
                 case SystemInfoParamT.SID:

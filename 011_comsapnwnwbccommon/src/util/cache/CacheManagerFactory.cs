@@ -9,10 +9,26 @@ namespace com.sap.nw.nwbc.util.cache
     /// </summary>
     public static class CacheManagerFactory
     {
+        private static string _cacheLocation;
+
         /// <summary>
-        /// The root folder of all caches (LocalApplicationData/SAP/NWBC/Cache).
+        /// The root folder of all caches: LocalApplicationData/SAP/NWBC/Cache unless another is set (e.g. a
+        /// browser host process takes the client's).
         /// </summary>
-        public static string CacheLocation => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SAP", "NWBC", "Cache");
+        public static string CacheLocation
+        {
+            get { return _cacheLocation ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SAP", "NWBC", "Cache"); }
+            set { _cacheLocation = value; }
+        }
+
+        /// <summary>
+        /// The folder of the Edge cache, created when missing; made on a worker thread, so a caller on the UI thread
+        /// may wait for it.
+        /// </summary>
+        public static System.Threading.Tasks.Task<string> AwaitInitEdgeCache()
+        {
+            return System.Threading.Tasks.Task.Run(() => GetCacheManager(CacheManagerType.EDGE, true).PathToStorage);
+        }
 
         /// <summary>
         /// The cache manager of a category, whose folder is the category's name in Pascal case (e.g. EDGE -> Edge,

@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+
 namespace com.sap.nw.nwbc.util.cookiestore
 {
     /// <summary>
@@ -5,7 +10,7 @@ namespace com.sap.nw.nwbc.util.cookiestore
     /// </summary>
     public class CookieHandler
     {
-        private readonly CookieStore _internalStore = new CookieStore();
+        private readonly CookieStore _internalStore = new CookieStore("internal");
 
         /// <summary>
         /// The single instance.
@@ -18,6 +23,29 @@ namespace com.sap.nw.nwbc.util.cookiestore
         public ICookieStore GetInternalCookieStore()
         {
             return _internalStore;
+        }
+
+        /// <summary>
+        /// Stores the cookies that a response from <paramref name="url"/> set (<paramref name="cookieHeaders"/>:
+        /// its Set-Cookie header values, one per line) in the store with the id <paramref name="storeId"/>, e.g.
+        /// when a browser engine in another process received them.
+        /// </summary>
+        public void OnExternalResponse(string storeId, string url, string cookieHeaders)
+        {
+            if (storeId != _internalStore.ID || !cookieHeaders.IsSet() || !Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
+                return;
+            foreach (string header in cookieHeaders.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                _internalStore.Add(uri, null, header, true);
+        }
+
+        /// <summary>
+        /// The cookies of the internal store for <paramref name="uri"/> that <paramref name="presentCookies"/> lacks
+        /// (by name) or holds with another value.
+        /// </summary>
+        public List<Cookie> GetMissingOrChangedCookiesForUrl(Uri uri, List<Cookie> presentCookies)
+        {
+            return _internalStore.GetCookiesForUrlAsContainer(uri).GetCookies(uri).Cast<Cookie>()
+                .Where(c => presentCookies == null || !presentCookies.Any(p => p.Name == c.Name && p.Value == c.Value)).ToList();
         }
 
         /// <summary>

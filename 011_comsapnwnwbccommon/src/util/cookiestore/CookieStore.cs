@@ -16,6 +16,16 @@ namespace com.sap.nw.nwbc.util.cookiestore
         private readonly CookieContainer _container = new CookieContainer();
 
         /// <summary>
+        /// Creates the store with the id <paramref name="id"/>.
+        /// </summary>
+        public CookieStore(string id)
+        {
+            ID = id;
+        }
+
+        public string ID { get; }
+
+        /// <summary>
         /// True when <paramref name="host"/> is <paramref name="domain"/> (a leading '.' left out) or one of its
         /// subdomains; case-insensitive.
         /// </summary>

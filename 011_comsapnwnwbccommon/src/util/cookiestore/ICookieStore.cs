@@ -11,6 +11,11 @@ namespace com.sap.nw.nwbc.util.cookiestore
     public interface ICookieStore
     {
         /// <summary>
+        /// The id of the store, by which <see cref="CookieHandler.OnExternalResponse"/> names it.
+        /// </summary>
+        string ID { get; }
+
+        /// <summary>
         /// The cookies sent to <paramref name="uri"/> whose name starts with <paramref name="prefix"/>.
         /// </summary>
         List<Cookie> GetPrefixCookiesForUrl(Uri uri, string prefix);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Security;
 
 namespace com.sap.nw.nwbc.util.trace
 {
@@ -16,6 +17,16 @@ namespace com.sap.nw.nwbc.util.trace
         /// The trace file of this process once logging has started, else null.
         /// </summary>
         internal static string LogFilePath { get; private set; }
+
+        /// <summary>
+        /// The password given on the client's command line (null when none); the trace never shows it.
+        /// </summary>
+        public static SecureString CmdLinePassword { get; set; }
+
+        /// <summary>
+        /// The proxy password given on the client's command line (null when none); the trace never shows it.
+        /// </summary>
+        public static SecureString CmdLineProxyPassword { get; set; }
 
         /// <summary>
         /// Opens this process's trace file; nothing is written while the trace level is Off. The first line written
@@ -135,6 +146,21 @@ namespace com.sap.nw.nwbc.util.trace
         private static readonly string Tag = "[" + typeof(TAmbit).Name + "] ";
 
         public static void Verbose(params object[] parts) => Log.Write(TraceLevel.Verbose, "VERBOSE", Tag + Log.Join(parts));
+
+        /// <summary>
+        /// Writes the concatenated <paramref name="parts"/> at level Verbose, marked as debug output.
+        /// </summary>
+        public static void Debug(params object[] parts) => Log.Write(TraceLevel.Verbose, "DEBUG", Tag + Log.Join(parts));
+
+        /// <summary>
+        /// Writes the concatenated <paramref name="parts"/> at level Info, marked as a hint.
+        /// </summary>
+        public static void Hint(params object[] parts) => Log.Write(TraceLevel.Info, "HINT", Tag + Log.Join(parts));
+
+        /// <summary>
+        /// A footprint of the calling member with <paramref name="info"/> (see <see cref="Footprint{TAmbit}"/>).
+        /// </summary>
+        public static IDisposable Footprint(params object[] info) => new Footprint<TAmbit>(info);
 
         public static void Warn(params object[] parts) => Log.Write(TraceLevel.Warning, "WARNING", Tag + Log.Join(parts));
 

@@ -7,7 +7,7 @@ using System.Text;
 namespace com.sap.nw.nwbc.util.win32
 {
     /// <summary>
-    /// Win32 functions (kernel32, user32, ole32, wininet, wtsapi32) and their structures.
+    /// Win32 functions (kernel32, user32, ole32, shell32, wininet, wtsapi32) and their structures.
     /// </summary>
     public static class Native
     {
@@ -96,6 +96,7 @@ namespace com.sap.nw.nwbc.util.win32
         /// </summary>
         public enum WM
         {
+            KEYDOWN = 0x0100,
             WM_SYSCOMMAND = 0x0112,
         }
 
@@ -104,7 +105,95 @@ namespace com.sap.nw.nwbc.util.win32
         /// </summary>
         public enum InetRequestFlags : uint
         {
+            /// <summary>Fetch again only when modified since the cached copy (INTERNET_FLAG_RESYNCHRONIZE).</summary>
+            IF_MODIFIED_SINCE = 0x00000800,
             INTERNET_FLAG_NO_COOKIES = 0x00080000,
+            KEEP_CONNECTION = 0x00400000,
+        }
+
+        /// <summary>
+        /// WinInet's error codes (ERROR_INTERNET_*, ERROR_HTTP_*) of failed requests.
+        /// </summary>
+        public enum InetErrorCodes
+        {
+            Timeout = 12002,
+            InternalError = 12004,
+            NameNotResolved = 12007,
+            OperationCancelled = 12017,
+            CannotConnect = 12029,
+            ConnectionAborted = 12030,
+            ConnectionReset = 12031,
+            CertDateInvalid = 12037,
+            CertCNInvalid = 12038,
+            DialogPending = 12049,
+            CertErrors = 12055,
+            HttpInvalidServerResponse = 12152,
+            HttpRedirectFailed = 12156,
+            Disconnected = 12163,
+            ServerUnreachable = 12164,
+            CertInvalid = 12169,
+            CertRevoked = 12170,
+        }
+
+        /// <summary>
+        /// How ShowWindow shows a window.
+        /// </summary>
+        public enum SHOWWINDOW
+        {
+            SW_HIDE = 0,
+            SW_SHOWNOACTIVATE = 4,
+        }
+
+        [DllImport("user32.dll")]
+        public static extern bool ShowWindow(IntPtr hwnd, SHOWWINDOW cmdShow);
+
+        /// <summary>
+        /// Sets the folder searched for DLLs before the system folders; "" removes the current
+        /// folder from the search.
+        /// </summary>
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        public static extern bool SetDllDirectory(string pathName);
+
+        /// <summary>
+        /// Ids of the shell's known folders.
+        /// </summary>
+        public static class KnownFolder
+        {
+            public static readonly Guid Downloads = new Guid("374DE290-123F-4565-9164-39C4925E467B");
+        }
+
+        /// <summary>
+        /// The path of a known folder, to be freed with Marshal.FreeCoTaskMem; 0 on success.
+        /// </summary>
+        [DllImport("shell32.dll")]
+        public static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid rfid, uint flags, IntPtr token, out IntPtr path);
+
+        /// <summary>
+        /// Types of the resources of a module.
+        /// </summary>
+        public enum Win32ResourceType
+        {
+            RT_HTML = 23,
+        }
+
+        /// <summary>
+        /// The bytes of the resource <paramref name="name"/> of the module (a loaded one, else the
+        /// file, read as data); null when the module or the resource is missing.
+        /// </summary>
+        public static byte[] FindResource(string module, string name, Win32ResourceType type)
+        {
+            const int LOAD_LIBRARY_AS_DATAFILE = 2;
+            IntPtr handle = GetModuleHandle(module);
+            if (handle == IntPtr.Zero)
+                handle = LoadLibraryEx(module, IntPtr.Zero, LOAD_LIBRARY_AS_DATAFILE);
+            if (handle == IntPtr.Zero)
+                return null;
+            IntPtr info = FindResourceW(handle, name, new IntPtr((int)type));
+            if (info == IntPtr.Zero)
+                return null;
+            byte[] data = new byte[SizeofResource(handle, info)];
+            Marshal.Copy(LockResource(LoadResource(handle, info)), data, 0, data.Length);
+            return data;
         }
 
         /// <summary>
@@ -155,6 +244,24 @@ namespace com.sap.nw.nwbc.util.win32
             moniker.GetDisplayName(context, null, out string name);
             return name;
         }
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        private static extern IntPtr GetModuleHandle(string moduleName);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern IntPtr LoadLibraryEx(string fileName, IntPtr file, int flags);
+
+        [DllImport("kernel32.dll", EntryPoint = "FindResourceW", CharSet = CharSet.Unicode)]
+        private static extern IntPtr FindResourceW(IntPtr module, string name, IntPtr type);
+
+        [DllImport("kernel32.dll")]
+        private static extern IntPtr LoadResource(IntPtr module, IntPtr resourceInfo);
+
+        [DllImport("kernel32.dll")]
+        private static extern IntPtr LockResource(IntPtr resourceData);
+
+        [DllImport("kernel32.dll")]
+        private static extern int SizeofResource(IntPtr module, IntPtr resourceInfo);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int GetClassName(IntPtr hwnd, StringBuilder className, int maxCount);

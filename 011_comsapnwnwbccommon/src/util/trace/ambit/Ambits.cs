@@ -5,6 +5,9 @@ namespace com.sap.nw.nwbc.util.trace.ambit
     /// </summary>
     public static class Ambits
     {
+        /// <summary>The trace level from which extra detail (e.g. the console messages of pages) is traced.</summary>
+        public const System.Diagnostics.TraceLevel AdditionalHighDetail = System.Diagnostics.TraceLevel.Verbose;
+
         /// <summary>The process agent and its client library.</summary>
         public sealed class ProcessAgent
         {
