@@ -13,8 +13,6 @@ using System.Windows.Input;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.cache;
 using com.sap.nw.nwbc.util.cookiestore;
-using com.sap.nw.nwbc.util.container;
-using com.sap.nw.nwbc.util.paths;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;
 using com.sap.nw.nwbc.util.win32;
@@ -385,6 +383,7 @@ namespace com.sap.nw.nwbc.browser.edge
 					_edgeControl.CoreWebView2.ContentLoading += OnContentLoading;
 					_edgeControl.CoreWebView2.DocumentTitleChanged += OnDocumentTitleChanged;
 					_edgeControl.CoreWebView2.NavigationCompleted += OnNavigationComplete;
+					_edgeControl.CoreWebView2.NavigationCompleted += OnNavigationCompleted;
 					_edgeControl.CoreWebView2.NewWindowRequested += OnNewWindowRequested;
 					_edgeControl.CoreWebView2.ProcessFailed += OnProcessFailed;
 					_edgeControl.CoreWebView2.WebMessageReceived += OnWebMessageReceived;

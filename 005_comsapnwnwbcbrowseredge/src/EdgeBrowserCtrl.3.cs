@@ -1,7 +1,3 @@
-using com.sap.nw.nwbc.browser.edge.Properties;
-using com.sap.nw.nwbc.model.jsonClasses.accessManagement.webThemes;
-using com.sap.nw.nwbc.model.tabSessions;
-using com.sap.nw.nwbc.model.tabSessions.payload;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.cookiestore;
 using com.sap.nw.nwbc.util.trace;
@@ -552,6 +548,7 @@ namespace com.sap.nw.nwbc.browser.edge
                     if (item.IsComplete || item.IsCancelled)
                     {
                         item.Dispose();
+                        _pendingDownloads.Remove(item.Id);
 
                         if (item.CloseWindowAfterDownload)
                         {

@@ -23,6 +23,7 @@ using Uri = System.Uri;
 using Tracing = com.sap.nw.nwbc.util.trace.ambit.Ambits.Browser;
 using Error = com.sap.nw.nwbc.util.trace.Error;
 using Log = com.sap.nw.nwbc.util.trace.Log;
+using TraceLevel = System.Diagnostics.TraceLevel;
 using Size = System.Drawing.Size;
 using System.Windows.Forms;
 using System.Windows.Threading;
@@ -249,6 +250,7 @@ namespace com.sap.nw.nwbc.browser.edge
                             _edgeControl.CoreWebView2.ContentLoading -= OnContentLoading;
                             _edgeControl.CoreWebView2.DocumentTitleChanged -= OnDocumentTitleChanged;
                             _edgeControl.CoreWebView2.NavigationCompleted -= OnNavigationComplete;
+                            _edgeControl.CoreWebView2.NavigationCompleted -= OnNavigationCompleted;
                             _edgeControl.CoreWebView2.NewWindowRequested -= OnNewWindowRequested;
                             _edgeControl.CoreWebView2.ProcessFailed -= OnProcessFailed;
                             _edgeControl.CoreWebView2.WebMessageReceived -= OnWebMessageReceived;
@@ -496,7 +498,7 @@ namespace com.sap.nw.nwbc.browser.edge
                 int alwaysOpenPdfExternalIdx = settings.IndexOf(alwaysOpenPdfExternally);
                 if (alwaysOpenPdfExternalIdx > 0)
                 {
-                    int pdfEndIdx = settings.IndexOf(",", alwaysOpenPdfExternalIdx);
+                    int pdfEndIdx = settings.IndexOfAny(new[] { ',', '}' }, alwaysOpenPdfExternalIdx);
                     if (pdfEndIdx > alwaysOpenPdfExternalIdx)
                     {
                         settings = settings.Substring(0, alwaysOpenPdfExternalIdx) + alwaysOpenPdfExternally +

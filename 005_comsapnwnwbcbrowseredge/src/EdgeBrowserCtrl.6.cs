@@ -1,6 +1,5 @@
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.cookiestore;
-using com.sap.nw.nwbc.util.saprouterparser;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;
 using com.sap.nw.nwbc.util.win32;

@@ -1,4 +1,3 @@
-using com.sap.nw.nwbc.browser.model;
 using com.sap.nw.nwbc.model;
 using Microsoft.Web.WebView2.Core;
 using System;
@@ -13,10 +12,10 @@ using Microsoft.Win32;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
-using com.sap.nw.nwbc.browser.eventargs;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.model.api.windowexternal;
 using UserControl = System.Windows.Controls.UserControl;
+using Browser = com.sap.nw.nwbc.util.trace.ambit.Ambits.Browser;
 #pragma warning disable CS1998 // Async method lacks 'await' operators and will run synchronously
 #pragma warning disable 0618
 
@@ -24,17 +23,13 @@ namespace com.sap.nw.nwbc.browser.edge
 {
     using com.sap.nw.nwbc.util.trace;
     using com.sap.nw.nwbc.util.trace.ambit;
-    using com.sap.nw.nwbc.util.json;
     using com.sap.nw.nwbc.util.win32;
     using System.Web.UI.WebControls;
     using HorizontalAlignment = System.Windows.HorizontalAlignment;
     using VerticalAlignment = System.Windows.VerticalAlignment;
-    using com.sap.nw.nwbc.util.logging.label;
-    using com.sap.nw.nwbc.util.enums;
     using System.Text.Json;
     using System.Threading;
     using Keys = System.Windows.Input.Key;
-    using com.sap.nw.nwbc.util.imageicon;
     using System.Runtime.CompilerServices;
 
     /// <summary>
@@ -463,7 +458,7 @@ namespace com.sap.nw.nwbc.browser.edge
                     }
                 }
 
-                return await InvokeJsObjectMethodAsyncInternal(jsObject, member, methodParams, remainingWindowServices);
+                return await InvokeJsObjectMethodAsync(jsObject, member, methodParams, remainingWindowServices);
             }
         }
 
@@ -650,7 +645,7 @@ namespace com.sap.nw.nwbc.browser.edge
                         {
                             try
                             {
-                                InvokeIDispatchMember(jsObject, member, flags, methodParams);
+                                InvokeIDispatchMember(jsObject, member, flags, methodParams.Reverse().ToArray());
                             }
                             catch (Exception ex)
                             {
@@ -752,7 +747,10 @@ namespace com.sap.nw.nwbc.browser.edge
 
                                 Log<Browser>.Hint($"Going to open url: {navData.Url}");
 
-                                _edgeControl?.CoreWebView2?.Navigate(navData.Url);
+                                if (navData.PostData?.Length > 0 || navData.Headers.Count > 0)
+                                    NavigateExtendedAsync(navData);
+                                else
+                                    _edgeControl?.CoreWebView2?.Navigate(navData.Url);
 
                             }
                             catch (Exception ex)
@@ -848,30 +846,9 @@ namespace com.sap.nw.nwbc.browser.edge
         /// <summary>
         /// Provides the native Automation Object of the HTML page (name of window.external) official name of attribute is BasePath.WINDOW_EXTERNAL.
         /// </summary>
-        public override async void SetExternal(object windowExternal)
+        public override void SetExternal(object windowExternal)
         {
-            // Waits for the control to exist before any window.external is attached. A second call
-            // throws, because only one may be set.
-            await _creatingEdgeControl;
-            using (new Footprint<Browser>($", windowExternal = {windowExternal}, {windowExternal.GetType().FullName}"))
-            {
-                if (_external != null)
-                {
-                    throw new InvalidOperationException("Already has a window.external. ");
-                }
-
-                if (windowExternal is IWindowExternal)
-                {
-                    _external = windowExternal;
-
-                    (windowExternal as IWindowExternal).ScriptObjectAvailable += OnWindowExternalScriptObjectAvailable;
-                }
-                else
-                {
-                    Log<Browser>.Debug("Registering a non-async windowexternal in edgebrowser. This should be updated.");
-                    _external = windowExternal as object;
-                }
-            }
+            SetWindowExternal(windowExternal);
         }
 
         private void OnWindowExternalScriptObjectAvailable(object sender, IScriptObjectAvailableEventArgs args)

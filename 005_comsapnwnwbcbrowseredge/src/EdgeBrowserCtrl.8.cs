@@ -1,5 +1,3 @@
-#if USE_WEBVIEW2
-using com.sap.nw.nwbc.model.notepad;
 using System.Linq;
 using System.Windows.Forms;
 using System.ComponentModel;
@@ -11,33 +9,17 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
-using com.sap.nw.nwbc.browser.utils;
-using com.sap.nw.nwbc.browser.utils.win32;
 using System.Runtime.Remoting.Messaging;
-using com.sap.nw.nwbc.browser.utils.http;
-using com.sap.nw.nwbc.util.debugger;
-using static com.sap.nw.nwbc.util.trace.TraceLogAccess;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;
 using com.sap.nw.nwbc.util.cookiestore;
-using com.sap.nw.nwbc.browser.utils.firefox;
-using com.sap.nw.nwbc.browser.util;
-using com.sap.nw.nwbc.browser.utils.template;
-using NwbcBrowser.Properties;
-using com.sap.nw.nwbc.browser.browserexec;
 using System.Web.Script.Serialization;
 using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.browser.utils.system;
-using static com.sap.nw.nwbc.browser.BrowserDownloadRuleHandler;
-using com.sap.nw.nwbc.browser.utils.log;
 using static com.sap.nw.nwbc.util.win32.Native;
-using com.sap.nw.nwbc.browser.history;
-using com.sap.nw.nwbc.gui.dialogs;
-using com.sap.nw.nwbc.browser.utils.dialog;
 
 namespace com.sap.nw.nwbc.browser.edge
 {
-    public partial class EdgeBrowserCtrl : TalvaRex, ICookieProvider, IRemoteInputGestureTransmitter, 
+    public partial class EdgeBrowserCtrl : SapBrowser, ICookieProvider, IRemoteInputGestureTransmitter, 
         IScreenCaptureProvider, ICrossBrowserSupport, IWebBrowserCtrl, IControlWrapper, INotifyPropertyChanged,
         ISearchUiHandler, IWebResponseCapturer, 
         IDownloadItemHandler, ISaveDialogRequester, IVisibilityRequester,
@@ -396,4 +378,3 @@ namespace com.sap.nw.nwbc.browser.edge
         #endregion
     }
 }
-#endif

@@ -11,14 +11,11 @@ using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
-using NwbcBrowser;
-using NwbcBrowserEdge.properties;
-using NwbcUtil;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.cookiestore;
-using com.sap.nw.nwbc.util.encryption.tdf;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;
+using com.sap.nw.nwbc.model.api.windowexternal;
 using Browser = com.sap.nw.nwbc.util.trace.ambit.Ambits.Browser;
 
 namespace com.sap.nw.nwbc.browser.edge
@@ -99,7 +96,7 @@ namespace com.sap.nw.nwbc.browser.edge
                             {
                                 if (!this._disposed && this._edgeControl != null)
                                 {
-                                    var reTryRes = await this.InvokeJsObjectMethodAsyncInternal(jsObject, member, methodParams, remainingWindowServices);
+                                    var reTryRes = await this.InvokeJsObjectMethodAsync(jsObject, member, methodParams, remainingWindowServices);
                                     res = reTryRes;
                                 }
                             }
@@ -158,7 +155,7 @@ namespace com.sap.nw.nwbc.browser.edge
                     {
                         if (!this._disposed && this._edgeControl != null)
                         {
-                            var reTryRes = await this.InvokeJsObjectMethodAsyncInternal(jsObject, member, methodParams, remainingWindowServices);
+                            var reTryRes = await this.InvokeJsObjectMethodAsync(jsObject, member, methodParams, remainingWindowServices);
                             result = reTryRes;
                         }
                     }
@@ -258,7 +255,7 @@ namespace com.sap.nw.nwbc.browser.edge
                         this.LocationUrl = navigatedUrl;
                         // Only the first load of the control starts first-navigation tracking.
                         // Later loads leave its state alone.
-                        if (this.FirstNavigation.Status == FirstNavigationTracker.State.Idle)
+                        if (this.FirstNavigation.Status == TaskStatus.Created)
                         {
                             this.FirstNavigation.Start();
                         }

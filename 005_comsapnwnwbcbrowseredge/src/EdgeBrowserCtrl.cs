@@ -41,14 +41,6 @@ namespace com.sap.nw.nwbc.browser.edge
         private static bool __enableAutoExtensionExecution;
         private static string[] __autoExecutionExtensions;
 
-        [System.Runtime.InteropServices.DllImport("browserutil.dll", EntryPoint = "InvokeIDispatchMember", SetLastError = true)]
-        public static extern int InvokeIDispatchMember(
-             object dispObject,
-            string member,
-         int flags,
-           object args,
-      out object result);
-
 
         /// <summary>
         /// Syncs the browser extensions information to all relevant browser instances.
@@ -229,7 +221,7 @@ if (typeof nwbc_Script_loaded == 'undefined') {
                 return target.wrapped[property];
             },
             set: function(target, property, value, receiver) {
-                target.wrappedWindow[property] = value;
+                target.wrapped[property] = value; return true;
             }
         });
     };

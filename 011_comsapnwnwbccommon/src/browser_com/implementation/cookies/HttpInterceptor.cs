@@ -70,6 +70,19 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
             public bool Cancel { get; set; }
         }
 
+        /// <summary>The engine received cookies for a URL; CookieHeaders holds their Set-Cookie values.</summary>
+        public class HttpInterceptorCookiesSetArgs : EventArgs
+        {
+            public HttpInterceptorCookiesSetArgs(string url, string cookieHeaders)
+            {
+                Url = url;
+                CookieHeaders = cookieHeaders;
+            }
+
+            public string Url { get; }
+            public string CookieHeaders { get; }
+        }
+
         /// <summary>
         /// The single instance.
         /// </summary>
@@ -94,6 +107,16 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
         /// </summary>
         public bool PreconnectCrossSites { get; set; }
 
+        /// <summary>
+        /// The trace mode, security flags of the trusted zone and request receive timeout (ms) the
+        /// client runs with; the external browser controls pass them on to their host processes.
+        /// </summary>
+        public int TraceMode { get; set; }
+
+        public int SecurityFlagsForTrustedZone { get; set; }
+
+        public int RequestReceiveTimeout { get; set; }
+
         public event EventHandler<HttpInterceptorRequestArgs> HttpInterceptorRequest;
 
         public event EventHandler<HttpInterceptorResponseArgs> HttpInterceptorResponse;
@@ -101,6 +124,8 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
         public event EventHandler<HttpInterceptorEmulationModeMissingArgs> HttpInterceptorEmulationModeMissing;
 
         public event EventHandler<HttpInterceptorSecurityIssueArgs> HttpInterceptorSecurityIssue;
+
+        public event EventHandler<HttpInterceptorCookiesSetArgs> HttpInterceptorCookiesSet;
 
         /// <summary>
         /// Creates and starts the native interceptor with this object as its event sink, once per
@@ -167,6 +192,7 @@ namespace com.sap.nw.nwbc.browser_com.implementation.cookies
         void _IHttpInterceptorEvents.OnCookiesSet(string url, string cookieHeaders)
         {
             Log.Verbose("HttpInterceptor: cookies set for ", url, ": ", cookieHeaders);
+            HttpInterceptorCookiesSet?.Invoke(this, new HttpInterceptorCookiesSetArgs(url, cookieHeaders));
         }
     }
 }
