@@ -174,7 +174,7 @@ namespace com.sap.nw.nwbc.browser.external
       EPCM.relaxDocumentDomain = function() { this.Base.relaxDocumentDomain();}
       EPCM.getGlobalHistory = function() { return this.Base.getGlobalHistory();}
       EPCM.raiseEvent = function(nameSpace,  name,  parameters,  sourceId,  bReturnResult,  pReturnResult) { this.Base.raiseEvent(nameSpace,  name,  parameters,  sourceId,  bReturnResult,  pReturnResult);}
-      EPCM.RaiseHistoricalEventRaiseHistoricalEvent = function(nameSpace,  name) { this.Base.RaiseHistoricalEvent(nameSpace,  name);}
+      EPCM.RaiseHistoricalEvent = function(nameSpace,  name) { this.Base.RaiseHistoricalEvent(nameSpace,  name);}
       EPCM.raiseEventLocal = function(nameSpace, name, parameters, sourceId, pReturnResult) { this.Base.raiseEventLocal(nameSpace, name, parameters, sourceId, pReturnResult);}
       EPCM.unsubscribeEvent = function(nameSpace, name, eventListenerId) { this.Base.unsubscribeEvent(nameSpace, name, eventListenerId);}
       EPCM.raiseOpenerEvent = function(nameSpace, name, parameters, sourceId) { this.Base.raiseOpenerEvent(nameSpace, name, parameters, sourceId);}
@@ -513,6 +513,7 @@ namespace com.sap.nw.nwbc.browser.external
     /// </summary>
     private static ExternalWebBrowserCtrl.RemoteBrowserData Validate(ExternalWebBrowserCtrl.RemoteBrowserData remoteBrowser, string hostedBrowserCtrlClassName, string userAgent, int uiTimeout)
     { 
+      if (remoteBrowser == null) return null;
       if (remoteBrowser.HostedBrowserCtrlClassName != hostedBrowserCtrlClassName ||
           remoteBrowser.UserAgent != userAgent || remoteBrowser.UiTimeout != uiTimeout)
       {
@@ -1241,7 +1242,7 @@ namespace com.sap.nw.nwbc.browser.external
     public IJavascriptResponse InvokeJsObjectMethod(object jsObject, string methodName, object[] methodParams)
     {
       Log<Ambits.Browser>.Verbose("ExternalWebBrowserCtrl: Call of InvokeJsObjectMethod()");
-      IJavascriptResponse result = RemoteBrowser.InvokeJsObjectMethod(jsObject, methodName, methodParams);
+      IJavascriptResponse result = RemoteBrowser?.InvokeJsObjectMethod(jsObject, methodName, methodParams);
       if (result == null)
       {
         result = new JavascriptResponse(false, "Remote browser instance destroyed.");
