@@ -1,3 +1,4 @@
+// Stand-ins for the tests of the host program 013: 010's control (whose remote mode needs ole32) and 006's client.
 using System;
 using System.Collections.Generic;
 using System.Net;

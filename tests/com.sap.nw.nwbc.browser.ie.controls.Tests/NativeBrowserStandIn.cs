@@ -1,3 +1,4 @@
+// Stand-in for the Internet Explorer ActiveX engine (no COM or ActiveX under Mono), for the tests of 010.
 using System;
 using System.Collections.Generic;
 using System.IO;

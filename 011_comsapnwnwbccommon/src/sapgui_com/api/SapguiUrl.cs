@@ -141,7 +141,8 @@ namespace com.sap.nw.nwbc.sapgui_com.api
     }
 
     /// <summary>
-    /// The settings of the GUI client on this machine (stand-in, see <see cref="SapguiUrl"/>).
+    /// The settings of the GUI client on this machine. Stand-in: that outside program is not on this machine, so
+    /// nothing is read and no setting is set.
     /// </summary>
     public static class SapguiEnvironment
     {
