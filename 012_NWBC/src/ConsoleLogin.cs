@@ -1,6 +1,7 @@
 using System;
-using System.Net.Http;
+using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.nwbcruntime.login.backend;
 using com.sap.nw.nwbc.util;
@@ -66,25 +67,25 @@ namespace NWBC
         }
 
         /// <summary>
-        /// Logs on with <paramref name="loginData"/> and the password typed on the console; a refused logon ends
-        /// the dialog not logged on.
+        /// Logs on with <paramref name="loginData"/> and the password typed on the console; a refused or failing
+        /// logon ends the dialog not logged on, with the reason in the connection's status.
         /// </summary>
         public void Logon(ILoginData loginData)
         {
             LoginData = loginData;
-            BackendSpecifics fields = BackendSpecifics.Get(_connection.Type);
-            if (!loginData.LoginUser.IsSet())
-            {
-                Console.Write("User: ");
-                loginData.LoginUser = Console.ReadLine();
-            }
-            Console.Write($"Password of {loginData.LoginUser} on {loginData.ConnectionName}: ");
-            string password = _readPassword();
-
-            string form = Field(fields.UserField, loginData.LoginUser) + "&" + Field(fields.PasswordField, password)
-                + "&" + Field(fields.ClientField, loginData.Client) + "&" + Field(fields.LanguageField, loginData.LoginLanguage);
             try
             {
+                BackendSpecifics fields = BackendSpecifics.Get(_connection.Type);
+                if (!loginData.LoginUser.IsSet())
+                {
+                    Console.Write("User: ");
+                    loginData.LoginUser = Console.ReadLine();
+                }
+                Console.Write($"Password of {loginData.LoginUser} on {loginData.ConnectionName}: ");
+                string password = _readPassword();
+
+                string form = Field(fields.UserField, loginData.LoginUser) + "&" + Field(fields.PasswordField, password)
+                    + "&" + Field(fields.ClientField, loginData.Client) + "&" + Field(fields.LanguageField, loginData.LoginLanguage);
                 using (WebUtil.ResponseData response = WebUtil.SendHttpRequestAsync(loginData.ConnectionUrl, _connection, "POST", false, form)
                     .GetAwaiter().GetResult())
                 {
@@ -97,9 +98,11 @@ namespace NWBC
                         OnLoggedIn?.Invoke(this, EventArgs.Empty);
                         return;
                     }
+                    // a refusal answers the logon page again, its paragraph telling why
+                    _connection.Status.Details = WebUtility.HtmlDecode(Regex.Match(response.ContentString, "<p>(.*?)</p>").Groups[1].Value);
                 }
             }
-            catch (HttpRequestException ex)
+            catch (Exception ex)
             {
                 _connection.Status.Details = ex.InnerException?.Message ?? ex.Message;
             }

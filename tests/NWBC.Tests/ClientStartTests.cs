@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
-using com.sap.nw.nwbc.translation.api;
 using Xunit;
 
 namespace NWBC.Tests
@@ -52,13 +51,22 @@ namespace NWBC.Tests
         }
 
         [Fact]
-        public void RefusesAWrongPasswordWithTheRuntimesMessage()
+        public void RefusesAWrongPasswordWithTheServersReason()
         {
             var (exitCode, output) = Programs.Run("NWBC.exe", "/connectionname=NWB", Programs.NewHome(_server.Port), "wrong\n\n");
             Assert.Equal(1, exitCode);
-            Assert.Contains(Translation.Get(NwbcTextID.SH_LOGON_FAILED_REASON_UNKNOWN), output);
+            Assert.Contains("on NWB: name or password is incorrect", output);
             Assert.DoesNotContain("System NWB", output);
             Assert.True(_server.WaitFor("(logon refused: name or password is incorrect)"));
+        }
+
+        [Fact]
+        public void AFailingLogonEndsWithItsReason()
+        {
+            // /automation= takes the connection's values from the command line: without /url= and /type= the logon fails
+            var (exitCode, output) = Programs.Run("NWBC.exe", "/connectionname=NWB /automation=1", Programs.NewHome(_server.Port), "DEVELOPER\nsecret\n\n");
+            Assert.Equal(1, exitCode);
+            Assert.Matches("on NWB: .+", output);
         }
 
         [Fact]

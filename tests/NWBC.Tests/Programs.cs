@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -42,7 +43,7 @@ namespace NWBC.Tests
 
         /// <summary>
         /// Runs bin/<paramref name="exe"/> to its end with <paramref name="input"/> typed in (as <see cref="Start"/>);
-        /// returns its exit code and output.
+        /// returns its exit code and output. One that does not end within two minutes is ended and fails the test.
         /// </summary>
         public static (int ExitCode, string Output) Run(string exe, string arguments, string home, string input, string registry = null)
         {
@@ -50,9 +51,12 @@ namespace NWBC.Tests
             {
                 process.StandardInput.Write(input);
                 process.StandardInput.Close();
-                string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(120000), exe + " did not end");
-                return (process.ExitCode, output);
+                Task<string> output = process.StandardOutput.ReadToEndAsync();
+                bool ended = process.WaitForExit(120000);
+                if (!ended)
+                    process.Kill();
+                Assert.True(ended, exe + " did not end");
+                return (process.ExitCode, output.Result);
             }
         }
 
