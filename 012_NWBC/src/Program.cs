@@ -74,12 +74,15 @@ namespace NWBC
             foreach (Node node in await connection.Backend.Root.GetChildren())
                 await PrintTree(node, "  ");
 
-            Console.WriteLine("Type a text to search transactions and applications; an empty line logs off.");
+            // the runtime's transaction search serves backend application servers only (as TransactionWebservice)
+            bool searches = connection.Type == ConnectionType.ABAP_WEBSERVICE;
+            Console.WriteLine(searches ? "Type a text to search transactions and applications; an empty line logs off." : "An empty line logs off.");
             TransactionSearchProvider search = new TransactionSearchProvider(connection);
             SessionId searchSession = new SessionId();
             string line;
             while ((line = Console.ReadLine()) != null && line.Length > 0)
-                await PrintMatches(search, line, searchSession);
+                if (searches)
+                    await PrintMatches(search, line, searchSession);
 
             // Shutdown sends the logoff request and saves the landscape in an async void method
             ShutdownWaiter.Run(connection.Shutdown);
