@@ -35,6 +35,12 @@ namespace NWBC
                 ?? await Settings.FetchExternal("LastSelectedTraceLevel", TraceLevel.Off, "");
             Log.StartLogging();
             Log.Verbose("Client started: ", Environment.CommandLine);
+            // /optionaltrace= switches the optional traces on in the user's options (CRSUPREP switches them off again)
+            string optionalTrace = CommandLineOptions.OptionalTrace?.ToLowerInvariant() ?? "";
+            if (optionalTrace.Contains("http"))
+                CfgSingleProperty.Set(CfgEnums.HTTP_TRACE_ENABLED, true);
+            if (optionalTrace.Contains("sqlite"))
+                CfgSingleProperty.Set(CfgEnums.SQLITE_TRACE_ENABLED, true);
 
             // under Mono the agent's channel cannot open: OpenChannel traces why and returns false
             int agentProcessId = AgentUtil.CheckIfAProcAgentIsRunning();

@@ -64,14 +64,19 @@ namespace NWBC.Tests
         [Fact]
         public void SupportReportArchivesTheTraceOfTheStartedClient()
         {
-            string home = Programs.NewHome();
-            var (_, output) = Programs.Run("NwbcConsole.exe", "crsuprep --silent", home, "");
-            Assert.Contains("NWBC.exe /trace=NWBC_TRACE_LEVEL_TRACE", output);
+            string home = Programs.NewHome(_server.Port);
+            var (_, output) = Programs.Run("NwbcConsole.exe", "crsuprep --silent --sync \"--args:\\\"/connectionname=NWB /optionaltrace=http\\\"\"", home, "secret\n\n");
+            Assert.Contains("NWBC.exe /connectionname=NWB /optionaltrace=http /trace=NWBC_TRACE_LEVEL_TRACE /synctrace", output);
             string zip = Directory.GetFiles(Path.Combine(home, "data", "SAP", "NWBC"), "cSupportReport*.zip").Single();
             using (ZipArchive archive = ZipFile.OpenRead(zip))
+            using (StreamReader trace = new StreamReader(archive.Entries.Single(e => Regex.IsMatch(e.FullName, @"^Traces/NWBC_\d+\.trc$")).Open()))
             {
-                Assert.Contains(archive.Entries, e => Regex.IsMatch(e.FullName, @"^Traces/NWBC_\d+\.trc$"));
+                // the HTTP trace holds each request with its answer, e.g. the system info
+                string text = trace.ReadToEnd();
+                Assert.Contains("HTTP trace of GET " + _server.Host + "/sap/bc/ui2/nwbc/~api/GetSystemInfo", text);
+                Assert.Contains("---Response Body---\n<SystemInfo>", text);
             }
+            Assert.Contains("<HTTP_TRACE_ENABLED>false</HTTP_TRACE_ENABLED>", File.ReadAllText(Path.Combine(home, "config", "SAP", "NWBC", "NwbcOptions.xml")));
         }
     }
 }

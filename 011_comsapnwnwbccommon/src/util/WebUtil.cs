@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
+using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.util.cookiestore;
 using com.sap.nw.nwbc.util.trace;
@@ -141,6 +142,7 @@ namespace com.sap.nw.nwbc.util
                         request.Headers.TryAddWithoutValidation("Accept-Language", acceptLanguage);
                     if (body != null)
                         request.Content = new StringContent(body, Encoding.UTF8, body.TrimStart().StartsWith("<") ? "text/xml" : "application/x-www-form-urlencoded");
+                    string sentCookies = handler.CookieContainer.GetCookieHeader(uri);
                     using (HttpResponseMessage response = await client.SendAsync(request, ct ?? CancellationToken.None).ConfigureAwait(false))
                     {
                         byte[] content = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
@@ -159,6 +161,10 @@ namespace com.sap.nw.nwbc.util
                             }
                         }
                         Log.Verbose("HTTP ", (int)response.StatusCode, " ", method, " ", url, ", ", content.Length, " bytes");
+                        // the request body is left out: a logon form carries the password
+                        if (NwbcConfiguration.Instance?.GetSingleProperty(CfgEnums.HTTP_TRACE_ENABLED).Value is true)
+                            Log.Verbose("HTTP trace of ", method, " ", url, "\n---Request Headers---\n", request.Headers, request.Content?.Headers,
+                                "Cookie: ", sentCookies, "\n---Response Headers---\n", response.Headers, response.Content.Headers, "---Response Body---\n", encoding.GetString(content));
                         return new ResponseData(response.StatusCode, response.IsSuccessStatusCode && !(handleHtmlResponses && isHtml), content, encoding, cookies);
                     }
                 }

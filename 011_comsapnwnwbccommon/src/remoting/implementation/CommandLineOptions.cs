@@ -47,6 +47,9 @@ namespace com.sap.nw.nwbc.remoting.implementation
         /// <summary>The switch /trace=: the trace level, as a client trace level (e.g. NWBC_TRACE_LEVEL_TRACE) or a level name (e.g. Verbose).</summary>
         public static string Trace => Get("trace");
 
+        /// <summary>The switch /optionaltrace=: the optional traces to switch on, e.g. http,sqlite.</summary>
+        public static string OptionalTrace => Get("optionaltrace");
+
         /// <summary>The startup URL; null when the command line has none or it is not valid.</summary>
         public static SapNwbcUrl SapNwbcUrl
         {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.util.config;
 using com.sap.nw.nwbc.util.trace;
 using Mono.Data.Sqlite;
@@ -254,6 +255,8 @@ namespace com.sap.nw.nwbc.util.sqlite
             {
                 cmd.Parameters.AddWithValue("@p" + i, args[i] ?? DBNull.Value);
             }
+            if (NwbcConfiguration.Instance?.GetSingleProperty(CfgEnums.SQLITE_TRACE_ENABLED).Value is true)
+                Log.Verbose("SQL ", sql, args.Length > 0 ? " with " + string.Join(", ", args) : "");
             return cmd;
         }
 
