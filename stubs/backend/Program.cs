@@ -1,5 +1,5 @@
 // Stand-in for the servers that the client logs on to (the client's runtime, part 009): a backend application
-// server and a portal server, both on one small HTTP server on 127.0.0.1 that answers the runtime's requests
+// server and a portal server, both on one small HTTP server (127.0.0.1, localhost) answering the runtime's requests
 // from the data files in a folder: system.xml (the backend system, its clients and their users with passwords,
 // its patch level and themes), navigation.xml (its navigation trees, in the format the runtime's tree parser
 // reads), applications.xml (its transactions, Web Dynpro applications and business objects) and portal.xml
@@ -46,6 +46,7 @@ namespace BackendServer
             DataFolder = args[1];
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Prefixes.Add($"http://localhost:{port}/");
             listener.Start();
             Console.WriteLine($"Backend stand-in listening on http://127.0.0.1:{port}/ with the data of {Path.GetFullPath(DataFolder)}");
             while (true)
@@ -76,8 +77,9 @@ namespace BackendServer
             using (StreamReader reader = new StreamReader(request.InputStream, Encoding.UTF8))
                 body = reader.ReadToEnd();
             bool portal = PortalServices.IsPortalPath(path);
+            string client = portal ? null : request.QueryString["sap-client"];
             string sessionId = request.Cookies.Cast<Cookie>().Where(c => c.Name.StartsWith("SAP_SESSIONID_") || c.Name == "MYSAPSSO2")
-                .Select(c => c.Value).FirstOrDefault(id => Sessions.ContainsKey(id) && Sessions[id].Portal == portal);
+                .Select(c => c.Value).FirstOrDefault(id => Sessions.ContainsKey(id) && Sessions[id].Portal == portal && (client == null || Sessions[id].Client == client));
             Session session = sessionId == null ? null : Sessions[sessionId];
             string note = "";
 
