@@ -21,7 +21,7 @@ namespace BackendServer
         /// <summary>The path of the client's services on the backend system.</summary>
         public const string BasePath = "/sap/bc/ui2/nwbc/";
 
-        private static readonly XNamespace Asx = "http://www.sap.com/abapxml";
+        private static readonly XNamespace Asx = "urn:abapxml";
 
         /// <summary>
         /// Answers the request; returns a note for the request's line in the output.

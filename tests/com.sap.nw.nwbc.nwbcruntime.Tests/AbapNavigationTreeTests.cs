@@ -23,7 +23,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.Tests
 
         /// <summary>The menus answer: role menu (with a hidden entry, a folder with a hidden home page, the help folder and an entry without type), SAP menu, favorites.</summary>
         internal const string Trees = """
-            <asx:abap xmlns:asx="http://www.sap.com/abapxml" version="1.0"><asx:values>
+            <asx:abap xmlns:asx="urn:abapxml" version="1.0"><asx:values>
             <USER_MENU><NODES>
               <item><OBJECT_ID>1</OBJECT_ID><UNIQUE_ID>U1</UNIQUE_ID><TEXT>Sales</TEXT><REPORT_TYPE>URL</REPORT_TYPE><URL>/sap/bc/ui5_ui5/sales</URL></item>
               <item><OBJECT_ID>2</OBJECT_ID><UNIQUE_ID>U2</UNIQUE_ID><TEXT>Hidden</TEXT><REPORT_TYPE>URL</REPORT_TYPE><IS_HIDDEN>X</IS_HIDDEN></item>

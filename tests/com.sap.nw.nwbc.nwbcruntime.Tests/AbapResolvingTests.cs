@@ -32,8 +32,8 @@ namespace com.sap.nw.nwbc.nwbcruntime.Tests
             using (server)
             {
                 server.Answer("ERRORPAGE", "")
-                    .Answer("BROKEN", "<asx:abap xmlns:asx=\"http://www.sap.com/abapxml\"><URL>/x</asx:abap>")
-                    .Answer("RESOLVE_NAVIGATION", "<asx:abap xmlns:asx=\"http://www.sap.com/abapxml\"><asx:values><RESULT><URL>/sap/bc/gui/sap/its/webgui</URL>" +
+                    .Answer("BROKEN", "<asx:abap xmlns:asx=\"urn:abapxml\"><URL>/x</asx:abap>")
+                    .Answer("RESOLVE_NAVIGATION", "<asx:abap xmlns:asx=\"urn:abapxml\"><asx:values><RESULT><URL>/sap/bc/gui/sap/its/webgui</URL>" +
                         "<QUERY_PARMS>~transaction=VA01</QUERY_PARMS><OBJECT_ID>4</OBJECT_ID><CANVAS__TYPE>TR</CANVAS__TYPE>" +
                         "<CANVAS__WINDOW>app</CANVAS__WINDOW><ANSWER_CACHEABLE>X</ANSWER_CACHEABLE></RESULT></asx:values></asx:abap>");
 
@@ -56,7 +56,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.Tests
             var (server, backend) = await LoggedOn();
             using (server)
             {
-                server.Answer("EPCM_DO_NAVIGATE", "<asx:abap xmlns:asx=\"http://www.sap.com/abapxml\"><asx:values><EPCM_DO_NAVIGATE><TARGET_URL>/sap/bc/webdynpro/sap/sales_app</TARGET_URL>" +
+                server.Answer("EPCM_DO_NAVIGATE", "<asx:abap xmlns:asx=\"urn:abapxml\"><asx:values><EPCM_DO_NAVIGATE><TARGET_URL>/sap/bc/webdynpro/sap/sales_app</TARGET_URL>" +
                     "<REPORT_TYPE>WDA</REPORT_TYPE><ANSWER_CACHEABLE>X</ANSWER_CACHEABLE>" +
                     "<POST_BODY><IHTTPNVP><NAME>order</NAME><VALUE>4711 A</VALUE></IHTTPNVP><IHTTPNVP><NAME>mode</NAME><VALUE>edit</VALUE></IHTTPNVP></POST_BODY>" +
                     "</EPCM_DO_NAVIGATE></asx:values></asx:abap>");
@@ -83,8 +83,8 @@ namespace com.sap.nw.nwbc.nwbcruntime.Tests
             var (server, backend) = await LoggedOn();
             using (server)
             {
-                server.Answer("business_object_name=Unknown", "<asx:abap xmlns:asx=\"http://www.sap.com/abapxml\"><asx:values><NOT_FOUND/></asx:values></asx:abap>")
-                    .Answer("EPCM_DO_OBJECT_BASED_NAVIGATE", "<asx:abap xmlns:asx=\"http://www.sap.com/abapxml\"><asx:values><EPCM_DO_OBJECT_BASED_NAVIGATE>" +
+                server.Answer("business_object_name=Unknown", "<asx:abap xmlns:asx=\"urn:abapxml\"><asx:values><NOT_FOUND/></asx:values></asx:abap>")
+                    .Answer("EPCM_DO_OBJECT_BASED_NAVIGATE", "<asx:abap xmlns:asx=\"urn:abapxml\"><asx:values><EPCM_DO_OBJECT_BASED_NAVIGATE>" +
                         "<TARGET_URL>/sap/bc/gui/sap/its/webgui?~transaction=VA03</TARGET_URL><MODE>EPCM_OPEN_IN_NEW_WINDOW</MODE>" +
                         "<NAVIGATION_ENTRY><UNIQUE_ID>U4</UNIQUE_ID><OBJECT_ID>4</OBJECT_ID><TEXT>Display Order</TEXT><REPORT_TYPE>TR</REPORT_TYPE></NAVIGATION_ENTRY>" +
                         "</EPCM_DO_OBJECT_BASED_NAVIGATE></asx:values></asx:abap>");

@@ -14,7 +14,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.Tests
     public class TransactionSearchTests
     {
         private const string ListAnswer = """
-            <asx:abap xmlns:asx="http://www.sap.com/abapxml"><asx:values><R>
+            <asx:abap xmlns:asx="urn:abapxml"><asx:values><R>
               <TRANSACTIONS><URL>/sap/bc/gui/sap/its/webgui?~transaction=@URL_TOKEN@</URL><APPLICATIONS>
                 <A><NAME>VA01</NAME><DESCRIPTION>Create Sales Order</DESCRIPTION></A>
                 <A><NAME>VA02</NAME></A>
@@ -26,7 +26,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.Tests
             """;
 
         private const string RankedAnswer = """
-            <asx:abap xmlns:asx="http://www.sap.com/abapxml"><asx:values><R>
+            <asx:abap xmlns:asx="urn:abapxml"><asx:values><R>
               <TRA><URL>/sap/bc/gui/sap/its/webgui?~transaction=@T1@</URL></TRA>
               <WDA><IBN_URI>ls-ibn://@T1@-display?app=@T2@</IBN_URI></WDA>
               <RESULT_LIST>
