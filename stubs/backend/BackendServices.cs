@@ -42,7 +42,7 @@ namespace BackendServer
                 return Navigate(response, "EPCM_DO_NAVIGATE", IntentApp(query["target"] ?? ""), "target " + query["target"]);
             if (path.EndsWith("~api/EPCM_DO_OBJECT_BASED_NAVIGATE"))
                 return Navigate(response, "EPCM_DO_OBJECT_BASED_NAVIGATE", ObjectApp(query["business_object_name"], query["operation"]),
-                    "object " + query["business_object_name"] + " " + query["operation"]);
+                    "object " + query["business_object_name"] + " " + query["operation"], query["object_value"]);
             if (path.EndsWith("/TicketIssuer"))
                 return Ticket(response, session, query["sap-client"]);
             if (path.EndsWith("~api/GetThemes"))
@@ -155,16 +155,20 @@ namespace BackendServer
         }
 
         /// <summary>
-        /// The answer of a navigation service (<paramref name="service"/>) that opens <paramref name="app"/>: its URL,
-        /// kind and tree entry; 404 when nothing opens <paramref name="what"/>.
+        /// The answer of a navigation service (<paramref name="service"/>) that opens <paramref name="app"/>: its URL
+        /// (with the object's key parameters <paramref name="objectValue"/> name=value&amp;… in its query), kind and
+        /// tree entry; 404 when nothing opens <paramref name="what"/>.
         /// </summary>
-        private static string Navigate(HttpListenerResponse response, string service, XElement app, string what)
+        private static string Navigate(HttpListenerResponse response, string service, XElement app, string what, string objectValue = null)
         {
             if (app == null)
                 return NotFound(response, "nothing opens " + what);
             string kind = app.Name == "Transaction" ? "TR" : "WDA";
+            string url = AppUrl(app);
+            foreach (string[] key in (objectValue ?? "").Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(new[] { '=' }, 2)))
+                url += (url.Contains("?") ? "&" : "?") + Uri.EscapeDataString(key[0]) + "=" + Uri.EscapeDataString(key.Length > 1 ? key[1] : "");
             return Xml(response, Abap(new XElement(service,
-                new XElement("TARGET_URL", AppUrl(app)),
+                new XElement("TARGET_URL", url),
                 new XElement("REPORT_TYPE", kind),
                 new XElement("ANSWER_CACHEABLE", "X"),
                 new XElement("NAVIGATION_ENTRY", new XElement("UNIQUE_ID", Key(app)), new XElement("REPORT_TYPE", kind), new XElement("TEXT", Text(app)))

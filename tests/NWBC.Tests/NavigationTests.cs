@@ -38,7 +38,7 @@ namespace NWBC.Tests
             Session session = _client.Connection.CreateSession(await backend.FindNode("VA01"));
             Assert.True(await backend.ResolveAndNavigate(new OBNResolvingRequest("NWB", "SalesOrder", "id=4711", "display", null, null, LsapiNavMode.Default, session)));
             NavigationContext opened = Assert.Single(InProcessClient.Ui.Navigations);
-            Assert.Equal(("Display Sales Order", host + "/sap/bc/gui/sap/its/webgui?~transaction=VA03"), (opened.Node.DisplayName, opened.Node.Url));
+            Assert.Equal(("Display Sales Order", host + "/sap/bc/gui/sap/its/webgui?~transaction=VA03&id=4711"), (opened.Node.DisplayName, opened.Node.Url));
             Assert.Equal(session.Id, opened.CallingSessionId);
         }
     }
