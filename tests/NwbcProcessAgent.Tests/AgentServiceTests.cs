@@ -2,9 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.processagent;
+using com.sap.nw.nwbc.processagent.utils;
 using com.sap.nw.nwbc.settings;
 using com.sap.nw.nwbc.util.cache;
 using com.sap.nw.nwbc.util.sqlite;
@@ -79,7 +81,7 @@ namespace NwbcProcessAgent.Tests
 
             var service = new AgentService();
             Process first = AgentTestEnv.StartClient(60);
-            // this client outlives the test run, so the agent's own exit is never reached here
+            // this client keeps the agent running, so the agent's own exit (which kills the test run) is never reached
             Process second = AgentTestEnv.StartClient(120);
             SqliteWrapper.Instance.LoadDatabase(true).Wait();
             SqliteWrapper.Instance.CloseDatabase();
@@ -108,6 +110,12 @@ namespace NwbcProcessAgent.Tests
             service.RegisterProcess(second.Id);
             Assert.True(WaitFor(() => !File.Exists(traceFile) && !File.Exists(cacheFile), 10));
             Assert.True(File.Exists(edgeFile));
+            // the agent forgets the client on its own thread, after its check for clients left; then the client ends
+            var forgotten = new ManualResetEventSlim();
+            ProcAgentUi.Thread.BeginRun((s, a) => { ((ClientProcRepository)typeof(AgentService).GetField("_procRepository",
+                BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Remove(second.Id); forgotten.Set(); });
+            Assert.True(forgotten.Wait(10000));
+            second.Kill();
         }
     }
 }

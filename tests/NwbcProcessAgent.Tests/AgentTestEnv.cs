@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -27,14 +28,18 @@ namespace NwbcProcessAgent.Tests
         /// <summary>Starts a client process that ends by itself after <paramref name="seconds"/>.</summary>
         public static Process StartClient(int seconds, string name = "NWBC")
         {
-            // its own pipes, so that a client outliving the test run holds none of the runner's output open
-            return Process.Start(new ProcessStartInfo(name == "NWBC" ? Path.Combine(Root, "NWBC") : name, seconds.ToString())
+            // its own pipes, so that a client holds none of the runner's output open
+            Process client = Process.Start(new ProcessStartInfo(name == "NWBC" ? Path.Combine(Root, "NWBC") : name, seconds.ToString())
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             });
+            // Mono returns before the program runs, and the agent knows a client by its name
+            while (File.ReadAllText($"/proc/{client.Id}/comm").Trim() != name)
+                Thread.Sleep(10);
+            return client;
         }
     }
 }
