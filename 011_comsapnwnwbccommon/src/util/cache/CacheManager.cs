@@ -72,12 +72,15 @@ namespace com.sap.nw.nwbc.util.cache
         }
 
         /// <summary>
-        /// True when the content file of <paramref name="entry"/> exists and the entry has not expired.
-        /// <paramref name="scope"/> is accepted for the callers; entries carry no scope to compare it with.
+        /// True when the content file of <paramref name="entry"/> exists and the entry has not expired; with a
+        /// <paramref name="scope"/>, only when the entry was stored for that scope (its server time stamp, e.g. the
+        /// user of a user menu or the navigation time stamp of a portal).
         /// </summary>
         public bool IsCacheFileExistsForEntry(NWBCCacheEntry entry, string scope = null)
         {
             if (entry == null || !entry.fileName.IsSet() || !File.Exists(Path.Combine(PathToStorage, entry.fileName)))
+                return false;
+            if (scope != null && scope != entry.serverTimeStamp)
                 return false;
             return !DateTime.TryParseExact(entry.expirationDate, "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime expires)
                 || expires > DateTime.Now;

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace NWBC.Tests
+{
+    /// <summary>
+    /// The client's cache of navigation trees across starts with one home: an entry serves only the scope it was
+    /// stored for (the user of a backend's user menu).
+    /// </summary>
+    public class TreeCacheTests
+    {
+        [Fact]
+        public void ASecondUserOfTheSameSystemAndClientGetsHisOwnTree()
+        {
+            string data = Programs.DataCopy("navigation.xml", d => d);
+            string home = Programs.NewHome();
+            using (var server = new StandInServer(data))
+            {
+                string Start(string user, string password) => Programs.Run("NWBC.exe",
+                    $"/url={server.Host}/sap/bc/ui2/nwbc/ /user={user} /client=100", home, password + "\n\n").Output;
+                Assert.Contains("    Sales Analysis", Start("DEVELOPER", "secret"));
+                // the server's tree changes, so the second user's tree shows whether it came from the server
+                string navigation = Path.Combine(data, "navigation.xml");
+                File.WriteAllText(navigation, File.ReadAllText(navigation).Replace("Sales Analysis", "Sales Forecast"));
+                string output = Start("ANALYST", "analyst");
+                Assert.Contains("System NWB, client 100, user ANALYST", output);
+                Assert.Contains("    Sales Forecast", output);
+            }
+        }
+    }
+}
