@@ -18,8 +18,10 @@ namespace com.sap.nw.nwbc.model.runtime
     /// <c>&lt;SystemInfo&gt;&lt;SID&gt;ABC&lt;/SID&gt;&lt;CLIENT&gt;100&lt;/CLIENT&gt;&lt;ROLES_KEY&gt;K1&lt;/ROLES_KEY&gt;&lt;/SystemInfo&gt;</c>.
     /// The user and configuration values are kept in <see cref="UserInfo"/> and <see cref="Configuration"/>; the
     /// parameter names that name one of them (e.g. <c>CLIENT</c> and <c>SYSPARAM_CLIENT</c>) all read and fill it.
-    /// The host of the server (<c>BaseHost</c>, <c>UrlBase</c>) is the full host, and the path of the application
-    /// (<c>UrlApplSuffix</c>) that of the full base URL, as a portal server's system info has them.
+    /// The host of the server (<c>BaseHost</c>, <c>UrlBase</c>, <c>HOST</c>, <c>HOST_URL</c>, and <c>SystemName</c>, which
+    /// names a portal server) is the full host, the path of the application (<c>UrlApplSuffix</c>) that of the full
+    /// base URL and the navigation time stamp (<c>navigationTimeStamp</c>) the roles time stamp, as a portal server's
+    /// system info has them.
     /// </summary>
     public class SystemInfo
     {
@@ -60,6 +62,7 @@ namespace com.sap.nw.nwbc.model.runtime
                 case SystemInfoParamT.SAP_CLIENT:
                 case SystemInfoParamT.SYSPARAM_CLIENT:
                 case SystemInfoParamT.SYSTEMINFO_PARAM_SAP_CLIENT:
+                case SystemInfoParamT.ClientNo:
                     return UserInfo.Client;
                 case SystemInfoParamT.LOGON_LANGUAGE:
                 case SystemInfoParamT.Language:
@@ -67,6 +70,7 @@ namespace com.sap.nw.nwbc.model.runtime
                 case SystemInfoParamT.ROLES_KEY:
                     return UserInfo.RolesKey;
                 case SystemInfoParamT.ROLES_TIMESTAMP:
+                case SystemInfoParamT.navigationTimeStamp:
                     return UserInfo.RolesTimeStamp;
                 case SystemInfoParamT.WELCOME_MESSAGE:
                     return UserInfo.WelcomeMessage;
@@ -80,6 +84,9 @@ namespace com.sap.nw.nwbc.model.runtime
                 case SystemInfoParamT.SP_FULLHOST:
                 case SystemInfoParamT.BaseHost:
                 case SystemInfoParamT.UrlBase:
+                case SystemInfoParamT.HOST:
+                case SystemInfoParamT.HOST_URL:
+                case SystemInfoParamT.SystemName:
                     return Configuration.FullHost;
                 case SystemInfoParamT.UrlApplSuffix:
                     return Uri.TryCreate(Configuration.FullBaseUrl, UriKind.Absolute, out Uri fullBaseUrl) ? fullBaseUrl.AbsolutePath : null;
@@ -88,6 +95,8 @@ namespace com.sap.nw.nwbc.model.runtime
                 case SystemInfoParamT.SID:
                 case SystemInfoParamT.SystemId:
                     return Configuration.System.id;
+                case SystemInfoParamT.RUNTIME_VERSION:
+                    return Configuration.System.release;
             }
             foreach (string name in Enum.GetNames(typeof(SystemInfoParamT)))
             {
