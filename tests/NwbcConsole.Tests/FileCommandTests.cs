@@ -125,6 +125,18 @@ namespace NwbcConsole.Tests
         }
 
         [Fact]
+        public async Task ChkinstWithoutSetupLogsReportsTheOtherChecksAndZipsThem()
+        {
+            Directory.SetCurrentDirectory(Directory.CreateDirectory(ConsoleRun.TempPath("nologs")).FullName);
+            string zip = ConsoleRun.TempPath("chk/nologs.zip");
+
+            var (_, output) = await ConsoleRun.Run($"chkinst --out:{zip}");
+            Assert.Contains("No installed Microsoft Edge WebView2 Runtime found!", output);
+            Assert.Contains(@"No setup log folder found: SAP\SapSetup\Logs", output);
+            Assert.Equal(new[] { "ChkInst.log" }, Entries(zip));
+        }
+
+        [Fact]
         public async Task LscvalReportsTheErrorsOfTheLandscapeFile()
         {
             _ = ConsoleRun.Handler;

@@ -63,8 +63,6 @@ namespace NwbcConsole.Commands.Implementation
                 // folder; otherwise under the normal Program Files folder.
                 string programExe = Is64BitOperatingSystem ? GetFolderPath(SpecialFolder.ProgramFilesX86) : GetFolderPath(SpecialFolder.ProgramFiles);
                 string sapSetupLogDir = Path.Combine(programExe, @"SAP\SapSetup\Logs");
-                // This throws DirectoryNotFoundException if the log folder is missing; the catch
-                // below prints only the message, so the report written so far is lost.
                 this.ParseSetupLogFiles(builder, sapSetupLogDir);
 
                 BcConsole.WriteLine(builder.ToString());
@@ -96,7 +94,7 @@ namespace NwbcConsole.Commands.Implementation
 
                 // Every file in the folder is added, not only the NwSapSetup*.log files that get
                 // parsed.
-                string[] logFilePaths = Directory.GetFiles(sapSetupLogDir);
+                string[] logFilePaths = Directory.Exists(sapSetupLogDir) ? Directory.GetFiles(sapSetupLogDir) : new string[0];
 
                 foreach (var file in logFilePaths)
                 {
@@ -117,6 +115,12 @@ namespace NwbcConsole.Commands.Implementation
             var productString = GetProductString();
 
             builder.AppendLine("Search for product " + productString);
+
+            if (!Directory.Exists(sapSetupLogDir))
+            {
+                builder.AppendLine("No setup log folder found: " + sapSetupLogDir);
+                return;
+            }
 
             var logFilePaths = Directory.GetFiles(sapSetupLogDir, "NwSapSetup*.log");
 
