@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,7 +12,6 @@ using com.sap.nw.nwbc.model.node;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.nwbcruntime.session;
 using com.sap.nw.nwbc.nwbcruntime.windowexternal;
-using JsHelper = com.sap.nw.nwbc.uiutil.api.JsHelper;
 using Xunit;
 
 namespace NWBC.Tests
@@ -34,7 +34,8 @@ namespace NWBC.Tests
 
         /// <summary>
         /// The script engine of a page: records each callback run with its arguments; running the callback
-        /// <see cref="Failing"/> fails.
+        /// <see cref="Failing"/> fails. Its script values are the expressions that make them, and its arrays
+        /// <see cref="ScriptArray"/>s.
         /// </summary>
         private sealed class Page
         {
@@ -59,7 +60,7 @@ namespace NWBC.Tests
             public void Show(Session session)
             {
                 session.ScriptExecutor = Executor;
-                session.ScriptHandler = new ScriptHandler(expression => expression);
+                session.ScriptHandler = new ScriptHandler(expression => expression == "[]" ? new ScriptArray() : (object)expression);
             }
 
             /// <summary>The arguments of the next run of <paramref name="callback"/>.</summary>
@@ -72,6 +73,11 @@ namespace NWBC.Tests
                 }
                 throw new TimeoutException("The callback was not run");
             }
+        }
+
+        private sealed class ScriptArray : List<object>
+        {
+            public void push(object item) => Add(item);
         }
 
         /// <summary>The data context of a page as the host keeps it.</summary>
@@ -215,8 +221,9 @@ namespace NWBC.Tests
 
             external.getShellApiOnce().getNavigationTree(Page.Failing, error);
 
-            var failure = (JsHelper.JsError)page.Run(error)[0];
-            Assert.Equal("The page's callback failed", failure.message);
+            // the page makes the error object
+            Assert.Equal("(function () { var e = new Error('The page\\u0027s callback failed'); e.name = 'InvalidOperationException'; return e; })()",
+                page.Run(error)[0]);
         }
 
         [Fact]
