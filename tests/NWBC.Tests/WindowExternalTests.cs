@@ -33,15 +33,15 @@ namespace NWBC.Tests
         }
 
         /// <summary>
-        /// The script engine of a page: records each callback run with its arguments; running the callback
-        /// <see cref="Failing"/> fails. Its script values are the expressions that make them, and its arrays
-        /// <see cref="ScriptArray"/>s.
+        /// The script engine of a page: records each callback run with the object it is run on and its arguments;
+        /// running the callback <see cref="Failing"/> fails. Its script values are the expressions that make them,
+        /// and its arrays <see cref="ScriptArray"/>s.
         /// </summary>
         private sealed class Page
         {
             public static readonly object Failing = new object();
 
-            private readonly BlockingCollection<(object Callback, object[] Args)> _calls = new BlockingCollection<(object, object[])>();
+            private readonly BlockingCollection<(object Callback, object Self, object[] Args)> _calls = new BlockingCollection<(object, object, object[])>();
 
             public Page()
             {
@@ -49,7 +49,7 @@ namespace NWBC.Tests
                 {
                     if (callback == Failing)
                         throw new InvalidOperationException("The page's callback failed");
-                    _calls.Add((callback, args));
+                    _calls.Add((callback, self, args));
                     return Task.FromResult<object>(null);
                 });
             }
@@ -63,13 +63,13 @@ namespace NWBC.Tests
                 session.ScriptHandler = new ScriptHandler(expression => expression == "[]" ? new ScriptArray() : (object)expression);
             }
 
-            /// <summary>The arguments of the next run of <paramref name="callback"/>.</summary>
-            public object[] Run(object callback)
+            /// <summary>The object and the arguments of the next run of <paramref name="callback"/>.</summary>
+            public (object Self, object[] Args) Run(object callback)
             {
                 while (_calls.TryTake(out var call, 10000))
                 {
                     if (call.Callback == callback)
-                        return call.Args;
+                        return (call.Self, call.Args);
                 }
                 throw new TimeoutException("The callback was not run");
             }
@@ -130,20 +130,13 @@ namespace NWBC.Tests
             Assert.True(await session.IsDirty());
             Assert.Contains("user:'DEVELOPER' ,surname:'Developer' ,fullName:'Dana Developer'", external.Intapi.getUserInfo());
 
-            object handler = new object();
-            var epcm = (EpcmApi)external.epcm;
-            epcm.subscribeEvent("urn:sales", "changed", handler);
-            object result = null;
-            epcm.raiseEvent("urn:sales", "changed", "4711", null, null, ref result);
-            Assert.Equal(new object[] { "urn:sales", "changed", "4711", null }, page.Run(handler));
-
             external.lsapi.navigate("ls-ibn://SalesOrder-analyze");
             Assert.Equal(_client.Server.Host + "/sap/bc/webdynpro/sap/sales_analysis", NextNavigation().Node.Url);
 
             IShellApi shell = external.getShellApiOnce();
             object success = new object();
             shell.getNodeById("VA03", success);
-            Assert.Equal("Display Sales Order", ((JsNode)page.Run(success)[0]).getDisplayName());
+            Assert.Equal("Display Sales Order", ((JsNode)page.Run(success).Args[0]).getDisplayName());
             // the shell API is handed out once and then replaces the other APIs
             Assert.Null(external.getShellApiOnce());
             Assert.Null(external.lsapi);
@@ -172,12 +165,34 @@ namespace NWBC.Tests
             epcm.subscribeEvent("urn:sales", "selected", handler);
             object result = null;
             ((EpcmApi)external.epcm).raiseEvent("urn:sales", "selected", "VA01", null, null, ref result);
-            Assert.Equal("VA01", page.Run(handler)[2]);
+            Assert.Equal("VA01", ((EpcmApi.EpcmEvent)page.Run(handler).Args[0]).dataObject);
             external.lsapi.navigate("ls-ibn://Customer-display");
             Assert.Equal(_client.Server.Host + "/sap/bc/webdynpro/sap/customer_overview", NextNavigation().Node.Url);
             // these pages get neither the internal API nor the shell API
             Assert.Null(external.Intapi);
             Assert.Null(external.getShellApiOnce());
+        }
+
+        [Fact]
+        public async Task EventsReachTheHandlersOfAPageLoadedAfterItsWindowExternalWithOneEventObject()
+        {
+            var session = (SapSession)_client.Connection.CreateSession(await _client.Connection.Backend.FindNode("VA01"));
+            var epcm = (EpcmApi)((WindowExternalAbstract)session.WindowExternal).epcm;
+            var page = new Page();
+            page.Show(session);
+            object function = new object(), method = new object();
+            var listener = new Dictionary<string, object> { ["onChanged"] = method };
+
+            epcm.subscribeEvent("urn:sales", "changed", function);
+            epcm.subscribeEvent("urn:sales", "changed", listener, "onChanged");
+            object result = null;
+            epcm.raiseEvent("urn:sales", "changed", "4711", "VA01", null, ref result);
+
+            var ev = (EpcmApi.EpcmEvent)Assert.Single(page.Run(function).Args);
+            Assert.Equal(("urn:sales", "changed", "4711", "VA01"), (ev.eventNamespace, ev.eventName, ev.dataObject, ev.sourceId));
+            var call = page.Run(method);
+            Assert.Same(listener, call.Self);
+            Assert.Same(ev, Assert.Single(call.Args));
         }
 
         [Fact]
@@ -223,7 +238,7 @@ namespace NWBC.Tests
 
             // the page makes the error object
             Assert.Equal("(function () { var e = new Error('The page\\u0027s callback failed'); e.name = 'InvalidOperationException'; return e; })()",
-                page.Run(error)[0]);
+                page.Run(error).Args[0]);
         }
 
         [Fact]

@@ -5,14 +5,14 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using com.sap.nw.nwbc.model.runtime;
+using JsHelper = com.sap.nw.nwbc.uiutil.api.JsHelper;
 
 namespace com.sap.nw.nwbc.model.api.windowexternal.implementation
 {
     /// <summary>
     /// Page eventing (window.external.epcm): scripts subscribe handlers to events by namespace and
-    /// name; a raised event calls each handler of this page with (namespace, name, parameters,
-    /// sourceId) and is remembered so it can be raised again. Navigation calls go to the page's
-    /// lsapi.
+    /// name; a raised event calls each handler of this page with one <see cref="EpcmEvent"/> and is
+    /// remembered so it can be raised again. Navigation calls go to the page's lsapi.
     /// </summary>
     [ComVisible(true)]
     [ClassInterface(ClassInterfaceType.AutoDual)]
@@ -25,12 +25,38 @@ namespace com.sap.nw.nwbc.model.api.windowexternal.implementation
             Full,
         }
 
+        /// <summary>
+        /// The event a handler gets: its namespace, name, data and source id.
+        /// </summary>
+        [ComVisible(true)]
+        [ClassInterface(ClassInterfaceType.AutoDual)]
+        public class EpcmEvent
+        {
+            internal EpcmEvent(string nameSpace, string name, object parameters, object sourceId)
+            {
+                eventNamespace = nameSpace;
+                eventName = name;
+                dataObject = parameters;
+                this.sourceId = sourceId;
+            }
+
+            public string eventNamespace { get; }
+
+            public string eventName { get; }
+
+            public object dataObject { get; }
+
+            public object sourceId { get; }
+        }
+
         private class Subscription
         {
             public string Id;
             public string NameSpace;
             public string Name;
+            /// <summary>The script function, or the object whose method <see cref="Method"/> is called (null: the page's window).</summary>
             public object Handler;
+            public string Method;
         }
 
         private static int _instanceCounter;
@@ -96,8 +122,9 @@ namespace com.sap.nw.nwbc.model.api.windowexternal.implementation
         }
 
         /// <summary>
-        /// Subscribes the first given handler (a script function, or a function name) to the event;
-        /// returns the subscription id.
+        /// Subscribes a handler to the event: the method named parB of the object parA (of the page's
+        /// window when parA is not given), or else the first given script function; returns the
+        /// subscription id.
         /// </summary>
         public string subscribeEvent(string nameSpace, string name, object parA = null, object parB = null, object parC = null)
         {
@@ -109,7 +136,8 @@ namespace com.sap.nw.nwbc.model.api.windowexternal.implementation
                     Id = _instanceNumber + "_" + (++_subscriptionCounter),
                     NameSpace = nameSpace,
                     Name = name,
-                    Handler = parA ?? parB ?? parC,
+                    Handler = parB is string ? parA : parA ?? parB ?? parC,
+                    Method = parB as string,
                 };
                 _subscriptions.Add(subscription);
                 return subscription.Id;
@@ -187,16 +215,30 @@ namespace com.sap.nw.nwbc.model.api.windowexternal.implementation
             CheckEventingAllowed();
             List<Subscription> handlers;
             lock (_subscriptions)
-                handlers = _subscriptions.Where(s => s.NameSpace == nameSpace && s.Name == name && s.Handler != null).ToList();
+                handlers = _subscriptions.Where(s => s.NameSpace == nameSpace && s.Name == name && (s.Handler != null || s.Method != null)).ToList();
 
             object result = defaultResult;
+            var ev = new EpcmEvent(nameSpace, name, parameters, sourceId);
             foreach (Subscription subscription in handlers)
-            {
-                result = await _scriptExecutor.Invoke(subscription.Handler, null,
-                    new object[] { nameSpace, name, parameters, sourceId }, null);
-            }
+                result = await Call(subscription, ev);
             return result;
         }
+
+        /// <summary>
+        /// Runs the subscription's handler in the page with the event; the page's script executor is
+        /// the one its session has now (the host sets it when the page is loaded).
+        /// </summary>
+        private Task<object> Call(Subscription subscription, EpcmEvent ev)
+        {
+            object function = subscription.Method == null ? subscription.Handler
+                : subscription.Handler == null ? ScriptHandler.Evaluate(subscription.Method)
+                : JsHelper.ParseJsObject(subscription.Handler, subscription.Method)[subscription.Method];
+            return Executor.Invoke(function, subscription.Handler, new object[] { ev }, null);
+        }
+
+        private ScriptExecutor Executor => WindowExternal?.Session?.ScriptExecutor ?? _scriptExecutor;
+
+        private ScriptHandler ScriptHandler => WindowExternal.Session.ScriptHandler;
 
         public void doNavigate(string target, object mode = null, object winFeatures = null, object winName = null, object history = null,
             object targetTitle = null, object context = null, object postBodyObj = null)
