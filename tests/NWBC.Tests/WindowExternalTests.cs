@@ -34,8 +34,8 @@ namespace NWBC.Tests
 
         /// <summary>
         /// The script engine of a page: records each callback run with the object it is run on and its arguments;
-        /// running the callback <see cref="Failing"/> fails. Its script values are the expressions that make them,
-        /// and its arrays <see cref="ScriptArray"/>s.
+        /// running the callback <see cref="Failing"/> fails, an <see cref="Action"/> runs. Its script values are
+        /// the expressions that make them, and its arrays <see cref="ScriptArray"/>s.
         /// </summary>
         private sealed class Page
         {
@@ -49,6 +49,7 @@ namespace NWBC.Tests
                 {
                     if (callback == Failing)
                         throw new InvalidOperationException("The page's callback failed");
+                    (callback as Action)?.Invoke();
                     _calls.Add((callback, self, args));
                     return Task.FromResult<object>(null);
                 });
@@ -180,7 +181,7 @@ namespace NWBC.Tests
             var epcm = (EpcmApi)((WindowExternalAbstract)session.WindowExternal).epcm;
             var page = new Page();
             page.Show(session);
-            object function = new object(), method = new object();
+            object function = new object(), method = new object(), late = new object();
             var listener = new Dictionary<string, object> { ["onChanged"] = method };
 
             epcm.subscribeEvent("urn:sales", "changed", function);
@@ -193,6 +194,78 @@ namespace NWBC.Tests
             var call = page.Run(method);
             Assert.Same(listener, call.Self);
             Assert.Same(ev, Assert.Single(call.Args));
+            // a reliable subscription also gets the event raised before it
+            epcm.subscribeEventReliable("urn:sales", "changed", late);
+            Assert.Equal("4711", ((EpcmApi.EpcmEvent)page.Run(late).Args[0]).dataObject);
+        }
+
+        [Fact]
+        public async Task APageAnswersTheWorkProtectInquiryWithItsDirtyStateWhichTheRuntimeSees()
+        {
+            var (session, external, _) = await MainWindowPage();
+            var epcm = (EpcmApi)external.epcm;
+            bool inquiry = false;
+            epcm.subscribeEvent("urn:com.sapportals.portal:workprotect", "inquiryProtection", new Action(() =>
+            {
+                inquiry = epcm.isWorkProtectDirtyInquiry();
+                epcm.setDirty(true);
+            }));
+
+            object result = null;
+            epcm.raiseEvent("urn:com.sapportals.portal:workprotect", "inquiryProtection", null, null, null, ref result);
+
+            Assert.True(inquiry && !epcm.isWorkProtectDirtyInquiry());
+            Assert.True(await session.IsDirty());
+            Assert.True(epcm.getDirty());
+            epcm.setDirty(false);
+            Assert.False(await session.IsDirty());
+            Assert.False(epcm.getDirty());
+        }
+
+        [Fact]
+        public async Task ClientDataIsKeptByNamespaceAndNameWhileThePageLives()
+        {
+            var (session, external, _) = await MainWindowPage();
+            var epcm = (EpcmApi)external.epcm;
+
+            epcm.storeClientData("urn:sales", "order", "4711");
+            epcm.storeClientData("urn:sales", "customer", "C1");
+            epcm.deleteClientData("urn:sales", "customer");
+
+            Assert.Equal("4711", epcm.loadClientData("urn:sales", "order"));
+            Assert.Null(epcm.loadClientData("urn:sales", "customer"));
+            session.SetDataContext(null, null);
+            Assert.Null(epcm.loadClientData("urn:sales", "order"));
+        }
+
+        [Fact]
+        public async Task TheSessionManagerKeepsTheSessionsItIsGiven()
+        {
+            var (_, external, _) = await MainWindowPage();
+            EpcmApi dsm = ((EpcmApi)external.epcm).dsm;
+            var second = new Dictionary<string, object> { ["GUSID"] = "S2" };
+
+            dsm.registerSession(new Dictionary<string, object> { ["GUSID"] = "S1" });
+            dsm.processSession(second, null);
+            dsm.notifyMonitor(new Dictionary<string, object> { ["GUSID"] = "S3" });
+            dsm.removeSessionByGUSID("S1");
+            dsm.terminateByGUSID("S3");
+
+            Assert.Equal(new object[] { second }, Assert.IsType<ScriptArray>(dsm.getAllToArray()));
+            dsm.terminateAll();
+            Assert.Equal(0, dsm.getSize());
+        }
+
+        [Fact]
+        public async Task APageSetsTheSizeOfItsPopupWindow()
+        {
+            var (_, external, _) = await MainWindowPage();
+            IPopupResizeEventArgs resize = null;
+            external.PopupResize += (sender, e) => resize = e;
+
+            ((EpcmApi)external.epcm).nwbcSetPopupSize(640, 480.0);
+
+            Assert.Equal((640, 480), (resize.Width, resize.Height));
         }
 
         [Fact]

@@ -135,12 +135,16 @@ namespace com.sap.nw.nwbc.model.api.windowexternal
         /// </summary>
         public string scriptReady(string href, bool isTop, object documentMode)
         {
+            DocumentMode = documentMode;
             int mode;
             int.TryParse(Convert.ToString(documentMode), out mode);
             var args = new ScriptObjectAvailableEventArgs { Url = href, TopLevel = isTop, DocumentMode = mode };
             ScriptObjectAvailable?.Invoke(this, args);
             return args.ScriptToExecuteInScope;
         }
+
+        /// <summary>The document mode the page's engine last told <see cref="scriptReady"/>; null before.</summary>
+        internal object DocumentMode { get; private set; }
 
         /// <summary>
         /// A window of the page asks for the proxy of the named window, handing over its own
