@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,7 +12,6 @@ using com.sap.nw.nwbc.model.node;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.nwbcruntime.session;
 using com.sap.nw.nwbc.nwbcruntime.windowexternal;
-using JsHelper = com.sap.nw.nwbc.uiutil.api.JsHelper;
 using Xunit;
 
 namespace NWBC.Tests
@@ -33,14 +33,15 @@ namespace NWBC.Tests
         }
 
         /// <summary>
-        /// The script engine of a page: records each callback run with its arguments; running the callback
-        /// <see cref="Failing"/> fails.
+        /// The script engine of a page: records each callback run with the object it is run on and its arguments;
+        /// running the callback <see cref="Failing"/> fails, an <see cref="Action"/> runs. Its script values are
+        /// the expressions that make them, and its arrays <see cref="ScriptArray"/>s.
         /// </summary>
         private sealed class Page
         {
             public static readonly object Failing = new object();
 
-            private readonly BlockingCollection<(object Callback, object[] Args)> _calls = new BlockingCollection<(object, object[])>();
+            private readonly BlockingCollection<(object Callback, object Self, object[] Args)> _calls = new BlockingCollection<(object, object, object[])>();
 
             public Page()
             {
@@ -48,7 +49,8 @@ namespace NWBC.Tests
                 {
                     if (callback == Failing)
                         throw new InvalidOperationException("The page's callback failed");
-                    _calls.Add((callback, args));
+                    (callback as Action)?.Invoke();
+                    _calls.Add((callback, self, args));
                     return Task.FromResult<object>(null);
                 });
             }
@@ -59,19 +61,24 @@ namespace NWBC.Tests
             public void Show(Session session)
             {
                 session.ScriptExecutor = Executor;
-                session.ScriptHandler = new ScriptHandler(expression => expression);
+                session.ScriptHandler = new ScriptHandler(expression => expression == "[]" ? new ScriptArray() : (object)expression);
             }
 
-            /// <summary>The arguments of the next run of <paramref name="callback"/>.</summary>
-            public object[] Run(object callback)
+            /// <summary>The object and the arguments of the next run of <paramref name="callback"/>.</summary>
+            public (object Self, object[] Args) Run(object callback)
             {
                 while (_calls.TryTake(out var call, 10000))
                 {
                     if (call.Callback == callback)
-                        return call.Args;
+                        return (call.Self, call.Args);
                 }
                 throw new TimeoutException("The callback was not run");
             }
+        }
+
+        private sealed class ScriptArray : List<object>
+        {
+            public void push(object item) => Add(item);
         }
 
         /// <summary>The data context of a page as the host keeps it.</summary>
@@ -124,20 +131,13 @@ namespace NWBC.Tests
             Assert.True(await session.IsDirty());
             Assert.Contains("user:'DEVELOPER' ,surname:'Developer' ,fullName:'Dana Developer'", external.Intapi.getUserInfo());
 
-            object handler = new object();
-            var epcm = (EpcmApi)external.epcm;
-            epcm.subscribeEvent("urn:sales", "changed", handler);
-            object result = null;
-            epcm.raiseEvent("urn:sales", "changed", "4711", null, null, ref result);
-            Assert.Equal(new object[] { "urn:sales", "changed", "4711", null }, page.Run(handler));
-
             external.lsapi.navigate("ls-ibn://SalesOrder-analyze");
             Assert.Equal(_client.Server.Host + "/sap/bc/webdynpro/sap/sales_analysis", NextNavigation().Node.Url);
 
             IShellApi shell = external.getShellApiOnce();
             object success = new object();
             shell.getNodeById("VA03", success);
-            Assert.Equal("Display Sales Order", ((JsNode)page.Run(success)[0]).getDisplayName());
+            Assert.Equal("Display Sales Order", ((JsNode)page.Run(success).Args[0]).getDisplayName());
             // the shell API is handed out once and then replaces the other APIs
             Assert.Null(external.getShellApiOnce());
             Assert.Null(external.lsapi);
@@ -166,12 +166,106 @@ namespace NWBC.Tests
             epcm.subscribeEvent("urn:sales", "selected", handler);
             object result = null;
             ((EpcmApi)external.epcm).raiseEvent("urn:sales", "selected", "VA01", null, null, ref result);
-            Assert.Equal("VA01", page.Run(handler)[2]);
+            Assert.Equal("VA01", ((EpcmApi.EpcmEvent)page.Run(handler).Args[0]).dataObject);
             external.lsapi.navigate("ls-ibn://Customer-display");
             Assert.Equal(_client.Server.Host + "/sap/bc/webdynpro/sap/customer_overview", NextNavigation().Node.Url);
             // these pages get neither the internal API nor the shell API
             Assert.Null(external.Intapi);
             Assert.Null(external.getShellApiOnce());
+        }
+
+        [Fact]
+        public async Task EventsReachTheHandlersOfAPageLoadedAfterItsWindowExternalWithOneEventObject()
+        {
+            var session = (SapSession)_client.Connection.CreateSession(await _client.Connection.Backend.FindNode("VA01"));
+            var epcm = (EpcmApi)((WindowExternalAbstract)session.WindowExternal).epcm;
+            var page = new Page();
+            page.Show(session);
+            object function = new object(), method = new object(), late = new object();
+            var listener = new Dictionary<string, object> { ["onChanged"] = method };
+
+            epcm.subscribeEvent("urn:sales", "changed", function);
+            epcm.subscribeEvent("urn:sales", "changed", listener, "onChanged");
+            object result = null;
+            epcm.raiseEvent("urn:sales", "changed", "4711", "VA01", null, ref result);
+
+            var ev = (EpcmApi.EpcmEvent)Assert.Single(page.Run(function).Args);
+            Assert.Equal(("urn:sales", "changed", "4711", "VA01"), (ev.eventNamespace, ev.eventName, ev.dataObject, ev.sourceId));
+            var call = page.Run(method);
+            Assert.Same(listener, call.Self);
+            Assert.Same(ev, Assert.Single(call.Args));
+            // a reliable subscription also gets the event raised before it
+            epcm.subscribeEventReliable("urn:sales", "changed", late);
+            Assert.Equal("4711", ((EpcmApi.EpcmEvent)page.Run(late).Args[0]).dataObject);
+        }
+
+        [Fact]
+        public async Task APageAnswersTheWorkProtectInquiryWithItsDirtyStateWhichTheRuntimeSees()
+        {
+            var (session, external, _) = await MainWindowPage();
+            var epcm = (EpcmApi)external.epcm;
+            bool inquiry = false;
+            epcm.subscribeEvent("urn:com.sapportals.portal:workprotect", "inquiryProtection", new Action(() =>
+            {
+                inquiry = epcm.isWorkProtectDirtyInquiry();
+                epcm.setDirty(true);
+            }));
+
+            object result = null;
+            epcm.raiseEvent("urn:com.sapportals.portal:workprotect", "inquiryProtection", null, null, null, ref result);
+
+            Assert.True(inquiry && !epcm.isWorkProtectDirtyInquiry());
+            Assert.True(await session.IsDirty());
+            Assert.True(epcm.getDirty());
+            epcm.setDirty(false);
+            Assert.False(await session.IsDirty());
+            Assert.False(epcm.getDirty());
+        }
+
+        [Fact]
+        public async Task ClientDataIsKeptByNamespaceAndNameWhileThePageLives()
+        {
+            var (session, external, _) = await MainWindowPage();
+            var epcm = (EpcmApi)external.epcm;
+
+            epcm.storeClientData("urn:sales", "order", "4711");
+            epcm.storeClientData("urn:sales", "customer", "C1");
+            epcm.deleteClientData("urn:sales", "customer");
+
+            Assert.Equal("4711", epcm.loadClientData("urn:sales", "order"));
+            Assert.Null(epcm.loadClientData("urn:sales", "customer"));
+            session.SetDataContext(null, null);
+            Assert.Null(epcm.loadClientData("urn:sales", "order"));
+        }
+
+        [Fact]
+        public async Task TheSessionManagerKeepsTheSessionsItIsGiven()
+        {
+            var (_, external, _) = await MainWindowPage();
+            EpcmApi dsm = ((EpcmApi)external.epcm).dsm;
+            var second = new Dictionary<string, object> { ["GUSID"] = "S2" };
+
+            dsm.registerSession(new Dictionary<string, object> { ["GUSID"] = "S1" });
+            dsm.processSession(second, null);
+            dsm.notifyMonitor(new Dictionary<string, object> { ["GUSID"] = "S3" });
+            dsm.removeSessionByGUSID("S1");
+            dsm.terminateByGUSID("S3");
+
+            Assert.Equal(new object[] { second }, Assert.IsType<ScriptArray>(dsm.getAllToArray()));
+            dsm.terminateAll();
+            Assert.Equal(0, dsm.getSize());
+        }
+
+        [Fact]
+        public async Task APageSetsTheSizeOfItsPopupWindow()
+        {
+            var (_, external, _) = await MainWindowPage();
+            IPopupResizeEventArgs resize = null;
+            external.PopupResize += (sender, e) => resize = e;
+
+            ((EpcmApi)external.epcm).nwbcSetPopupSize(640, 480.0);
+
+            Assert.Equal((640, 480), (resize.Width, resize.Height));
         }
 
         [Fact]
@@ -215,8 +309,9 @@ namespace NWBC.Tests
 
             external.getShellApiOnce().getNavigationTree(Page.Failing, error);
 
-            var failure = (JsHelper.JsError)page.Run(error)[0];
-            Assert.Equal("The page's callback failed", failure.message);
+            // the page makes the error object
+            Assert.Equal("(function () { var e = new Error('The page\\u0027s callback failed'); e.name = 'InvalidOperationException'; return e; })()",
+                page.Run(error).Args[0]);
         }
 
         [Fact]
