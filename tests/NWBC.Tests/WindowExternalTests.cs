@@ -204,6 +204,8 @@ namespace NWBC.Tests
         {
             var (session, external, _) = await MainWindowPage();
             var epcm = (EpcmApi)external.epcm;
+            // a page that took its shell API keeps its dirty state for the runtime
+            Assert.NotNull(external.getShellApiOnce());
             bool inquiry = false;
             epcm.subscribeEvent("urn:com.sapportals.portal:workprotect", "inquiryProtection", new Action(() =>
             {

@@ -170,6 +170,8 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
             }
         }
 
+        protected override ILShapeApi OwnLShapeApi => _lsapi;
+
         [DispId(102)]
         public override IInternalApi Intapi
         {

@@ -90,13 +90,16 @@ namespace com.sap.nw.nwbc.model.api.windowexternal
             _dataContext = context;
         }
 
+        /// <summary>The page's own lsapi, which keeps its dirty state even when the page may no longer reach it.</summary>
+        protected virtual ILShapeApi OwnLShapeApi => lsapi;
+
         /// <summary>
         /// True when the page has marked its work as unsaved through its lsapi.
         /// </summary>
         [ComVisible(false)]
         public Task<bool> IsDirty()
         {
-            ILShapeApi api = lsapi;
+            ILShapeApi api = OwnLShapeApi;
             return Task.FromResult(api != null && api.isDirty());
         }
 
