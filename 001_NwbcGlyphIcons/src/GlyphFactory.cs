@@ -116,12 +116,17 @@ namespace NwbcGlyphIcons
                                        ThemeManagerFacade.Implementor.IsHorizonTheCurrentTheme();
 
                 //If switching between "Icons" and the other two themes, regenerate the collection
-                if (theme != _currentTheme && GlyphModelCollection.Count > 0)
+                if (theme != _currentTheme)
                 {
                     // The theme is recorded before the family check, so a switch within the same
                     // family only raises ThemeChangedInMap.
                     _currentTheme = theme;
-                    if (isBelizeOrQuartz != _isBelizeOrQuartz)
+                    if (GlyphModelCollection.Count == 0)
+                    {
+                        // Nothing generated yet, so only the family is recorded.
+                        _isBelizeOrQuartz = isBelizeOrQuartz;
+                    }
+                    else if (isBelizeOrQuartz != _isBelizeOrQuartz)
                     {
                         // Clears the lookups before the flag flips. GenerateGlyphModelCollection
                         // calls Init again as its own first step.
