@@ -131,7 +131,14 @@ namespace NwbcGlyphIcons
                 this.FontVersionStr = name;
                 tfc.FamilyNames.TryGetValue(currentCulture, out name);
                 this.FontFamilyName = name;
-                this.FontURI = tfc.FontUri.ToString();
+                try
+                {
+                    this.FontURI = tfc.FontUri.ToString();
+                }
+                catch (SecurityException)
+                {
+                    // Get this for user-install fonts in MemoryStreams -- leave FontURI unset
+                }
                 this.FontNumberOfGlyphs = tfc.GlyphCount;
                 tfc.FaceNames.TryGetValue(currentCulture, out name);
                 this.FontFace = name;
