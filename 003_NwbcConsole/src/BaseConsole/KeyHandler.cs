@@ -169,7 +169,7 @@ namespace NwbcConsole.BaseConsole
                 Console.Write(s + rest);
 
                 // set cursor to original position but shifted to the right by the inserted text length
-                MoveCursor(Enums.CursorHDir.Right, left);
+                MoveCursor(Enums.CursorHDir.AtPos, left + s.Length);
             }
             else
             {
@@ -195,7 +195,7 @@ namespace NwbcConsole.BaseConsole
 
         void ClearLine()
         {
-            if (IsSoL)
+            if (_text.Length == 0)
             {
                 return;
             }
@@ -242,7 +242,7 @@ namespace NwbcConsole.BaseConsole
             }
             MoveCursor(Enums.CursorHDir.AtPos, _promptOffset + p + 1);
             _text.Remove(p + 1, delLength);
-            Console.Write("".PadRight(delLength));
+            Console.Write(_text.ToString().Substring(p + 1) + "".PadRight(delLength));
             MoveCursor(Enums.CursorHDir.AtPos, _promptOffset + p + 1);
             _textCursorPos = p + 1;
         }
@@ -395,7 +395,7 @@ namespace NwbcConsole.BaseConsole
 
             if (curDir == Enums.CursorHDir.End)
             {
-                left = _text.Length + 1;
+                left = _promptOffset + _text.Length;
             }
 
             if (curDir == Enums.CursorHDir.Left)
@@ -405,12 +405,12 @@ namespace NwbcConsole.BaseConsole
 
             if (curDir == Enums.CursorHDir.Right)
             {
-                left = Math.Min(left + 1, _text.Length + 1);
+                left = Math.Min(left + 1, _promptOffset + _text.Length);
             }
 
             if (curDir == Enums.CursorHDir.AtPos)
             {
-                left = Math.Min(Math.Max(_promptOffset, left), _text.Length + 1);
+                left = Math.Min(Math.Max(_promptOffset, left), _promptOffset + _text.Length);
             }
 
             Console.SetCursorPosition(left, top);
