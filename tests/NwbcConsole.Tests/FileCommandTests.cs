@@ -84,6 +84,11 @@ namespace NwbcConsole.Tests
             var (restore, _) = await ConsoleRun.Run($"bakusrdata --archive:{zip} --restore --silent");
             Assert.Equal(CmdState.Continue, restore.State);
             Assert.Equal("<Landscape />", File.ReadAllText(common));
+
+            // a file that cannot be read leaves the backup incomplete, and then nothing is deleted
+            using (File.Open(keep, FileMode.Open, FileAccess.Read, FileShare.None))
+                await ConsoleRun.Run($"bakusrdata --archive:{zip} --delete --silent");
+            Assert.True(File.Exists(common));
         }
 
         [Fact]

@@ -31,6 +31,10 @@ namespace NwbcConsole.Commands.Implementation
         /// value.
         /// </summary>
         private List<string> exceptionList = new List<string>();
+        /// <summary>
+        /// Set when a source folder could not be fully added to the archive.
+        /// </summary>
+        private bool backupFailed;
 
         /// <summary>Constructor</summary>
         public CmdBackupUserData()
@@ -74,7 +78,8 @@ namespace NwbcConsole.Commands.Implementation
             }
 
             // Without --restore a backup is always made, overwriting the archive. --delete runs
-            // after either mode, so backup plus delete moves the data into the archive.
+            // after either mode unless the backup is incomplete, so backup plus delete moves the
+            // data into the archive.
             if (!CmdAttributesList.ContainsKey(RESTORE))
             {
                 CreateBackup(zipArcFileName);
@@ -86,7 +91,14 @@ namespace NwbcConsole.Commands.Implementation
 
             if (CmdAttributesList.ContainsKey(DELETE))
             {
-                DeleteFiles();
+                if (backupFailed)
+                {
+                    BcConsole.WriteLine("Backup is incomplete, local user data files are not deleted.");
+                }
+                else
+                {
+                    DeleteFiles();
+                }
             }
 
             return Task.FromResult(cmdResult);
@@ -94,6 +106,7 @@ namespace NwbcConsole.Commands.Implementation
 
         private void CreateBackup(string zipArcFileName)
         {
+            backupFailed = false;
             string zipFile = ZipFile.CreateTempFile(".zip");
             using (ZipFile archive = new ZipFile(zipFile))
             {
@@ -187,6 +200,7 @@ namespace NwbcConsole.Commands.Implementation
             }
             catch (Exception e)
             {
+                backupFailed = true;
                 builder.AppendLine("Exception occured: " + e.Message);
             }
         }
