@@ -229,12 +229,19 @@ Typically, this command can be executed without any additional attributes. In th
                 {
                     // Files whose name contains this console's process id are kept, since this
                     // process's own trace may still be in use. Any other file in the log folder is
-                    // deleted.
+                    // deleted unless it is still locked.
                     if (!file.Name.Contains(processId.ToString()))
                     {
                         BcConsole.WriteLine("Delete " + file.Name);
-                        file.Delete();
-                        fileCounter++;
+                        try
+                        {
+                            file.Delete();
+                            fileCounter++;
+                        }
+                        catch (IOException ex)
+                        {
+                            BcConsole.WriteLine("Could not delete " + file.Name + ": " + ex.Message);
+                        }
                     }
                 }
 
