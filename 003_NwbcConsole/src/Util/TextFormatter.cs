@@ -108,7 +108,7 @@ namespace NwbcConsole.Util
 
             if (flexCount > 0)
             {
-                flexZoneWith = (Console.WindowWidth - 2 - consumedWith) / flexCount;
+                flexZoneWith = Math.Max(2, (Console.WindowWidth - 2 - consumedWith) / flexCount);
             }
 
             string header_line = "|";
