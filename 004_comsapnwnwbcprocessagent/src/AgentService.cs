@@ -82,7 +82,8 @@ namespace com.sap.nw.nwbc.processagent
                         };
 
                         // In add case add the client channel for upcoming callbacks
-                        _listOfClientChannels.Add(procId, OperationContext.Current);
+                        lock (_listOfClientChannels)
+                            _listOfClientChannels.Add(procId, OperationContext.Current);
                         WriteTrace("Current state of the client channel: " + OperationContext.Current.Channel.State, TraceLevel.Verbose);
                         // GetClientChannel returns a callback only while the stored channel is
                         // Opened; otherwise the acknowledgement is skipped.
@@ -105,10 +106,9 @@ namespace com.sap.nw.nwbc.processagent
                     if (_procRepository.Update(procId))
                     {
                         WriteTrace("Existing NWBC process with PID " + procId + " updated successfully");
-                        // Dictionary.Add throws ArgumentException if this PID still has a channel
-                        // entry. The outer catch then only logs it, and no acknowledgement is
-                        // sent.
-                        _listOfClientChannels.Add(procId, OperationContext.Current);
+                        // A channel entry still stored for this PID is replaced by the current one.
+                        lock (_listOfClientChannels)
+                            _listOfClientChannels[procId] = OperationContext.Current;
                         WriteTrace("Current state of the client channel: " + OperationContext.Current.Channel.State, TraceLevel.Verbose);
                         IClientCallback callbackChannel = GetClientChannel(procId);
                         if (callbackChannel != null)
@@ -319,7 +319,7 @@ namespace com.sap.nw.nwbc.processagent
                     bool skipOperation = SyncLock.IsLocked("SyncDataNeeded", procId, serviceId, dataSource);
                     if (!skipOperation)
                     {
-                        foreach (int procIdKey in _listOfClientChannels.Keys)
+                        foreach (int procIdKey in GetClientProcIds())
                         {
                             // With toSender true the originating process also receives SyncData;
                             // otherwise it is skipped.
@@ -380,7 +380,7 @@ namespace com.sap.nw.nwbc.processagent
                 bool skipOperation = SyncLock.IsLocked("ConfigPropertyChanged", procId, propertyId);
                 if (!skipOperation)
                 {
-                    foreach (int procIdKey in _listOfClientChannels.Keys)
+                    foreach (int procIdKey in GetClientProcIds())
                     {
                         // The originator is always skipped here, since this operation has no
                         // toSender option.
@@ -491,7 +491,7 @@ namespace com.sap.nw.nwbc.processagent
                     // The first process with a matching connection type that reports handled wins.
                     // Candidates are tried in the dictionary's enumeration order, which is not a
                     // defined order.
-                    foreach (var procIdKey in _listOfClientChannels.Keys)
+                    foreach (var procIdKey in GetClientProcIds())
                     {
                         WriteTrace(
                             string.Format(
@@ -544,10 +544,7 @@ namespace com.sap.nw.nwbc.processagent
                                     // The trace above reads this process's entry from the
                                     // dictionary, so it has to run before the entry is removed.
                                     RemoveFaultedChannel(procIdKey);
-                                    // RemoveFaultedChannel has just removed this key from the
-                                    // dictionary that the loop is enumerating, so the loop must
-                                    // stop here, because another MoveNext would throw
-                                    // InvalidOperationException. After a timeout no further
+                                    // The loop stops here: after a timeout no further
                                     // process is tried and the call returns false.
                                     break;
                                 }
@@ -590,10 +587,13 @@ namespace com.sap.nw.nwbc.processagent
         private void OnProcExited(int procId)
         {
             // The entry may already be gone after a fault or timeout, hence the check.
-            if (_listOfClientChannels.ContainsKey(procId))
+            lock (_listOfClientChannels)
             {
-                _listOfClientChannels.Remove(procId);
-                WriteTrace(string.Format("The callback object associated to the process with ID {0} is finally removed from the callback list", procId), TraceLevel.Verbose);
+                if (_listOfClientChannels.ContainsKey(procId))
+                {
+                    _listOfClientChannels.Remove(procId);
+                    WriteTrace(string.Format("The callback object associated to the process with ID {0} is finally removed from the callback list", procId), TraceLevel.Verbose);
+                }
             }
 
             var sessionDBLocation =
@@ -659,21 +659,35 @@ namespace com.sap.nw.nwbc.processagent
         /// </summary>
         private IClientCallback GetClientChannel(int procId)
         {
-            if (_listOfClientChannels.ContainsKey(procId))
+            lock (_listOfClientChannels)
             {
-                CommunicationState state = _listOfClientChannels[procId].Channel.State;
-                // Any other state returns null while the entry stays in the dictionary; callers
-                // treat null as "skip this client".
-                if (state == CommunicationState.Opened)
+                if (_listOfClientChannels.ContainsKey(procId))
                 {
-                    return _listOfClientChannels[procId].GetCallbackChannel<IClientCallback>();
-                }
-                else
-                {
-                    WriteTrace(string.Format("Communication state of operation context for client with process ID {0} is wrong: {1}", procId, state), TraceLevel.Verbose);
+                    CommunicationState state = _listOfClientChannels[procId].Channel.State;
+                    // Any other state returns null while the entry stays in the dictionary; callers
+                    // treat null as "skip this client".
+                    if (state == CommunicationState.Opened)
+                    {
+                        return _listOfClientChannels[procId].GetCallbackChannel<IClientCallback>();
+                    }
+                    else
+                    {
+                        WriteTrace(string.Format("Communication state of operation context for client with process ID {0} is wrong: {1}", procId, state), TraceLevel.Verbose);
+                    }
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// Returns a copy of the registered process IDs.
+        /// </summary>
+        private List<int> GetClientProcIds()
+        {
+            lock (_listOfClientChannels)
+            {
+                return new List<int>(_listOfClientChannels.Keys);
+            }
         }
 
         /// <summary>
@@ -715,7 +729,8 @@ namespace com.sap.nw.nwbc.processagent
             _procRepository.SetChannelFaulted(procId, true);
             // Dictionary.Remove on a missing key just returns false, so removing the same PID a
             // second time does no harm.
-            _listOfClientChannels.Remove(procId);
+            lock (_listOfClientChannels)
+                _listOfClientChannels.Remove(procId);
             WriteTrace(
                 string.Format("[SERVICE] Closed callback channel und removed faulted channel from process with ID {0}",
                               procId), TraceLevel.Verbose);
