@@ -27,8 +27,8 @@ namespace com.sap.nw.nwbc.processagent.utils
         /// </summary>
         public ClientProcRepository(string? procNameToCheck = null)
         {
-            // Not thread-safe. Registration calls and the Exited handler must not touch it
-            // concurrently without outside locking.
+            // Not thread-safe by itself. Every access locks on it, since the Exited handler
+            // runs on a different thread than the registration calls.
             _processDictionary = new Dictionary<int, ProcData>();
 
             // A null or unset name falls back to the default process name, so the name check in
@@ -53,6 +53,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool Add(int procId)
         {
             // TRACE
+            lock (_processDictionary)
             using (new Footprint())
             {
                 try
@@ -120,6 +121,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool Update(int procId)
         {
             // TRACE
+            lock (_processDictionary)
             using (new Footprint())
             {
                 try
@@ -159,6 +161,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool Remove(int procId)
         {
             // TRACE
+            lock (_processDictionary)
             using (new Footprint())
             {
                 // The handler is detached before removal, so a later Exited event cannot call
@@ -182,6 +185,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         /// <returns></returns>
         public bool ContainsProcess(int procId)
         {
+            lock (_processDictionary)
             return _processDictionary.ContainsKey(procId);
         }
 
@@ -195,6 +199,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool AddWindow(int procId, nint wndHandle)
         {
             // TRACE
+            lock (_processDictionary)
             using (new Footprint())
             {
                 if (_processDictionary.ContainsKey(procId) && procId >= 0)
@@ -221,6 +226,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool RemoveWindow(int procId, nint wndHandle)
         {
             // TRACE
+            lock (_processDictionary)
             using (new Footprint())
             {
                 if (_processDictionary.ContainsKey(procId) && procId >= 0)
@@ -250,6 +256,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool UpdateConnection(int procId, ConnectionData connectionData)
         {
             // TRACE
+            lock (_processDictionary)
             using (new Footprint())
             {
                 if (_processDictionary.ContainsKey(procId) && procId >= 0)
@@ -343,6 +350,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool IsSameConnectionType(int procId, string startupCmd, StartupType type)
         {
             // TRACE
+            lock (_processDictionary)
             using (new Footprint("procId=", procId, " type=", type))
             {
                 // A null or unset command, or an unknown process, falls through to false.
@@ -419,6 +427,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public void SetChannelFaulted(int procId, bool isFaulted)
         {
             // TRACE
+            lock (_processDictionary)
             using (new Footprint("procId=", procId, " isFaulted=", isFaulted))
             {
                 // Is the process still known?
@@ -440,6 +449,7 @@ namespace com.sap.nw.nwbc.processagent.utils
             get
             {
                     // Look for the active lock object
+                    lock (_processDictionary)
                     foreach (ProcData lockObject in _processDictionary.Values)
                     {
                         // This is the active client
@@ -457,6 +467,7 @@ namespace com.sap.nw.nwbc.processagent.utils
                 int procId = value;
 
                 // Disable current active proc
+                lock (_processDictionary)
                 foreach (ProcData lockObject in _processDictionary.Values)
                 {
                     lockObject.IsActive = lockObject.ProcessId == procId;
@@ -497,6 +508,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         internal ProcData GetProcData(int procId)
         {
             // Returns null for unknown IDs instead of throwing.
+            lock (_processDictionary)
             return _processDictionary.ContainsKey(procId) ? _processDictionary[procId] : null;
         }
 
