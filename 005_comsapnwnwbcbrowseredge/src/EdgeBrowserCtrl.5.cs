@@ -421,6 +421,11 @@ namespace com.sap.nw.nwbc.browser.edge
                                deferToken.Complete();
                                return;
                            }
+                           else
+                           {
+                               e.Handled = true;
+                               deferToken.Complete();
+                           }
                        }
                        else
                        {
