@@ -279,6 +279,7 @@ namespace com.sap.nw.nwbc.browser.edge
                                     foreach (BitmapFrame frame in tiffDecoder.Frames)
                                     {
                                         pngEncoder.Frames.Add(frame);
+                                        break; // PNG holds a single frame only
                                     }
 
                                     var stream = new MemoryStream();
@@ -691,6 +692,9 @@ namespace com.sap.nw.nwbc.browser.edge
             }
         }
 
+        [DllImport("user32.dll")]
+        private static extern bool IsWindowVisible(IntPtr hWnd);
+
         // Waits until all open dialogs/popups of the Edge browser instance are closed
         // Used as per NWBC-1456 so, that no further application calls are blocked by the Edge (Login-)Popup
         // It should be sufficient to wait until the UI Thread if the Browser Instance is idle (rather than actively monitoring Popup Windows until they are closed)
@@ -711,8 +715,7 @@ namespace com.sap.nw.nwbc.browser.edge
                     {
                         Native.EnumThreadWindows((uint)thread.Id, (hWnd, lParam) =>
                         {
-                            var window = System.Windows.Forms.Control.FromHandle(hWnd);
-                            if (window is System.Windows.Forms.Form form && form.Visible && form.IsHandleCreated && form.Owner != null)
+                            if (IsWindowVisible(hWnd) && Native.GetWindow(hWnd, GetWindowCmd.GW_OWNER) != IntPtr.Zero)
                             {
                                 containsOpenPopups = true;
                                 return false;
