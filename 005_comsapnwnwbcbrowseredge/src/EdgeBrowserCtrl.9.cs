@@ -69,13 +69,18 @@ namespace com.sap.nw.nwbc.browser.edge
                             catch (System.Runtime.InteropServices.COMException comEx)
                             {
                                 // 0x80010105 is RPC_E_SERVERCALL_RETRYLATER: the web view is busy
-                                // in another COM call. The call is queued again on the dispatcher,
-                                // but the next bridge has already been removed from the shared
-                                // list, so the retry uses the bridge after it.
+                                // in another COM call. The bridge is put back at the front of the
+                                // shared list and the call is queued again on the dispatcher, and
+                                // its result is returned.
                                 if (comEx.HResult == unchecked((int)0x80010105))
                                 {
                                     Log<Browser>.Verbose("Webview is in COM call. Postponing InvokeJsObjectMethodAsync.");
-                                    __dispatcher?.BeginInvoke(new Action(() => InvokeJsObjectMethodAsync(jsObject, member, methodParams, remainingWindowServices)));
+                                    remainingWindowServices.Insert(0, windowServices);
+                                    if (__dispatcher == null)
+                                    { return new JavascriptResponse(false, comEx.Message); }
+                                    var retry = new TaskCompletionSource<Task<IJavascriptResponse>>();
+                                    __dispatcher.BeginInvoke(new Action(() => retry.SetResult(InvokeJsObjectMethodAsync(jsObject, "get_" + member, methodParams, remainingWindowServices))));
+                                    return await await retry.Task;
                                 }
                                 else
                                 {
@@ -96,7 +101,7 @@ namespace com.sap.nw.nwbc.browser.edge
                             {
                                 if (!this._disposed && this._edgeControl != null)
                                 {
-                                    var reTryRes = await this.InvokeJsObjectMethodAsync(jsObject, member, methodParams, remainingWindowServices);
+                                    var reTryRes = await this.InvokeJsObjectMethodAsync(jsObject, "get_" + member, methodParams, remainingWindowServices);
                                     res = reTryRes;
                                 }
                             }
@@ -131,13 +136,17 @@ namespace com.sap.nw.nwbc.browser.edge
                     }
                     catch (System.Runtime.InteropServices.COMException comEx)
                     {
-                        // Same busy case as the property path. The call is queued again on the
-                        // dispatcher and this path then goes on to await the result holder, which
-                        // is only completed if the bridge answers.
+                        // Same busy case as the property path. The bridge is put back and the call
+                        // is queued again on the dispatcher, and its result is returned.
                         if (comEx.HResult == unchecked((int)0x80010105))
                         {
                             Log<Browser>.Verbose("Webview is in COM call. Postponing InvokeJsObjectMethodAsync.");
-                            __dispatcher?.BeginInvoke(new Action(() => InvokeJsObjectMethodAsync(jsObject, member, methodParams, remainingWindowServices)));
+                            remainingWindowServices.Insert(0, windowServices);
+                            if (__dispatcher == null)
+                            { return new JavascriptResponse(false, comEx.Message); }
+                            var retry = new TaskCompletionSource<Task<IJavascriptResponse>>();
+                            __dispatcher.BeginInvoke(new Action(() => retry.SetResult(InvokeJsObjectMethodAsync(jsObject, member, methodParams, remainingWindowServices))));
+                            return await await retry.Task;
                         }
                         else
                         {
