@@ -66,6 +66,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.Tests
 
                 // the system info answer
                 Assert.Equal(("TESTER", "100", "EN", "T9A"), (connection.User, connection.Client, connection.Language, connection.SystemId));
+                Assert.Equal("100", backend.GetFormattedSystemInfoString(SystemInfoString.ClientFromConfiguration));
                 Assert.Equal(new[] { @"^https://[^/:]*\.example\.com(:\d+)?/sap/.*" }, connection.Whitelist.ToArray());
 
                 // role menu: only the visible top-level URL entries; "/..." URLs get the web GUI host

@@ -303,7 +303,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.backend
 
             string sPrd = GetSysParamValue(SystemInfoParamT.ProductVersion);
             string sHost = this.SystemFromConnection;
-            string sClient = GetSysParamValue(SystemInfoParamT.Language);
+            string sClient = GetSysParamValue(SystemInfoParamT.CLIENT);
             string sClient2 = this.ClientFromConnection;
             switch (sysInfoType)
             {
