@@ -391,7 +391,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.core
                     Deactivate();
                     errorDetails = errorDetails.IsSet() ? errorDetails : Translation.Get(NwbcTextID.SH_LOGON_FAILED_SYSTEMINFO_SHUTDOWN, Name);
                     Log.Error("Failed to retrieve system info or navigation tree: ", errorDetails);
-                    throw new SystemInfoUnsuccessfulException(this, iLoginScreen.LogonState, errorDetails);
+                    throw new SystemInfoUnsuccessfulException(this, iLoginScreen != null ? iLoginScreen.LogonState : default, errorDetails);
                 }
                 Log.Verbose("System info retrieved.");
                 //activate the PushChannel
@@ -559,7 +559,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.core
                         // "/irj/portal/TicketIssuer/x" becomes ".../irj/portal/".
                         foreach (string uriTokens in uri.Segments)
                         {
-                            if (uriTokens == "TicketIssuer")
+                            if (uriTokens.TrimEnd('/') == "TicketIssuer")
                                 break;
                             newUrl += uriTokens;
                         }
