@@ -46,7 +46,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.login.backend
         /// <returns>Returns needed URL query argument string.</returns>
         string IUrlQueryArguments.User(string value)
         {
-            // Only the user is URL-encoded; client, language and password are appended as they
+            // Only the user and password are URL-encoded; client and language are appended as they
             // are. Each result begins with '&', so the pieces can be joined in any order after an
             // existing query.
             if (value.IsSet())
@@ -97,7 +97,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.login.backend
         {
             if (value.IsSet())
             {
-                return "&" + PWD + "=" + value;
+                return "&" + PWD + "=" + HttpUtility.UrlEncode(value);
             }
             else
                 return value;
