@@ -27,12 +27,12 @@ namespace com.sap.nw.nwbc.nwbcruntime.login.backend
         /// <param name="rbUserSupplied">Flag if user initiate the call from extern.</param>
         public virtual string GetFormField(string[] formfields, string fieldname, ref bool rbUserSupplied)
         {
-            // Each entry must be exactly "name=value". An entry with no '=' or more than one is
-            // skipped, so a value that itself holds '=' is never found. The first matching entry
+            // Each entry must be "name=value", split at the first '='. An entry with no '=' is
+            // skipped; a value may itself hold '='. The first matching entry
             // wins, and names are compared case-sensitively.
             foreach (string field in formfields)
             {
-                string[] pair = field.Split('=');
+                string[] pair = field.Split(new char[] { '=' }, 2);
                 if (pair.Length == 2)
                 {
                     if (fieldname == pair[0])
