@@ -93,7 +93,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.login.backend
         string IUrlQueryArguments.Password(string value)
         {
             if (value.IsSet())
-                return "&" + PWD + "=" + value;
+                return "&" + PWD + "=" + HttpUtility.UrlEncode(value);
             else
                 return string.Empty;
         }
