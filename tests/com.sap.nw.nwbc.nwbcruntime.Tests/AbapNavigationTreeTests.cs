@@ -89,7 +89,6 @@ namespace com.sap.nw.nwbc.nwbcruntime.Tests
 
         [Theory]
         [InlineData("<item><UNIQUE_ID>FV0</UNIQUE_ID><TEXT>No object id</TEXT><REPORT_TYPE>TR</REPORT_TYPE></item>")]
-        [InlineData("<item><OBJECT_ID>F0</OBJECT_ID><TEXT>Folder without unique id</TEXT><REPORT_TYPE>FL</REPORT_TYPE></item>")]
         public async Task AMenuThatCannotBeBuiltIsDroppedAndTheOthersStay(string brokenItem)
         {
             using (var server = new FakeServer())
@@ -103,6 +102,20 @@ namespace com.sap.nw.nwbc.nwbcruntime.Tests
                 Assert.NotNull(await backend.FindNode("SM1"));
                 Assert.Empty(backend.NavigationRoot.GetFavoritesMenuChildren());
                 Assert.Null(await backend.FindNode("FV2"));
+            }
+        }
+
+        [Fact]
+        public async Task AFolderWithoutUniqueIdGetsOneAndTheItemsAfterItStay()
+        {
+            const string item = "<item><OBJECT_ID>F0</OBJECT_ID><TEXT>Folder without unique id</TEXT><REPORT_TYPE>FL</REPORT_TYPE></item>";
+            using (var server = new FakeServer())
+            {
+                server.Answer("GetSystemInfo", SystemInfo(server))
+                    .Answer("getnavigationtrees", Trees.Replace("<FAVORITES>", "<FAVORITES>" + item));
+                NwbcConnection connection = await RuntimeTestEnv.ConnectAndLoad(server.BaseUrl + Path);
+
+                Assert.NotNull(await ((AbstractBackend)connection.Backend).FindNode("FV2"));
             }
         }
 

@@ -111,10 +111,10 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.abap
                                 case "SIDE_PANELS":
                                     // Reads ahead to the closing SIDE_PANELS tag, so the outer
                                     // loop resumes after that section.
-                                    sidePanelApplIDs = ParseSidePanelOrLinkCollections(reader);
+                                    sidePanelApplIDs = reader.IsEmptyElement ? null : ParseSidePanelOrLinkCollections(reader);
                                     break;
                                 case "LINK_COLLECTIONS":
-                                    linkCollectionApplIDs = ParseSidePanelOrLinkCollections(reader);
+                                    linkCollectionApplIDs = reader.IsEmptyElement ? null : ParseSidePanelOrLinkCollections(reader);
                                     break;
                                 case "NAVIGATION_TREE":
                                 case kUSER_MENU:
@@ -630,7 +630,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.abap
                 Log.Error("NwbcRuntime: Waw! No type for ABAP NODE");
                 return null;
             }
-            // Leaves without UNIQUE_ID get a generated ID such as "NAV:<guid>", which is new on
+            // Items without UNIQUE_ID get a generated ID such as "NAV:<guid>", which is new on
             // every parse.
             string uID = (inParams.ContainsKey(kABAPXML_UNIQUE_ID)) ?
                 inParams[kABAPXML_UNIQUE_ID] : "NAV:" + Guid.NewGuid().ToString();
@@ -639,7 +639,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.abap
             // a leaf.
             NavigationNode newNode = (!kABAPXML_REPORTTYPE_FL.Equals(inParams["REPORT_TYPE"]))
                 ? (NavigationNode)new NavigationLeaf(connection, uID, type)
-                : (NavigationNode)new NavigationFolder(connection, inParams[kABAPXML_UNIQUE_ID], type);
+                : (NavigationNode)new NavigationFolder(connection, uID, type);
             // Dictionary order is not tied to document order, so each setter must not depend on
             // another having run first.
             foreach (KeyValuePair<String, String> pair in inParams)
