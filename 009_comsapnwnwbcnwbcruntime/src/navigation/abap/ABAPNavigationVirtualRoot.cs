@@ -1349,6 +1349,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.abap
                 else sapMenuMustBeLoaded = true;
                 var result = await GetNavTreeFromBackend(useNewApiToLoadNavTree, userMenuMustBeLoaded, sapMenuMustBeLoaded, favoritesMustBeLoaded);
                 response = result.Value;
+                if (!result.Key) return new KeyValuePair<bool, object>(false, response);
                 if (useNewApiToLoadNavTree) VerifyWhetherUserMenuIsEmpty(response, typeOfTree, ref isXmlInvalid);
                 return new KeyValuePair<bool, object>(!isXmlInvalid, response);
             }
