@@ -197,9 +197,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.abap
                  * It's a short URL without protocoll, port, server etc. So we have to fetch this
                  * parts from the connection.
                  */
-                String str = connection.Backend.GetSysParamValue(SystemInfoParamT.GHS_SAPGUI_START_FLAGLIST_CLIENT).IsSet()
-                        ? connection.Backend.GetSysParamValue(SystemInfoParamT.GHS_SAPGUI_START_FLAGLIST_CLIENT)
-                        : connection.Url;
+                String str = connection.Url;
                 String authority = new Uri(str).GetLeftPart(UriPartial.Authority);
                 Log.Debug("Target url is concatinated based on connection url: " + authority + " and target URL: " + url);
 
