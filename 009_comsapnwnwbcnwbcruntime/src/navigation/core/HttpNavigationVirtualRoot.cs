@@ -224,9 +224,9 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.core
             }
             else
             {
-                // When an entry is reused, USER_PERMANENT maps to volatile here, while a new entry
-                // maps it to permanent.
-                cEntry.type = type == CacheManagerType.PERMANENT ? NWBCCacheType.TYPE_PERMANENT : NWBCCacheType.TYPE_VOLATILE;
+                // When an entry is reused, USER_PERMANENT maps to permanent here, as it does for a
+                // new entry.
+                cEntry.type = type == CacheManagerType.PERMANENT || type == CacheManagerType.USER_PERMANENT ? NWBCCacheType.TYPE_PERMANENT : NWBCCacheType.TYPE_VOLATILE;
                 cEntry.expirationDate = dtCacheEntryExpires.ToString("yyyyMMddHHmmss");
                 fileName = cEntry.fileName;
             }
@@ -270,7 +270,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.core
             }
             else
             {
-                cEntry.type = type == CacheManagerType.PERMANENT ? NWBCCacheType.TYPE_PERMANENT : NWBCCacheType.TYPE_VOLATILE;
+                cEntry.type = type == CacheManagerType.PERMANENT || type == CacheManagerType.USER_PERMANENT ? NWBCCacheType.TYPE_PERMANENT : NWBCCacheType.TYPE_VOLATILE;
                 cEntry.expirationDate = dtCacheEntryExpires.ToString("yyyyMMddHHmmss");
                 fileName = cEntry.fileName;
             }
