@@ -46,7 +46,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.portal
                 // tried once more. Null is returned if the id is still absent.
                 if (_portalNodes.ContainsKey(id))
                     return _portalNodes[id];
-                foreach (PortalNode child in await GetChildren())
+                foreach (PortalNode child in await GetChildren() ?? new List<Node>(0))
                 {
                     await IterateViaChildren(child);
                 }
