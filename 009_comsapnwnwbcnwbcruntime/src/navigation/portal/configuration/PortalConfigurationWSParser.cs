@@ -141,7 +141,8 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.portal.configuration
                             {
                                 case "EnvEntry":
                                     // save the the key/value pair
-                                    result.Add(key, value);
+                                    if (key != null)
+                                        result[key] = value;
                                     break;
                                 case "versionData":
                                     return result;
