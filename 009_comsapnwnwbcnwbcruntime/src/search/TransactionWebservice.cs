@@ -72,6 +72,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.search
             TimeSpan delay = TimeSpan.FromMilliseconds(200) - (DateTime.Now - _lastRequest);
             if (delay > TimeSpan.Zero)
                 System.Threading.Thread.Sleep(delay);
+            _lastRequest = DateTime.Now;
         }
 
         public async static Task<AbapNodes> MatchAbapTransactions(string query, Connection connection, CancellationToken ct)
