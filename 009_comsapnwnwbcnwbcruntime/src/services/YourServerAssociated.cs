@@ -75,8 +75,12 @@ namespace com.sap.nw.nwbc.nwbcruntime.services {
 		/// <returns></returns>
 		public override bool Equals(object obj) {
 			// Throws InvalidCastException for other types and NullReferenceException for null.
-			// Expand and Connection are not compared, matching GenerateKey.
+			// Expand and Connection are compared as well, matching GenerateKey.
 			SearchParams other = (SearchParams)obj;
+			if(other.Expand != Expand)
+				return false;
+			if(other.Connection != Connection)
+				return false;
 			if(other.Wda != Wda)
 				return false;
 			if(other.Url != Url)
@@ -101,9 +105,9 @@ namespace com.sap.nw.nwbc.nwbcruntime.services {
 		/// </summary>
 		/// <returns></returns>
 		public String GenerateKey() {
-			// Unset fields are skipped, so different fields with the same values collide: Role "A"
-			// and NodeId "A" both give "svc-A".
-			String ret = Service + (Role.IsSet() ? "-" + Role : "") + (NodeId.IsSet() ? "-" + NodeId : "") + (Wda.IsSet() ? "-" + Wda : "") + (Transaction.IsSet() ? "-" + Transaction : "") + (Url.IsSet() ? "-" + Url : "");
+			// Unset fields are skipped; each set field is labelled and escaped, and the expand mode
+			// and connection url are appended.
+			String ret = Service + (Role.IsSet() ? "&role=" + Uri.EscapeDataString(Role) : "") + (NodeId.IsSet() ? "&nodeid=" + Uri.EscapeDataString(NodeId) : "") + (Wda.IsSet() ? "&wda=" + Uri.EscapeDataString(Wda) : "") + (Transaction.IsSet() ? "&tr=" + Uri.EscapeDataString(Transaction) : "") + (Url.IsSet() ? "&url=" + Uri.EscapeDataString(Url) : "") + "&expand=" + Expand + "&conn=" + Connection?.Url;
 			return ret;
 		}
 	}
@@ -116,8 +120,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.services {
 		static Dictionary<String, List<Node>> _cache = new Dictionary<string, List<Node>>();
 
 		/// <summary>
-		/// The key ignores Connection and Expand, so results from different connections or expand
-		/// modes share one entry.
+		/// The key includes the connection url and expand mode, so they do not share one entry.
 		/// </summary>
 		public static void AddToCache(SearchParams query, List<Node> nodes) {
 			var key = query.GenerateKey();
@@ -131,16 +134,21 @@ namespace com.sap.nw.nwbc.nwbcruntime.services {
 		}
 		public static List<Node> GetFromCache(SearchParams query) {
 			List<Node> nodes;
-			// Reads without the lock that AddToCache takes, so concurrent writes are not
-			// synchronized with it.
-			_cache.TryGetValue(query.GenerateKey(), out nodes);
+			// Reads under the same lock that AddToCache takes.
+			lock (_cache) {
+				_cache.TryGetValue(query.GenerateKey(), out nodes);
+			}
 			return nodes;
 		}
 		public static void DeleteCache() {
-			_cache.Clear();
+			lock (_cache) {
+				_cache.Clear();
+			}
 		}
 		public static bool IsQueryInCache(SearchParams query) {
-			return _cache.ContainsKey(query.GenerateKey());
+			lock (_cache) {
+				return _cache.ContainsKey(query.GenerateKey());
+			}
 		}
 	}
 
