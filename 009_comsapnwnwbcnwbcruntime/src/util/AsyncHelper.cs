@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.uiutil.api;
 using com.sap.nw.nwbc.util;
+using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.nwbcruntime.util
 {
@@ -18,7 +19,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.util
 
     /// <summary>
     /// Fire-and-forget. The callback calls EndInvoke so the delegate's resources are released; an
-    /// exception it throws rises in the callback.
+    /// exception it throws is caught and traced in the callback.
     /// </summary>
     internal static void AsyncExecute(object[] args, AsyncDelegate asyncDelegate)
     {
@@ -32,7 +33,14 @@ namespace com.sap.nw.nwbc.nwbcruntime.util
       // type-casting to AsyncResult
       AsyncResult result = (AsyncResult) ar;
       AsyncDelegate dlg = (AsyncDelegate) result.AsyncDelegate;
-      dlg.EndInvoke(ar);
+      try
+      {
+        dlg.EndInvoke(ar);
+      }
+      catch (Exception e)
+      {
+        Log.LogException(e, "AsyncExecute");
+      }
     }
 
      internal static async Task<object> InvokeCallback(object callback, object[] args, ScriptHandler scriptHandler, ScriptExecutor executor)
