@@ -66,6 +66,9 @@ namespace com.sap.nw.nwbc.nwbcruntime.Tests
             string url = "https://h.example/p?sap-theme=x&a=1&sap-theme=y&b=2#frag";
             UrlTools.RemoveURLParamater(ref url, "sap-theme");
             Assert.Equal("https://h.example/p?a=1&b=2#frag", url);
+            url = "https://h.example/p?sap-theme=x#frag";
+            UrlTools.RemoveURLParamater(ref url, "sap-theme");
+            Assert.Equal("https://h.example/p#frag", url);
             url = "https://h.example/p?a=1&sap-language=DE";
             UrlTools.RemoveURLParamater(ref url, "sap-language");
             Assert.Equal("https://h.example/p?a=1", url);

@@ -122,8 +122,8 @@ namespace com.sap.nw.nwbc.nwbcruntime.util
               // find hash position to calculate the url length
               var hashIndexRaw = url.IndexOf("#", StringComparison.CurrentCultureIgnoreCase);
               // Without a '#' this is 0, so the end test compares against the full length.
-              var hashIndex = hashIndexRaw > 0 ? hashIndexRaw : 0;
-              var isEndOfUrl = startOfParam + param.Length == url.Length - hashIndex;
+              var fragmentLength = hashIndexRaw > 0 ? url.Length - hashIndexRaw : 0;
+              var isEndOfUrl = startOfParam + param.Length == url.Length - fragmentLength;
 
               var charBeforeParam = url[startOfParam - 1];
               // A first param followed by others drops its trailing '&' so the '?' stays; in every
