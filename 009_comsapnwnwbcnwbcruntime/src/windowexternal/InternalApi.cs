@@ -213,8 +213,13 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
             {
                 switch (s[i])
                 {
-                    // Entity text, not backslash escapes, so the page sees the entity text unless
-                    // it decodes it itself.
+                    // Backslashes and line breaks become script escapes. Quotes and markup become
+                    // entity text, so the page sees the entity text unless it decodes it itself.
+                    case '\\': sb.Append("\\\\"); break;
+                    case '\n': sb.Append("\\n"); break;
+                    case '\r': sb.Append("\\r"); break;
+                    case '\u2028': sb.Append("\\u2028"); break;
+                    case '\u2029': sb.Append("\\u2029"); break;
                     case '\"': sb.Append("&quot;"); break;
                     case '<': sb.Append("&lt;"); break;
                     case '>': sb.Append("&gt;"); break;
