@@ -34,6 +34,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal {
     private string _homePageDisplayName;
     private bool _isServiceMap;
     private readonly List<IJsNode> _children = new List<IJsNode>();
+    private Task _childrenLoading;
     private readonly int _level;
     private readonly ScriptHandler _scriptHandler;
     private readonly ScriptExecutor _scriptExecutor;
@@ -143,8 +144,13 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal {
               // Loading happens only once. If the node lookup fails, _childrenLoaded stays false
               // and the next call tries again.
               if (!_childrenLoaded) {
-                Node node = await RuntimeServices.Nodes.FindNodeById(_id);
-                await PopulateChildren(this, node, _level, _scriptHandler, _scriptExecutor);
+                if (_childrenLoading == null) _childrenLoading = LoadChildren();
+                Task loading = _childrenLoading;
+                try {
+                  await loading;
+                } finally {
+                  if (_childrenLoading == loading) _childrenLoading = null;
+                }
               }
 
               // A snapshot is copied into a plain array so that a script array can be built from
@@ -165,6 +171,11 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal {
       }
 
       return jsArray;
+    }
+
+    private async Task LoadChildren() {
+      Node node = await RuntimeServices.Nodes.FindNodeById(_id);
+      await PopulateChildren(this, node, _level, _scriptHandler, _scriptExecutor);
     }
 
     /// <summary>
