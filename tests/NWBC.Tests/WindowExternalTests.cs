@@ -133,6 +133,9 @@ namespace NWBC.Tests
 
             external.lsapi.navigate("ls-ibn://SalesOrder-analyze");
             Assert.Equal(_client.Server.Host + "/sap/bc/webdynpro/sap/sales_analysis", NextNavigation().Node.Url);
+            // one level up from the page's entry is its folder
+            external.lsapi.doRelativeNavigateEPCM("VA01", 1);
+            Assert.Equal("SALES_ORDERS", NextNavigation().Node.Id);
 
             IShellApi shell = external.getShellApiOnce();
             object success = new object();

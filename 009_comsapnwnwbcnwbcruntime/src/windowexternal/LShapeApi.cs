@@ -1181,6 +1181,8 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
                 ShellApiLog.Instance.LogMethodCall(GetScope(), CurrentUrl);
                 CheckNavigationAllowed();
 
+                try
+                {
                 // async void: the await returns control to the script at once. Failures after it
                 // are not reported to the caller.
                 Postbody postBody = await JsHelper.GetJsPostBodyForDoNavigate(postBodyObj, RuntimeServices.Connections.IsActiveConnectionType(ConnectionType.NW));
@@ -1194,8 +1196,13 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
 
                 Connection con = RuntimeServices.Connections.ActiveConnection;
                 NwbcConnection activeNwbcConnection = con as NwbcConnection;
-                if (activeNwbcConnection != null)
+                if (activeNwbcConnection != null && navRequestData != null)
                     activeNwbcConnection.Backend.ResolveAndNavigate(navRequestData);
+                }
+                catch (Exception ex)
+                {
+                    Log.LogException(ex, "Navigation to: " + target + " not possible");
+                }
             }
         }
 
@@ -1385,6 +1392,8 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
                 string nodeId = target;
                 Connection con = RuntimeServices.Connections.ActiveConnection;
                 NwbcConnection activeNwbcConnection = con as NwbcConnection;
+                try
+                {
                 if (activeNwbcConnection != null)
                 {
                     Node theNode = await activeNwbcConnection.Backend.FindNode(nodeId);
@@ -1486,6 +1495,11 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
                         }
                     }
                 }
+                }
+                catch (Exception ex)
+                {
+                    Log.LogException(ex, "Relative navigation to: " + target + " not possible");
+                }
             }
         }
 
@@ -1541,7 +1555,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
                 }
             }
 
-            return new KeyValuePair<bool, Node>(true, descendant);
+            return new KeyValuePair<bool, Node>(true, descendant ?? ancestor);
         }
 
         private Node getAncestor(Node currentNode, int nLevelsUp)
@@ -1578,10 +1592,11 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
                 string pathNameTrimed = pathName.Trim();
                 if (pathNameTrimed.IsSet())
                 {
-                    // Every search starts from baseNode, not from the previous match, so only the
-                    // last path name determines the result. A later miss overwrites an earlier hit
-                    // with null.
+                    // Each search starts from the previous match, so the names describe a nested
+                    // path. A miss stops the search and yields null.
                     descendant = await findChildByPath(baseNode, pathName);
+                    if (descendant == null) break;
+                    baseNode = descendant;
                 }
             }
             return descendant;
