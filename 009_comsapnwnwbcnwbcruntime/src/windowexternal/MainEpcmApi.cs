@@ -139,7 +139,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal {
         if (RaiseEventListener != null) {
           RaiseEventListener.Invoke(nameSpace, name, parameters, ref result);
         }
-        result = await base.InternalRaiseEvent(nameSpace, name, parameters, sourceId, defaultResult, dispatchToOuterEventTargets, bChildToParentsNamespaceCheck);
+        result = await base.InternalRaiseEvent(nameSpace, name, parameters, sourceId, result, dispatchToOuterEventTargets, bChildToParentsNamespaceCheck);
 
         // childToParents events are also forwarded up the opener chain. raiseOpenerEvent ends up
         // calling back here with flags that are passed as false, which prevents endless
