@@ -1228,7 +1228,7 @@ namespace com.sap.nw.nwbc.browser.ie.controls
                         IWebBrowserCtrl webBrowser = _namedFrames[navData.TargetFrameName];
 
                         webBrowser.Navigate(navData);
-                        NavigationFailed(this, new NavigationFailedEventArgs(navData.Url, IsTopLevel(ev.pDisp), webBrowser));
+                        NavigationFailed?.Invoke(this, new NavigationFailedEventArgs(navData.Url, IsTopLevel(ev.pDisp), webBrowser));
                         ev.cancel = true;
                         return;
                     }
@@ -2076,6 +2076,7 @@ if(window == window.top) { window.resizeTo = function(width,height){window.exter
             using var p = new Footprint<Browser>();
             try
             {
+                _leavingWhileBusyRequested = null;
                 base.Busy = false;
                 // The page is replaced with a message and success is reported, whatever state the
                 // previous document was in.
