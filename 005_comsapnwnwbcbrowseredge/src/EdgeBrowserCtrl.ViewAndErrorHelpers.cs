@@ -5,7 +5,7 @@ using Microsoft.Web.WebView2.Core;
 namespace com.sap.nw.nwbc.browser.edge
 {
     /// <summary>
-    /// Members the nine files call and none of them declares.
+    /// The zoom option, the view bounds and the web error mapping that the other parts of the class use.
     /// </summary>
     public partial class EdgeBrowserCtrl
     {
