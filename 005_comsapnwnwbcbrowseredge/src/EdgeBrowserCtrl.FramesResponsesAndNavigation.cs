@@ -487,7 +487,7 @@ namespace com.sap.nw.nwbc.browser.edge
                 edgeSettingsIdx = settings.IndexOf("{") + 1;
                 if (edgeSettingsIdx > 0)
                 {
-                    settings = settings.Substring(0, (int)edgeSettingsIdx) + edgeQuickSearch + miniMenuSettings + "}," + settings.Substring((int)edgeSettingsIdx);
+                    settings = settings.Substring(0, edgeSettingsIdx) + edgeQuickSearch + miniMenuSettings + "}," + settings.Substring(edgeSettingsIdx);
                 }
                 else
                 {

@@ -1790,7 +1790,7 @@ namespace com.sap.nw.nwbc.browser.ie.controls
                 try
                 {
                     var emptyExtenal = new EmptyWindowExternal();
-                    _axBrowserCtrl.SetExternal((object)emptyExtenal);
+                    _axBrowserCtrl.SetExternal(emptyExtenal);
                     Log<Browser>.Verbose("Called AxNativeBrowser.SetExternal(new EmptyWindowExternal()).");
                     emptyExtenal.WindowOpening += this.OnWindowOpening;
                     emptyExtenal.ScriptObjectAvailable += (sender, args) =>

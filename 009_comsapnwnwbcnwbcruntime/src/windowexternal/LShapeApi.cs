@@ -1457,7 +1457,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal
                                 + target;
                             if (extraApplicationParams != null) url = url + "&" + extraApplicationParams;
                             NavigationNode oneStepNavigationNodeWhichIsALeaf =
-                                new NavigationLeaf((Connection)activeNwbcConnection, target);
+                                new NavigationLeaf(activeNwbcConnection, target);
                             oneStepNavigationNodeWhichIsALeaf.SetUrl(url);
                             oneStepNavigationNodeWhichIsALeaf.SetDisplayName(targetTitle == null ? "" : targetTitle.ToString());
                             oneStepNavigationNodeWhichIsALeaf.AppType = AppType.UNKNOWN;

@@ -674,14 +674,14 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.portal
             }
             else
             {
-                var sessionId = ((NavigationResolvingRequest)requestData).Session != null ? ((NavigationResolvingRequest)requestData).Session.Id : null;
+                var sessionId = requestData.Session != null ? requestData.Session.Id : null;
                 try
                 {
                     var navContext = new NavigationContext(targetNode)
                     {
                         CallingSessionId = sessionId,
                         Title = targetTitle == null ? "" : targetTitle.ToString(),
-                        NavigationMode = ((NavigationResolvingRequest)requestData).Mode,
+                        NavigationMode = requestData.Mode,
                         WindowAttributes = WindowOpenAttributes.Parse(requestData.WinFeatures == null ? "" : requestData.WinFeatures.ToString()),
                         ProtectedWork = false,
                         PutToHistory = history,
@@ -689,7 +689,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.portal
                         SuspendCurrentSession = false,
                         TerminationAttrKey = null
                     };
-                    navContext.NavigationMode = ((NavigationResolvingRequest)requestData).Mode;
+                    navContext.NavigationMode = requestData.Mode;
 
                     RuntimeServices.UiCallbacks.NavigateInUi(navContext);
                 }
@@ -735,7 +735,7 @@ namespace com.sap.nw.nwbc.nwbcruntime.navigation.portal
             // Overrides the Canvas value set above: webgui or FLP transaction-view targets become
             // SAP GUI items.
             targetNode.AppType = (target.Contains("/webgui/") || target.Contains(FlpUtil.EpFlpTransactionViewPrefix)) ? AppType.SAP : AppType.Canvas;
-            targetNode.SetNavigationMode(((NavigationResolvingRequest)requestData).Mode);
+            targetNode.SetNavigationMode(requestData.Mode);
             return targetNode;
         }
 
