@@ -540,11 +540,10 @@ namespace com.sap.nw.nwbc.browser.edge
                         {
                             try
                             {
-                                // The retry passes methodParams in its original order, not the
-                                // reversed args array used on the first attempt. Its result is
-                                // dropped, and the caller has already received success with a null
-                                // value.
-                                InvokeIDispatchMember(jsObject, member, flags, methodParams);
+                                // The retry passes the arguments reversed, as the first attempt
+                                // does. Its result is dropped, and the caller has already received
+                                // success with a null value.
+                                InvokeIDispatchMember(jsObject, member, flags, methodParams.Reverse().ToArray());
                             }
                             catch (Exception ex)
                             {
