@@ -614,7 +614,7 @@ if (typeof nwbc_Script_loaded == 'undefined') {
 function CheckSAC(w)
 {
     let isSAC = false;
-    try {isSAC = window.location.pathname.startsWith('/sap/fpa/ui');}catch(e){};
+    try {isSAC = w.location.pathname.startsWith('/sap/fpa/ui');}catch(e){};
     if(!isSAC && w.self != w.parent)
         isSAC = CheckSAC(w.parent);
     return isSAC;
