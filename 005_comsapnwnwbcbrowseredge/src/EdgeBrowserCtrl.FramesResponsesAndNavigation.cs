@@ -296,12 +296,12 @@ namespace com.sap.nw.nwbc.browser.edge
                     {
                         if (virtualKey == Keys.Menu)
                         {
-                            _modifierKeys ^= ModifierKeys.Alt;
+                            _modifierKeys &= ~ModifierKeys.Alt;
                         }
 
                         if (virtualKey == Keys.ControlKey || virtualKey == Keys.LControlKey || virtualKey == Keys.RControlKey)
                         {
-                            _modifierKeys ^= ModifierKeys.Control;
+                            _modifierKeys &= ~ModifierKeys.Control;
                         }
 
                         if (virtualKey == Keys.F5)
@@ -328,7 +328,7 @@ namespace com.sap.nw.nwbc.browser.edge
                         {
                             if (virtualKey == Keys.Menu)
                             {
-                                _modifierKeys ^= ModifierKeys.Alt;
+                                _modifierKeys &= ~ModifierKeys.Alt;
                             }
 
                             this.MenuShortcut?.Invoke(this, new EventArgs());
