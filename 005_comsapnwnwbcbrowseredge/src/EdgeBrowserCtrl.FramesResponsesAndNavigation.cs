@@ -142,7 +142,7 @@ namespace com.sap.nw.nwbc.browser.edge
                         {
                             isTextResponse = true;
 
-                            if (value.Equals("text/xml"))
+                            if (value.Split(';')[0].Trim().Equals("text/xml"))
                             {
                                 isXmlResponse = true;
                             }
