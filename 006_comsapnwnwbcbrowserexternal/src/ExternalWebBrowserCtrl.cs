@@ -2205,7 +2205,7 @@ namespace com.sap.nw.nwbc.browser.external
         // Set after the handlers ran, so any script a handler placed in ScriptToExecuteInScope is
         // replaced. The wrapper script checks window.openInternal, so injecting it again into the
         // same window changes nothing.
-        script = "window.Id = '" + initWin + "';\n" + InjectWrappersScript; 
+        script = "window.Id = '" + System.Web.HttpUtility.JavaScriptStringEncode(initWin) + "';\n" + InjectWrappersScript; 
         args.ScriptToExecuteInScope = script;
         // The flag set by Refresh is consumed here, so the debug tools are pointed at the reloaded
         // document once.
