@@ -306,7 +306,7 @@ namespace com.sap.nw.nwbc.browser.external
   MessageReceiver.prototype = {
     dispatchMessage: function(message, targetOrigin, origin, sourceWindowId) {
       try { var oMessage = JSON.parse(message); message = oMessage;}catch(e){}
-      if(targetOrigin == ""*"" || window.location.href.search(targetOrigin) == 0)  {
+      if(targetOrigin == ""*"" || (window.location.href + '/').indexOf(targetOrigin.replace(/\/?$/, '/')) == 0)  {
         var source = new MessagePoster(sourceWindowId);
         try {
           for(i = 0; i < nwbcWindowMessageListeners.length; i++) { nwbcWindowMessageListeners[i]({data: message, origin: origin, source: source});}
