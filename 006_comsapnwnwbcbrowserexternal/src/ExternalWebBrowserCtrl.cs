@@ -280,7 +280,7 @@ namespace com.sap.nw.nwbc.browser.external
   if(typeof window.opener != 'undefined' && document.documentMode > 8) {
     var windowOpener = window.opener;
     if(typeof window.external.OpenerProxy != 'undefined')
-      try {if(document.domain.indexOf(window.external.OpenerProxy.document.domain) == document.domain.length - window.external.OpenerProxy.document.domain.length) windowOpener = window.external.OpenerProxy; }catch(e){};
+      try {if(('.' + document.domain).slice(-window.external.OpenerProxy.document.domain.length - 1) == '.' + window.external.OpenerProxy.document.domain) windowOpener = window.external.OpenerProxy; }catch(e){};
     var openerWrapper = wrapObject(windowOpener);
     openerWrapper.postMessage = function(message, targetOrigin, transfer){
       try {window.external.postMessage(message, targetOrigin, ""opener"", window.location.href, window.Id);}catch(e){};
