@@ -2091,9 +2091,9 @@ namespace com.sap.nw.nwbc.browser.external
     {
       using (new Footprint<Ambits.Browser>(null, ", WindowId=", e.WindowId, ", CurrentLocation=", e.CurrentLocation))
       {
-        // Registering the same window id twice before the next top-level load throws
-        // ArgumentException, because Add does not overwrite.
-        _messageReceivers.Add(e.WindowId, e.Receiver);
+        // A window id registered again (a frame reloaded without a top-level load) replaces the
+        // receiver of its earlier document.
+        _messageReceivers[e.WindowId] = e.Receiver;
       }
     }
     private void External_MessagePosted(object sender, IMessagePostedEventArgs e)
