@@ -34,8 +34,8 @@ namespace NWBC.Tests
 
         /// <summary>
         /// The script engine of a page: records each callback run with the object it is run on and its arguments;
-        /// running the callback <see cref="Failing"/> fails, an <see cref="Action"/> runs. Its script values are
-        /// the expressions that make them, and its arrays <see cref="ScriptArray"/>s.
+        /// running the callback <see cref="Failing"/> fails, an <see cref="Action"/> runs, a <see cref="Func{TResult}"/>
+        /// gives its value. Its script values are the expressions that make them, and its arrays <see cref="ScriptArray"/>s.
         /// </summary>
         private sealed class Page
         {
@@ -51,7 +51,7 @@ namespace NWBC.Tests
                         throw new InvalidOperationException("The page's callback failed");
                     (callback as Action)?.Invoke();
                     _calls.Add((callback, self, args));
-                    return Task.FromResult<object>(null);
+                    return Task.FromResult((callback as Func<object>)?.Invoke());
                 });
             }
 
@@ -200,6 +200,11 @@ namespace NWBC.Tests
             // a reliable subscription also gets the event raised before it
             epcm.subscribeEventReliable("urn:sales", "changed", late);
             Assert.Equal("4711", ((EpcmApi.EpcmEvent)page.Run(late).Args[0]).dataObject);
+            // the raiser gets the handler's answer
+            epcm.subscribeEvent("urn:sales", "count", new Func<object>(() => 3));
+            object count = null;
+            epcm.raiseEvent("urn:sales", "count", null, null, true, ref count);
+            Assert.Equal(3, count);
         }
 
         [Fact]

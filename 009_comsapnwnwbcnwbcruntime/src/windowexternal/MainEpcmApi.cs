@@ -27,8 +27,8 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal {
 
     /// <summary>
     /// Entry point for page scripts. The event goes to local listeners, the base dispatch and outer
-    /// targets, and is then remembered. pReturnResult is passed by value to InternalRaiseEvent and
-    /// the returned task is not awaited, so pReturnResult is never updated here.
+    /// targets, and is then remembered. pReturnResult gets the result when the dispatch has finished
+    /// before raiseEvent returns; the failure of a dispatch is traced.
     /// </summary>
     public override void raiseEvent(string nameSpace, string name, [Optional()][DefaultParameterValue(null)]object parameters, [Optional()][DefaultParameterValue(null)]object sourceId, [Optional()][DefaultParameterValue(null)]object bReturnResult, [Optional()][DefaultParameterValue(null)]ref object pReturnResult) {
       // Only the first 20 characters of a string payload are traced, and a non-string payload is
@@ -38,7 +38,12 @@ namespace com.sap.nw.nwbc.nwbcruntime.windowexternal {
               ",", sourceId, ")")) {
         CheckEventingAllowed();
         Log.Verbose("parameters: ", parameters);
-        InternalRaiseEvent(nameSpace, name, parameters, sourceId, pReturnResult, true, true);
+        Task<object> dispatch = InternalRaiseEvent(nameSpace, name, parameters, sourceId, pReturnResult, true, true);
+        if (dispatch.Status == TaskStatus.RanToCompletion) {
+          pReturnResult = dispatch.Result;
+        } else {
+          dispatch.ContinueWith(t => Log.LogException(t.Exception, "raiseEvent"), TaskContinuationOptions.OnlyOnFaulted);
+        }
         RememberEvent(nameSpace, name, parameters);
       }
     }
