@@ -139,6 +139,9 @@ namespace NwbcConsole.Tests
             Assert.Contains("No installed Microsoft Edge WebView2 Runtime found!", output);
             Assert.Contains(@"No setup log folder found: SAP\SapSetup\Logs", output);
             Assert.Equal(new[] { "ChkInst.log" }, Entries(zip));
+            // an archive path below a file cannot be written
+            var (failed, _) = await ConsoleRun.Run($"chkinst --out:{zip}/inner.zip");
+            Assert.Equal(CmdState.Exception, failed.State);
         }
 
         [Fact]

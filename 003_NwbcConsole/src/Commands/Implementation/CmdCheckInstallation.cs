@@ -77,6 +77,7 @@ namespace NwbcConsole.Commands.Implementation
             catch (Exception e)
             {
                 BcConsole.WriteLine(e.Message);
+                cmdResult.State = CmdState.Exception;
             }
 
             return Task.FromResult(cmdResult);
